@@ -22,7 +22,7 @@ public static class Settings
     /// <summary>Loads from <paramref name="path"/> (default <see cref="DefaultPath"/>). A missing file is
     /// not an error: it loads as the defaults and is written straight back, with any
     /// save error returned so the caller can surface it.</summary>
-    public static (AlvemexSettings, string?) Load(string? path = null)
+    public static (AlvemexSettings Settings, string? Problem) Load(string? path = null)
     {
         path ??= DefaultPath;
         // A missing file is written back at once, so the next launch reads a real file and a user

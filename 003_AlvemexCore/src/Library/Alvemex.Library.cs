@@ -105,6 +105,10 @@ public sealed record LibraryItem
 
     public int FlashPeakPerSecond { get; init; }
 
+    /// <summary>Whether this wallpaper has been seen to flash; cleared with <see cref="FlashedAt"/>.</summary>
+    [JsonIgnore]
+    public bool KnownToFlash => FlashedAt is not null;
+
     /// <summary>
     /// Whether the file this entry points at has been seen missing. Set by the verify pass so
     /// the library can show what is gone before the user tries to apply it.
@@ -267,16 +271,16 @@ public sealed partial class WallpaperLibrary
         {
             var isFolder = Directory.Exists(sourcePath);
             var entry = isFolder ? Path.Combine(sourcePath, "index.html") : sourcePath;
-            // This first call has no hash yet. Only a NotFound verdict is acted on here, so a
-            // missing source is rejected before any hashing work is done.
+            // This first call has no hash yet. Only a Rejected verdict is acted on here, so a
+            // missing or unsupported source is rejected before any hashing work is done.
             var verdict = LibraryRules.DecideImport(
-                fileExists: isFolder ? Directory.Exists(sourcePath) : File.Exists(sourcePath),
+                exists: isFolder ? Directory.Exists(sourcePath) : File.Exists(sourcePath),
                 isFolder: isFolder,
-                entryExists: File.Exists(entry),
-                entryPath: entry,
-                contentHash: null,
-                existing: null);
-            if (verdict.Verdict == ImportVerdict.NotFound)
+                hasIndexHtml: File.Exists(entry),
+                file: entry,
+                hash: null,
+                held: null);
+            if (verdict.Verdict == ImportVerdict.Rejected)
             {
                 LastError = verdict.Reason;
                 return null;

@@ -1,6 +1,6 @@
 namespace Alvemex.Core.Playback;
 
-public readonly record struct MonitorPlayback(string MonitorId, PlaybackMode Mode, bool Muted, string? Reason)
+public readonly record struct MonitorPlayback(string MonitorId, PlaybackMode Mode, bool Muted, string? Reason = null)
 {
 	public override string ToString()
 	{

@@ -40,7 +40,7 @@ public static class RestoreDecision
     // With the guard off, even a known-flashing file is restored.
     if (!accessibility.FlashGuard) return true;
     // Restore here hands the choice back the same way a first Play would.
-    if (accessibility.OnFlashing == FlashingMode.LetUserChoose) return true;
+    if (accessibility.OnFlashing == PauseAction.Warn) return true;
     return false;
   }
 

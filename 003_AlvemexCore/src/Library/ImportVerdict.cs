@@ -1,0 +1,9 @@
+namespace Alvemex.Core.Library;
+
+/// <summary>How one import candidate resolved.</summary>
+public enum ImportVerdict
+{
+    Imported,
+    Duplicate,
+    Rejected,
+}

@@ -1,0 +1,9 @@
+namespace Alvemex.Core.Playback;
+
+/// <summary>Which graphics adapter renders the wallpaper.</summary>
+public enum GpuPreference
+{
+    Auto,
+    Integrated,
+    Discrete,
+}

@@ -1,0 +1,8 @@
+namespace Alvemex.Core.Playback;
+
+/// <summary>Which screens a web wallpaper runs on.</summary>
+public enum WebMonitors
+{
+    All,
+    Primary,
+}
