@@ -360,9 +360,9 @@ public sealed class WallpaperSession : IDisposable
     public bool ShowImage(string path, FitMode fit = FitMode.Fill, string? monitorStableId = null,
         bool mirrorHorizontal = false, bool mirrorVertical = false)
     {
-        var content = WallpaperContent.Image(path, fit);
-        content.MirrorHorizontal = mirrorHorizontal;
-        content.MirrorVertical = mirrorVertical;
+        var content = WallpaperContent.Image(path, fit) with {
+            MirrorHorizontal = mirrorHorizontal,
+            MirrorVertical = mirrorVertical };
         ContentNote = null;
         var targets = Targets(monitorStableId);
         // Returns before Adopt, so a request for an unknown monitor leaves the recorded
@@ -467,7 +467,7 @@ public sealed class WallpaperSession : IDisposable
             {
                 var ok=s.Surface.PresentImage(_still.Bitmap, dest, new Vortice.Mathematics.Color4(0,0,0,1),
                     enhance.InterpolationFor(native.Width, native.Height, dest.Width, dest.Height),
-                   sampleThisFrame: false, outgoing: s.IsHandingOver, sourceRect: null, enhance: enhance);
+                   sampleLuminance: false, toIncoming: s.IsHandingOver, source: null, enhance: enhance);
 				allOk&=Present(s,ok);
             }
         }
@@ -544,7 +544,7 @@ public sealed class WallpaperSession : IDisposable
             var enhance = EnhanceFor(s.Player.Content);
             allOk &= Present(s, s.Surface.PresentImage(source.Gpu.Bitmap, dest, new Vortice.Mathematics.Color4(0, 0, 0, 1),
                 enhance.InterpolationFor(frame.Width, frame.Height, dest.Width, dest.Height),
-                sampleThisFrame: false, outgoing: s.IsHandingOver, sourceRect: null, enhance: enhance));
+                sampleLuminance: false, toIncoming: s.IsHandingOver, source: null, enhance: enhance));
         }
         return allOk;
     }
@@ -624,11 +624,11 @@ public sealed class WallpaperSession : IDisposable
         bool mirrorHorizontal = false, bool mirrorVertical = false, string? transitionId = null,
         double volume = 1.0)
     {
-        var content = WallpaperContent.Video(path, loop, muted, fit, crop, cropByMonitor, trimStart, trimEnd);
-        content.MirrorHorizontal = mirrorHorizontal;
-        content.MirrorVertical = mirrorVertical;
-        content.TransitionId = transitionId;
-        content.Volume = Sound.Clamp(volume);
+        var content = WallpaperContent.Video(path, loop, muted, fit, crop, cropByMonitor, trimStart, trimEnd) with {
+            MirrorHorizontal = mirrorHorizontal,
+            MirrorVertical = mirrorVertical,
+            TransitionId = transitionId,
+            Volume = Sound.Clamp(volume) };
         ContentNote = null;
         var targets = Targets(monitorStableId);
         // Checked before Adopt, so a missing device or unknown monitor leaves the arrangement as
@@ -749,7 +749,7 @@ public sealed class WallpaperSession : IDisposable
             // Scale is the monitor DPI over 96, so 144 DPI gives 1.5.
             if (!await web.InitializeAsync(_webParent.Handle, visual,
                     s.Width, s.Height, s.Monitor.Dpi / 96.0,
-                    url, allowNetwork, umaEnabled: true))
+                    url, allowNetwork))
             {
                 log?.Invoke($"{s.Monitor.DeviceName}: web init failed: {web.LastError}");
                 web.Dispose();
@@ -1419,7 +1419,7 @@ public sealed class WallpaperSession : IDisposable
             && s.Surface.PresentImage(frameBitmap,
                 placement.Destination, new Vortice.Mathematics.Color4(0, 0, 0, 1),
                 enhance.InterpolationFor(width, height, placement.Destination.Width, placement.Destination.Height),
-                sampleThisFrame: sample, outgoing: toIncoming, sourceRect: VideoFit.PixelSourceRect(placement.SourceCrop, width, height), enhance: enhance);
+                sampleLuminance: sample, toIncoming: toIncoming, source: VideoFit.PixelSourceRect(placement.SourceCrop, width, height), enhance: enhance);
     }
 
     /// <summary>
@@ -1731,8 +1731,8 @@ public sealed class WallpaperSession : IDisposable
                 WallpaperKind.Video => StartVideo(content.Path!, content.Loop, content.Muted, content.Fit,
                     content.Crop, content.CropByMonitor, content.TrimStart, content.TrimEnd, monitorStableId,
                     content.MirrorHorizontal, content.MirrorVertical,
-                    content.TransitionId, volume: 1.0),
-                WallpaperKind.Web => await StartWebAsync(content.Path!, content.AllowNetwork, log, crossFade, content.Muted, volume: 1.0),
+                    content.TransitionId, volume: content.Volume),
+                WallpaperKind.Web => await StartWebAsync(content.Path!, content.AllowNetwork, log, crossFade, content.Muted, volume: content.Volume),
                 _ => true,
             };
         }

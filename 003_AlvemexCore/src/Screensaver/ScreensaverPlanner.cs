@@ -162,8 +162,8 @@ public static class ScreensaverPlanner
     private static WallpaperContent FromBarePath(LastWallpaper last) => (last.Kind switch
     {
         WallpaperKind.Image => WallpaperContent.Image(last.Path, last.Fit),
-        WallpaperKind.Web => WallpaperContent.Web(last.Path),
-        _ => WallpaperContent.Video(last.Path, loop: true, fit: last.Fit),
+        WallpaperKind.Web => WallpaperContent.Web(last.Path, allowNetwork: false),
+        _ => WallpaperContent.Video(last.Path, loop: true, muted: last.Muted, fit: last.Fit),
     }) with
     {
         MirrorHorizontal = last.MirrorHorizontal,
