@@ -39,10 +39,29 @@ public class ID2D1Bitmap1 : ID2D1Bitmap
     internal BitmapProperties1 Properties { get; }
 }
 
+/// <summary>Direct2D's global functions.</summary>
+public static class D2D1
+{
+    /// <summary>Makes a Direct2D factory of the requested interface.</summary>
+    public static T D2D1CreateFactory<T>(FactoryType factoryType = FactoryType.SingleThreaded) where T : ComObject
+        => (T)Activator.CreateInstance(typeof(T), (nint)0)!;
+}
+
 /// <summary>The Direct2D factory (version 1).</summary>
 public class ID2D1Factory1 : ComObject
 {
     public ID2D1Factory1(nint nativePtr) : base(nativePtr) { }
+
+    /// <summary>Makes the Direct2D device that draws on a DXGI (Direct3D) device.</summary>
+    public ID2D1Device CreateDevice(IDXGIDevice dxgiDevice) => new(0);
+}
+
+/// <summary>A Direct2D device: makes device contexts.</summary>
+public class ID2D1Device : ComObject
+{
+    public ID2D1Device(nint nativePtr) : base(nativePtr) { }
+
+    public ID2D1DeviceContext CreateDeviceContext(DeviceContextOptions options) => new(0);
 }
 
 /// <summary>A Direct2D device context: draws into its target.</summary>
@@ -129,6 +148,19 @@ public struct BitmapProperties1
         DpiY = dpiY;
         BitmapOptions = bitmapOptions;
     }
+}
+
+public enum FactoryType
+{
+    SingleThreaded = 0,
+    MultiThreaded = 1,
+}
+
+[Flags]
+public enum DeviceContextOptions
+{
+    None = 0,
+    EnableMultithreadedOptimizations = 1,
 }
 
 [Flags]

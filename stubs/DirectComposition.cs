@@ -9,10 +9,23 @@ using Vortice.Mathematics;
 
 namespace Vortice.DirectComposition;
 
+/// <summary>DirectComposition's global functions.</summary>
+public static class DComp
+{
+    /// <summary>Makes a composition device of the requested interface that renders with the given
+    /// (DXGI or Direct2D) device.</summary>
+    public static T DCompositionCreateDevice3<T>(IUnknown? renderingDevice) where T : ComObject
+        => (T)Activator.CreateInstance(typeof(T), (nint)0)!;
+}
+
 /// <summary>The desktop composition device: targets for windows, and visuals.</summary>
+[Guid("5F4633FE-1E08-4CB8-8C75-CE24333F5602")]
 public class IDCompositionDesktopDevice : ComObject
 {
     public IDCompositionDesktopDevice(nint nativePtr) : base(nativePtr) { }
+
+    /// <summary>Publishes every change made since the last commit.</summary>
+    public Result Commit() => Result.Ok;
 
     /// <summary>Makes the composition target that shows a visual tree on a window.</summary>
     public Result CreateTargetForHwnd(nint hwnd, bool topmost, out IDCompositionTarget target)
@@ -25,6 +38,7 @@ public class IDCompositionDesktopDevice : ComObject
 }
 
 /// <summary>The composition device's effect factory (version 3).</summary>
+[Guid("0987CB06-F916-48BF-8D35-CE7641781BD9")]
 public class IDCompositionDevice3 : ComObject
 {
     public IDCompositionDevice3(nint nativePtr) : base(nativePtr) { }
