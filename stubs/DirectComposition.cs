@@ -10,6 +10,7 @@ using Vortice.Mathematics;
 namespace Vortice.DirectComposition;
 
 /// <summary>The desktop composition device: targets for windows, and visuals.</summary>
+[Guid("5F4633FE-1E08-4CB8-8C75-CE24333F5602")]
 public class IDCompositionDesktopDevice : ComObject
 {
     public IDCompositionDesktopDevice(nint nativePtr) : base(nativePtr) { }
@@ -25,6 +26,7 @@ public class IDCompositionDesktopDevice : ComObject
 }
 
 /// <summary>The composition device's effect factory (version 3).</summary>
+[Guid("0987CB06-F916-48BF-8D35-CE7641781BD9")]
 public class IDCompositionDevice3 : ComObject
 {
     public IDCompositionDevice3(nint nativePtr) : base(nativePtr) { }
@@ -43,6 +45,7 @@ public class IDCompositionTarget : ComObject
 }
 
 /// <summary>A composition visual: content, children, transform, clip and effect.</summary>
+[Guid("E8DE1639-4331-4B26-BC5F-6A321D347A85")]
 public class IDCompositionVisual2 : ComObject
 {
     private readonly List<IDCompositionVisual2> _children = new();
