@@ -45,9 +45,10 @@ static partial class Program
         if (options.UpdateDownloader)
         {
             // Run off the main thread: nothing pumps the main-thread context while this waits.
+            // RunAsync writes the result to the log itself, so it is only printed here.
             ToolUpdateResult result = Task.Run(() => ToolUpdater.RunAsync()).GetAwaiter().GetResult();
             if (result.Failed) Console.Error.WriteLine(result.ToString());
-            else Log(result.ToString());
+            else Console.WriteLine(result.ToString());
             return result.Failed ? 1 : 0;
         }
 
@@ -59,7 +60,7 @@ static partial class Program
         if (options.InstallUpscaler)
         {
             UpscalerInstallResult result = Task.Run(() => UpscalerInstaller.RunAsync()).GetAwaiter().GetResult();
-            if (result.Installed) Log(result.ToString());
+            if (result.Installed) Console.WriteLine(result.ToString());
             else Console.Error.WriteLine(result.ToString());
             return result.Installed ? 0 : 1;
         }
@@ -250,7 +251,7 @@ static partial class Program
                 return 1;
             }
             ms.Add(clock.Elapsed.TotalMilliseconds);
-            WallpaperSession.Pump(TimeSpan.Zero);
+            WallpaperSession.Pump(TimeSpan.FromMilliseconds(1));
         }
         Log($"anim-bench: {frames} frames of {session.AnimatedFrameCount}, on {(session.AnimatedOnGpu ? "the GPU" : "the CPU")}: " +
             $"median {Med(ms):0.00} ms, max {ms.Max():0.00} ms per frame");
@@ -282,7 +283,7 @@ static partial class Program
                         return 1;
                     }
                     ms.Add(clock.Elapsed.TotalMilliseconds);
-                    WallpaperSession.Pump(TimeSpan.Zero);
+                    WallpaperSession.Pump(TimeSpan.FromMilliseconds(1));
                 }
                 double median = Med(ms);
                 off ??= median;
