@@ -57,6 +57,7 @@ public class IDCompositionTarget : ComObject
 }
 
 /// <summary>A composition visual: content, children, transform, clip and effect.</summary>
+[Guid("E8DE1639-4331-4B26-BC5F-6A321D347A85")]
 public class IDCompositionVisual2 : ComObject
 {
     private readonly List<IDCompositionVisual2> _children = new();
