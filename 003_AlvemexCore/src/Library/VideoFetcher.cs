@@ -81,7 +81,9 @@ public static class VideoFetcher
         {
             "-f", FormatSelector(formatId, heightCap, codecs, includeAudio),
             "--merge-output-format", "mp4/mkv",
-            "-o", Path.Combine(directory, FileNameFor(metadata) + ".%(ext)s"),
+            // The folder goes in -P rather than the template, so nothing in its path is read as a field.
+            "-P", directory,
+            "-o", FileNameFor(metadata) + ".%(ext)s",
             "--newline", "--progress",
             "--progress-template", $"download:{ProgressTag} %(progress.downloaded_bytes)s %(progress.total_bytes)s %(progress.total_bytes_estimate)s",
         };
