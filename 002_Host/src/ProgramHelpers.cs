@@ -42,7 +42,7 @@ partial class Program {
         public LibraryItem? startupItem;
         public string? videoPath;
         public WallpaperContent? startupContent;
-        public string imagePath;
+        public string? imagePath;
         public string? setAsideTitle;
         public AlvemexSettings settings;
         public string settingsPath;
@@ -198,7 +198,7 @@ partial class Program {
                         Console.Error.WriteLine("Could not start web wallpaper: " + (session.WebLastError ?? "timed out"));
                         return false;
                     }
-                    Log("WebView2 " + session.WebBrowserVersion + "; " + (session.WebMonitors == WebMonitors.PrimaryOnly
+                    Log("WebView2 " + session.WebBrowserVersion + "; " + (session.WebMonitors == WebMonitors.Primary
                         ? "one browser on the primary monitor only"
                         : $"one browser per monitor ({session.Monitors.Count})"));
                     RememberLast(new LastWallpaper(WallpaperKind.Web, url, fit, muted, false, false, null, volume, startupItem?.Id));
@@ -339,12 +339,12 @@ partial class Program {
         {
             Log($"FLASH WARNING: '{Path.GetFileName(trip.Content.Path)}' on {trip.DeviceName} exceeds 3 flashes/s " +
                 $"(peak {trip.PeakFlashesPerSecond}/s) - WCAG 2.3.1 seizure risk. " +
-                (access.FlashGuard && access.OnFlashing != PauseAction.Keep
+                (access.FlashGuard && access.OnFlashing != PauseAction.KeepRunning
                     ? "Applying the 'flashing' rule. Set accessibility.onFlashing to keep to override."
                     : "Rule is keep: continuing."));
             // With the guard off or the rule set to keep, nothing is recorded and the playlist is
             // not advanced; only the warning is logged.
-            if (!access.FlashGuard || access.OnFlashing == PauseAction.Keep) return;
+            if (!access.FlashGuard || access.OnFlashing == PauseAction.KeepRunning) return;
 
             LibraryItem? item = FindItemFor(trip.Content);
             // Items already flagged are not updated again, so the first recorded flash time and
@@ -381,12 +381,12 @@ partial class Program {
 
             var (outcome, message) = FlashResponsePlan.Decide(access.SkipFlashingWallpaper, playlist != null);
             Log(message);
-            if (outcome != FlashOutcome.Advance) return;
+            if (outcome != FlashOutcome.SkipToNext) return;
 
             var s = playlistState;
             // MinValue makes the playlist look overdue, so the main loop advances on its next
             // check.
-            s.ChangedAt = DateTime.MinValue;
+            s = s with { ChangedAt = DateTime.MinValue };
             playlistState = s;
         }
 
@@ -446,7 +446,7 @@ partial class Program {
                 case SystemSignal.ChangeWallpaper:
                     // Only matters with a playlist running; otherwise there is nothing to change
                     // to.
-                    if (playlist != null) { var s = playlistState; s.ChangedAt = DateTime.MinValue; playlistState = s; }
+                    if (playlist != null) { var s = playlistState; s = s with { ChangedAt = DateTime.MinValue }; playlistState = s; }
                     break;
 
                 case SystemSignal.OpenSettings:
@@ -525,7 +525,7 @@ partial class Program {
                         nativeSize = native.Item1 > 0 ? $"{native.Item1}x{native.Item2}" : null,
                         position = session.VideoPosition >= 0 ? Math.Round(session.VideoPosition, 2) : (double?)null,
                         duration = session.VideoDuration >= 0 ? Math.Round(session.VideoDuration, 2) : (double?)null,
-                        itemId = currentItem?.Id,
+                        currentId = currentItem?.Id,
                         itemTitle = currentItem?.Title,
                         enhance = session.Enhance.Describe(),
                         enhanceNote = session.EnhanceNote,
@@ -555,7 +555,7 @@ partial class Program {
                         flashViolated = session.FlashViolated,
                         version = AppUpdater.RunningVersion,
                         update = pending != null ? new { version = pending.Version, notes = pending.Notes } : null,
-                        updating = appUpdate != null && !appUpdate.IsCompleted,
+                        updateChecking = appUpdate != null && !appUpdate.IsCompleted,
                         pid = Environment.ProcessId
                     });
                 }
@@ -732,7 +732,7 @@ partial class Program {
                         screens = session.Surfaces.Select(x => new
                         {
                             number = x.Monitor.Number,
-                            stableId = x.Monitor.StableId,
+                            id = x.Monitor.StableId,
                             deviceName = x.Monitor.DeviceName,
                             width = x.Monitor.Width,
                             height = x.Monitor.Height,
@@ -744,7 +744,7 @@ partial class Program {
                             kind = x.Player.Content.Kind.ToString(),
                             path = x.Player.Content.Path,
                             mode = x.Mode.ToString(),
-                            paused = x.UserPaused,
+                            userPaused = x.UserPaused,
                             position = session.VideoPositionOn(x.Monitor.StableId)
                         }).ToList(),
                         decoders = session.LiveDecoderCount,
@@ -757,7 +757,7 @@ partial class Program {
                     if (playlist.IsScheduled)
                         return IpcResponse.Failure("this playlist follows a time-of-day schedule; it changes at its set times");
                     var s = playlistState;
-                    s.ChangedAt = DateTime.MinValue;
+                    s = s with { ChangedAt = DateTime.MinValue };
                     playlistState = s;
                     return IpcResponse.Success("advancing", null);
                 }
@@ -847,12 +847,12 @@ partial class Program {
                     // position.
                     return IpcResponse.Success("pausing", new
                     {
-                        itemId = currentItem?.Id,
+                        currentId = currentItem?.Id,
                         playlist = playlist?.Name,
-                        playlistItem = playlist == null ? null : playlistState.CurrentId,
-                        changedAt = playlist == null ? null : playlistState.ChangedAt.ToString("o"),
-                        position = playlist == null ? (int?)null : playlistState.Position,
-                        order = playlist == null ? null : playlistState.Order
+                        playlistCurrent = playlist == null ? null : playlistState.CurrentId,
+                        playlistChangedAt = playlist == null ? null : playlistState.ChangedAt.ToString("o"),
+                        playlistPosition = playlist == null ? (int?)null : playlistState.Position,
+                        playlistOrder = playlist == null ? null : playlistState.Order
                     });
                 }
 

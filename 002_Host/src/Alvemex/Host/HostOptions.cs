@@ -390,7 +390,7 @@ public sealed record HostOptions
                 // appears last.
                 case "--make-flash-clip" when i + 1 < args.Length:
                     makeTestClip = args[++i];
-                    clipKind = TestClip.ClipKind.Flashing;
+                    clipKind = TestClip.ClipKind.Strobing;
                     break;
                 case "--make-counted-clip" when i + 1 < args.Length:
                     makeTestClip = args[++i];
@@ -672,6 +672,7 @@ public sealed record HostOptions
               --web-monitors all|primary  one browser per monitor (default) or one on the primary only
               --fit <mode>          Fill | Fit | Stretch | Center        (default Fill)
               --audio               unmute the wallpaper, video or web   (default muted)
+              --volume <0-100>      how loud, once unmuted               (default 100)
               --play <id>           a library item
               --playlist <name>     run a playlist from settings.json (interval/shuffle/schedule)
               (no content given: restores the last wallpaper from settings.json)

@@ -129,7 +129,7 @@ internal static class ScreensaverRunner
             Log($"diagnostics: playing the page {page}");
             // PerScreen is emptied as well as Shared replaced, otherwise per-screen items from the
             // plan would still be played over the page on their monitors.
-            plan = plan with { Shared = WallpaperContent.Web(page, shared: false, muted: true), PerScreen = new Dictionary<string, WallpaperContent>() };
+            plan = plan with { Shared = WallpaperContent.Web(page, allowNetwork: false, muted: true), PerScreen = new Dictionary<string, WallpaperContent>() };
         }
         if (plan.Shared is { } shared)
         {
@@ -301,7 +301,7 @@ internal static class ScreensaverRunner
             }
             // The frame is paced from the time taken at the top of the iteration, so the time
             // spent rendering counts against the frame budget.
-            pacer.EndFrame(now, fpsCap, session.DecoderMode == PlaybackMode.Full);
+            pacer.EndFrame(now, fpsCap, session.DecoderMode == PlaybackMode.Running);
         }
         Log($"ending after {(DateTime.UtcNow - started).TotalSeconds:F0}s: {endReason}; {session.PresentCount} frames presented");
         TellDesktopItEnded(Log);
