@@ -31,7 +31,7 @@ static partial class Program
     /// Runs the host: the screensaver when Windows starts it as one, the commands that run and
     /// exit, and otherwise the wallpaper, until Exit, Ctrl+C, --hold or the app ends it.
     /// </summary>
-    static int Run(string[] args)
+    internal static int Run(string[] args)
     {
         // Windows starts a .scr with /s, /c or /p:<hwnd>, which HostOptions would pass over, so
         // they are looked at first.
