@@ -108,7 +108,7 @@ internal sealed class SystemWatcher
         };
     }
 
-    /// <summary>Every top-level window, front to back, as the classifier sees windows.</summary>
+    /// <summary>Every visible top-level window, front to back, as the classifier sees windows.</summary>
     private List<WindowSnapshot> Windows()
     {
         var found = new List<WindowSnapshot>();
@@ -118,6 +118,8 @@ internal sealed class SystemWatcher
         var pids = new HashSet<int>();
         EnumWindows((hwnd, _) =>
         {
+            // A hidden window never counts, so nothing more is asked of it.
+            if (!IsWindowVisible(hwnd)) return true;
             // The visible frame, without the invisible resize border GetWindowRect includes.
             if (DwmGetWindowAttribute(hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT r, Marshal.SizeOf<RECT>()) != 0
                 && !GetWindowRect(hwnd, out r))
@@ -134,7 +136,6 @@ internal sealed class SystemWatcher
                 IsMaximized: IsZoomed(hwnd),
                 IsShell: ShellClasses.Contains(className.ToString()),
                 IsOurs: _ownWindows.Contains(hwnd) || pid == self,
-                IsVisible: IsWindowVisible(hwnd),
                 IsMinimized: IsIconic(hwnd),
                 IsCloaked: cloaked != 0,
                 // Overlays that let clicks through (layered and transparent) sit over everything
