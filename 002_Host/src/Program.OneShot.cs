@@ -92,21 +92,23 @@ static partial class Program
         && options.Cycle == 0 && options.AnimBench == 0 && options.EnhanceBench == 0
         && options.HoldSeconds == 0;
 
-    /// <summary>Check the feed once, now, and say what it found.</summary>
+    /// <summary>
+    /// Check the feed once, now, and say what it found: 0 when a newer Alvemex is downloaded and
+    /// waiting to be installed, 1 when none is. The updater writes its reasons to the session log.
+    /// </summary>
     static int CheckForAppUpdate(string feed)
     {
         Log("app update: checking " + feed + " (running " + AppUpdater.RunningVersion + ")");
-        string? problem = Task.Run(() => AppUpdater.RunAsync(feed, null)).GetAwaiter().GetResult();
-        if (problem != null)
+        string? ready = Task.Run(() => AppUpdater.RunAsync(feed, null)).GetAwaiter().GetResult();
+        PendingUpdate? pending = ready == null ? null : AppUpdater.Pending(AppUpdater.Directory, AppUpdater.RunningVersion);
+        if (pending == null)
         {
-            Console.Error.WriteLine("app update: " + problem);
+            Console.Error.WriteLine("app update: no newer Alvemex was downloaded from " + feed + "; the session log says why");
             return 1;
         }
-        PendingUpdate? pending = AppUpdater.Pending(AppUpdater.Directory, AppUpdater.RunningVersion);
-        Log(pending == null
-            ? "app update: " + AppUpdater.RunningVersion + " is the newest"
-            : "app update: " + AppUpdate.ReadySentence(pending.Version)
-              + (string.IsNullOrWhiteSpace(pending.Notes) ? "" : " " + pending.Notes));
+        Log("app update: " + AppUpdate.ReadySentence(pending.Version)
+            + (string.IsNullOrWhiteSpace(pending.Notes) ? "" : " " + pending.Notes)
+            + " (" + pending.InstallerPath + ")");
         return 0;
     }
 
