@@ -12,7 +12,6 @@ using Alvemex.Core;
 using Alvemex.Core.App;
 using Alvemex.Core.Desktop;
 using Alvemex.Core.Library;
-using Alvemex.Core.Preview;
 using Alvemex.Core.Rendering;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using VerticalAlignment = System.Windows.VerticalAlignment;

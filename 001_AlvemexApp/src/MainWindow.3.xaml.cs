@@ -313,13 +313,13 @@ public partial class MainWindow : Window
     /// rows are identical except for the state each names.</summary>
     private void BuildRuleGrids()
     {
-        BuildGrid(RulesGrid, PowerLabels, _ruleCombos);
-        BuildGrid(AccessGrid, AccessLabels, _accessCombos);
+        BuildIntakeList(RulesGrid, PowerLabels, _ruleCombos);
+        BuildIntakeList(AccessGrid, AccessLabels, _accessCombos);
     }
 
     private static string Word(PauseAction action) => action switch
     {
-        PauseAction.Keep => "Keep",
+        PauseAction.KeepRunning => "Keep",
         PauseAction.Mute => "Mute",
         PauseAction.Pause => "Pause",
         _ => "Stop"
@@ -331,7 +331,7 @@ public partial class MainWindow : Window
     private static PauseAction Action(ComboBox combo) =>
         PowerRuleParser.TryParseAction(combo.SelectedItem as string ?? "keep", out var action)
             ? action
-            : PauseAction.Keep;
+            : PauseAction.KeepRunning;
 
     /// <summary>Selects the settings page with the given header, or the first
     /// page when none matches.</summary>

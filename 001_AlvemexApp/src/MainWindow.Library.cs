@@ -139,7 +139,7 @@ public partial class MainWindow
         // While a link import holds a cancellation source, further clicks and Enter presses are
         // ignored.
         if (_linkCts != null) return; // one at a time
-        await ImportFromLinkAsync(LinkUrl.Text);
+        await FetchLinkAsync(LinkUrl.Text);
     }
 
     /// <summary>Shows the resolution picker on a sample video's formats (the --resolution-picker switch).</summary>

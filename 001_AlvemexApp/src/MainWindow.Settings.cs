@@ -10,7 +10,6 @@ using Alvemex.Core.Rendering;
 using Alvemex.Core.Rendering.Transitions;
 using Alvemex.Core.Desktop;
 using Alvemex.Core.Library;
-using Alvemex.Core.Streaming;
 
 namespace Alvemex.App;
 
@@ -70,10 +69,10 @@ public partial class MainWindow
 
         SetFpsSelector(FpsPreset, FpsCustom, power.FpsCap, battery: false);
         SetFpsSelector(FpsBatteryPreset, FpsBatteryCustom, power.FpsCapOnBattery, battery: true);
-        // Index mapping: 0 = SingleCore, 1 = Fastest, anything else = Auto. SaveSettings_Click
+        // Index mapping: 0 = Integrated, 1 = Discrete, anything else = Auto. SaveSettings_Click
         // uses the same mapping in reverse, so the combo order is fixed by both.
-        Gpu.SelectedIndex = power.Gpu == Alvemex.Core.Playback.GpuPreference.SingleCore ? 0
-            : power.Gpu == Alvemex.Core.Playback.GpuPreference.Fastest ? 1 : 2;
+        Gpu.SelectedIndex = power.Gpu == Alvemex.Core.Playback.GpuPreference.Integrated ? 0
+            : power.Gpu == Alvemex.Core.Playback.GpuPreference.Discrete ? 1 : 2;
 
         var access = settings.Accessibility;
         var accessActions = new[] { access.OnReducedMotion, access.OnScreenShare };
@@ -200,8 +199,8 @@ public partial class MainWindow
             PerMonitor = PerMonitor.IsChecked == true,
             FpsCap = fpsCap,
             FpsCapOnBattery = batteryCap,
-            Gpu = Gpu.SelectedIndex switch { 0 => Alvemex.Core.Playback.GpuPreference.SingleCore,
-                1 => Alvemex.Core.Playback.GpuPreference.Fastest, _ => Alvemex.Core.Playback.GpuPreference.Auto },
+            Gpu = Gpu.SelectedIndex switch { 0 => Alvemex.Core.Playback.GpuPreference.Integrated,
+                1 => Alvemex.Core.Playback.GpuPreference.Discrete, _ => Alvemex.Core.Playback.GpuPreference.Auto },
                     // The guard's limit is not a setting that could reach this page — it would
                     // silently turn someone's calmer preference back into the default on every save.
                     OccludedCoverage = _settings.Power.OccludedCoverage,

@@ -14,12 +14,9 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Alvemex.Core.App;
 using Alvemex.Core.Diagnostics;
-using Alvemex.Core.Ipc;
 using Alvemex.Core.Library;
 using Alvemex.Core.Playback;
-using Alvemex.Core.Rules;
 using Alvemex.Core.Screensaver;
-using Alvemex.Core.Scheduling;
 
 namespace Alvemex.App;
 
@@ -468,10 +465,10 @@ public partial class MainWindow : Window
         // Only the first instance listens for later launches; those hand their arguments to it.
         if (instance is not null && instance.IsFirst)
         {
-            instance.SecondInstance += OpenForSecondLaunch;
+            instance.SecondInstance += OnSecondLaunch;
             // The handler is removed on close, so the instance no longer calls into a closed
             // window.
-            Closed += (_, _) => instance.SecondInstance -= OpenForSecondLaunch;
+            Closed += (_, _) => instance.SecondInstance -= OnSecondLaunch;
         }
 
         Loaded += async (_, _) =>
