@@ -17,6 +17,9 @@ public static class HostLink
 {
     public static string HostExePath => Path.Combine(AppContext.BaseDirectory, "Alvemex.Host.exe");
 
+    /// <summary>The library the app was started on with --library-root, handed on to a host it starts; null for the default.</summary>
+    public static string? LibraryRoot { get; set; }
+
     public static bool IsRunning => HostIpcClient.IsHostRunning();
 
     public static bool ProcessExists()
@@ -51,13 +54,19 @@ public static class HostLink
 
             try
             {
-                Process.Start(new ProcessStartInfo(HostExePath)
+                var start = new ProcessStartInfo(HostExePath)
                 {
                     UseShellExecute = false,
                     CreateNoWindow  = true,
                     WindowStyle     = ProcessWindowStyle.Hidden,
                     WorkingDirectory = AppContext.BaseDirectory,
-                });
+                };
+                if (LibraryRoot is not null)
+                {
+                    start.ArgumentList.Add("--library-root");
+                    start.ArgumentList.Add(LibraryRoot);
+                }
+                Process.Start(start);
             }
             catch (Exception ex)
             {

@@ -320,6 +320,7 @@ public partial class MainWindow
         SyncNetwork(item);
         SyncDetailAppearance();
         DetailOverlay.Visibility = Visibility.Visible;
+        UpdateBrowserVisibility();
     }
 
     /// <summary>

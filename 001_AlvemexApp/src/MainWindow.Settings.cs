@@ -106,26 +106,12 @@ public partial class MainWindow
         WebMonitors.SelectedIndex = settings.Web.Monitors == Alvemex.Core.Playback.WebMonitors.Primary ? 1 : 0;
 
         var desktops = Alvemex.Core.Desktop.VirtualDesktops.List();
-        var vdChoices = new List<ItemChoice> { new() { Id = "", Label = "(normal wallpaper / playlist)" } };
-        vdChoices.AddRange(_library.Items.Select(i => new ItemChoice { Id = i.Id, Label = $"{i.Title}  ({i.Kind})" }));
-        // A desktop can point at a wallpaper that has since been removed; keep it selectable
-        // so opening this page does not silently clear the mapping.
-        foreach (var id in settings.VirtualDesktopWallpapers.Values.Distinct()
-                     .Where(id => vdChoices.All(c => c.Id != id)))
-            vdChoices.Add(new ItemChoice { Id = id, Label = id + "  (missing)" });
-        // Desktop ids are formatted with "D" (hyphenated, no braces), which must match the keys
-        // stored in VirtualDesktopWallpapers.
-        VdList.ItemsSource = desktops.Select(d => new VdRowVm
-        {
-            DesktopId = d.Id.ToString("D"),
-            Name = d.Name,
-            Choices = vdChoices,
-            ItemId = settings.VirtualDesktopWallpapers.TryGetValue(d.Id.ToString("D"), out var assigned)
-                ? assigned : "",
-        }).ToList();
-        // Creating a desktop while the page is open does not add a row; the list is read only
-        // here.
-        if (desktops.Count <= 1) VdHint.Text = "You have one virtual desktop. Press Win+Ctrl+D to create another; it appears here the next time Settings loads.";
+        // One row per desktop with its saved pick, and a wallpaper since removed kept selectable,
+        // so opening this page does not silently clear the mapping. Creating a desktop while the
+        // page is open does not add a row; the list is read only here.
+        VdList.ItemsSource = VirtualDesktopPage.Rows(desktops, _library.Items, settings.VirtualDesktopWallpapers,
+            VdList.ItemsSource as IEnumerable<VdRowVm>);
+        VdHint.Text = VirtualDesktopPage.Hint(desktops.Count, _library.Items.Count);
 
         ShowChecked(StartWithWindows, AutoStart.IsEnabled());
         Browser.UseVideoRequested += Browser_UseVideoRequested;
@@ -245,6 +231,7 @@ public partial class MainWindow
                 MaxConcurrent = _settings.Transitions.MaxConcurrent,
             }.Sanitised(),
             Accessibility = access,
+            Import = _settings.Import with { PreferredHeight = ChosenImportHeight, IncludeAudio = ImportAudio.IsChecked == true },
             Web = new Alvemex.Core.Playback.WebSettings
             {
                 Monitors = WebMonitors.SelectedIndex == 1 ? Alvemex.Core.Playback.WebMonitors.Primary
@@ -304,9 +291,10 @@ public partial class MainWindow
     {
         // The last wallpaper may have changed on disk since this page loaded; keep the file's value.
         var latest = Alvemex.Core.App.Settings.Load().Settings;
-        // Only LastWallpaper is taken from the file. Every other field comes from this page's copy
-        // and overwrites what is on disk.
-        _settings = _settings with { LastWallpaper = latest.LastWallpaper };
+        // LastWallpaper is taken from the file, and so are the screensaver and tool choices, which
+        // their own switches save to disk the moment they change. Every other field comes from
+        // this page's copy and overwrites what is on disk.
+        _settings = _settings with { LastWallpaper = latest.LastWallpaper, Screensaver = latest.Screensaver, Tools = latest.Tools };
         var error = Alvemex.Core.App.Settings.TrySave(_settings);
         // If the write fails, the host is not asked to reload, so it never runs settings that were
         // not persisted.

@@ -238,6 +238,7 @@ namespace Alvemex.App
                         // and the copy is then saved.
                         _settings = _settings with { Import = _settings.Import with { PreferredHeight = chosen.Height } };
                         await SaveSettingsAsync($"{chosen.Height}p from now on");
+                        LoadImportResolution(chosen.Height);
                     }
                 }
                 else if (!string.IsNullOrWhiteSpace(decision.Reason))

@@ -441,6 +441,10 @@ public partial class MainWindow : Window
         BootTrace.Mark("MainWindow InitializeComponent");
         BuildRuleGrids();
         BootTrace.Mark("BuildRuleGrids");
+        // The saved settings are on the page before the window has a handle, so the title bar
+        // and every control start from them.
+        LoadSettingsIntoUi();
+        BootTrace.Mark("LoadSettingsIntoUi");
         // The timer is stopped on its first tick, so a burst of typing within 150 ms filters once.
         _filterDebounce.Tick += (_, _) => { _filterDebounce.Stop(); ApplyLibraryFilter(); };
         ContentRendered += (_, _) => BootTrace.Dump();
@@ -477,6 +481,9 @@ public partial class MainWindow : Window
             // true marks the arguments of this process's own start, as opposed to those forwarded
             // from a second launch.
             ApplyArguments(Environment.GetCommandLineArgs(), true);
+            RefreshLibrary();
+            // Asked once: until the person has answered, whether Alvemex updates itself is unset.
+            AskUpdatesBar.Visibility = _settings.Tools.AutoUpdateApp is null ? Visibility.Visible : Visibility.Collapsed;
             // Starting the host runs off the UI thread, so the window stays responsive while it
             // waits.
             string hostStatus = await Task.Run(HostLink.EnsureRunning);
