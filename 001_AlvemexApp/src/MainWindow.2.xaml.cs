@@ -198,11 +198,11 @@ public partial class MainWindow
             case PingPong.AfterEdit.Nothing:
                 return;
 
-            case PingPong.AfterEdit.RebuildQuietly:
+            case PingPong.AfterEdit.RebuildNow:
                 await BuildPingPongAsync(item);
                 return;
 
-            case PingPong.AfterEdit.Ask:
+            case PingPong.AfterEdit.OfferRebuild:
                 // Not a dialog, because a dialog opening over the editor the
                 // person has open is exactly the thing this app does not do
                 DetailPingPongNote.Text = "The trim changed, so the reversed copy no longer fits. "

@@ -504,7 +504,7 @@ public partial class MainWindow
             // The play request goes out at most once per measurement, so a host that is slow to
             // switch is polled rather than told to restart the wallpaper every 250 ms; askedToPlay
             // keeps that single request across iterations.
-            if (state == PingPong.HostReading.NeedsPlay && !askedToPlay)
+            if (state == PingPong.HostReading.PlayIt && !askedToPlay)
             {
                 askedToPlay = true;
                 await ApplyItemAsync(item.Id);
