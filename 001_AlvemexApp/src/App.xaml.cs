@@ -33,6 +33,14 @@ public partial class App : Application
             Shutdown();
             return;
         }
+        if (Array.IndexOf(e.Args, "--exit") >= 0)
+        {
+            // Asked to close an Alvemex that is not running: there is nothing to do, and no window
+            // or host is started for it.
+            instance.Dispose();
+            Shutdown();
+            return;
+        }
         Instance = instance;
         DiagnosticLog.Start("app", string.Join(' ', e.Args));
         DiagnosticLog.CatchCrashes();

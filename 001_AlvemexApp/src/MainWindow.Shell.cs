@@ -107,17 +107,12 @@ public partial class MainWindow
 
     /// <summary>
     /// Acts on a command line: this process's own at start, or one a second launch handed over.
-    /// <c>--library-root</c> was read when the library was opened; <c>--exit</c> at start closes
-    /// again at once (a second launch's <c>--exit</c> is handled before this).
+    /// <c>--library-root</c> was read when the library was opened. <c>--exit</c> never reaches
+    /// here: a second launch's is handled by OpenForSecondLaunch, and a first launch with it is
+    /// ended by App before any window opens.
     /// </summary>
     private void ApplyArguments(string[] args, bool atStart)
     {
-        if (atStart && Array.IndexOf(args, "--exit") >= 0)
-        {
-            ExitApplication();
-            return;
-        }
-
         int root = Array.IndexOf(args, "--library-root");
         if (root >= 0 && root + 1 < args.Length)
         {
