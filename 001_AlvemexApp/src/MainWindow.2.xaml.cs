@@ -313,9 +313,9 @@ public partial class MainWindow
 
     private void SyncUpscale(LibraryItem item)
     {
-        bool isWeb = item.Kind == WallpaperKind.Web;
-        DetailUpscalePanel.Visibility = isWeb ? Visibility.Visible : Visibility.Collapsed;
-        if (!isWeb) return;
+        bool isImage = item.Kind == WallpaperKind.Image;
+        DetailUpscalePanel.Visibility = isImage ? Visibility.Visible : Visibility.Collapsed;
+        if (!isImage) return;
         ShowChecked(DetailUpscale, item.UpscaleEnabled);
         DetailUpscaleProgress.Visibility = Visibility.Collapsed;
         DetailUpscaleCancel.Visibility = Visibility.Collapsed;
@@ -394,7 +394,7 @@ public partial class MainWindow
     private async void DetailUpscale_Changed(object sender, RoutedEventArgs e)
     {
         if (_echoingUi) return;
-        if (_detailLibraryItem is not { } item || item.Kind != WallpaperKind.Web) return;
+        if (_detailLibraryItem is not { } item || item.Kind != WallpaperKind.Image) return;
 
         bool on = DetailUpscale.IsChecked == true;
         if (!on)
@@ -501,7 +501,7 @@ public partial class MainWindow
     private void DetailSaveFit_Click(object sender, RoutedEventArgs e)
     {
         if (_detailLibraryItem is not { } item || DetailFit.SelectedIndex < 0) return;
-        if (item.Kind is not (WallpaperKind.Video or WallpaperKind.Web)) return;
+        if (item.Kind is not (WallpaperKind.Image or WallpaperKind.Video)) return;
 
         // The selected index is cast straight to FitMode, so the order of the combo box items has
         // to match the order of the enum.
