@@ -139,7 +139,7 @@ public partial class MainWindow
         // While a link import holds a cancellation source, further clicks and Enter presses are
         // ignored.
         if (_linkCts != null) return; // one at a time
-        await ImportFromLinkAsync(LinkUrl.Text);
+        await FetchLinkAsync(LinkUrl.Text);
     }
 
     /// <summary>Shows the resolution picker on a sample video's formats (the --resolution-picker switch).</summary>
@@ -320,6 +320,7 @@ public partial class MainWindow
         SyncNetwork(item);
         SyncDetailAppearance();
         DetailOverlay.Visibility = Visibility.Visible;
+        UpdateBrowserVisibility();
     }
 
     /// <summary>
@@ -503,7 +504,7 @@ public partial class MainWindow
             // The play request goes out at most once per measurement, so a host that is slow to
             // switch is polled rather than told to restart the wallpaper every 250 ms; askedToPlay
             // keeps that single request across iterations.
-            if (state == PingPong.HostReading.NeedsPlay && !askedToPlay)
+            if (state == PingPong.HostReading.PlayIt && !askedToPlay)
             {
                 askedToPlay = true;
                 await ApplyItemAsync(item.Id);

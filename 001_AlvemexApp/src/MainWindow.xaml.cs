@@ -14,12 +14,9 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Alvemex.Core.App;
 using Alvemex.Core.Diagnostics;
-using Alvemex.Core.Ipc;
 using Alvemex.Core.Library;
 using Alvemex.Core.Playback;
-using Alvemex.Core.Rules;
 using Alvemex.Core.Screensaver;
-using Alvemex.Core.Scheduling;
 
 namespace Alvemex.App;
 
@@ -444,6 +441,10 @@ public partial class MainWindow : Window
         BootTrace.Mark("MainWindow InitializeComponent");
         BuildRuleGrids();
         BootTrace.Mark("BuildRuleGrids");
+        // The saved settings are on the page before the window has a handle, so the title bar
+        // and every control start from them.
+        LoadSettingsIntoUi();
+        BootTrace.Mark("LoadSettingsIntoUi");
         // The timer is stopped on its first tick, so a burst of typing within 150 ms filters once.
         _filterDebounce.Tick += (_, _) => { _filterDebounce.Stop(); ApplyLibraryFilter(); };
         ContentRendered += (_, _) => BootTrace.Dump();
@@ -468,10 +469,10 @@ public partial class MainWindow : Window
         // Only the first instance listens for later launches; those hand their arguments to it.
         if (instance is not null && instance.IsFirst)
         {
-            instance.SecondInstance += OpenForSecondLaunch;
+            instance.SecondInstance += OnSecondLaunch;
             // The handler is removed on close, so the instance no longer calls into a closed
             // window.
-            Closed += (_, _) => instance.SecondInstance -= OpenForSecondLaunch;
+            Closed += (_, _) => instance.SecondInstance -= OnSecondLaunch;
         }
 
         Loaded += async (_, _) =>
@@ -480,6 +481,9 @@ public partial class MainWindow : Window
             // true marks the arguments of this process's own start, as opposed to those forwarded
             // from a second launch.
             ApplyArguments(Environment.GetCommandLineArgs(), true);
+            RefreshLibrary();
+            // Asked once: until the person has answered, whether Alvemex updates itself is unset.
+            AskUpdatesBar.Visibility = _settings.Tools.AutoUpdateApp is null ? Visibility.Visible : Visibility.Collapsed;
             // Starting the host runs off the UI thread, so the window stays responsive while it
             // waits.
             string hostStatus = await Task.Run(HostLink.EnsureRunning);
