@@ -85,17 +85,15 @@ public partial class ResolutionPicker : Window
     }
 
     /// <summary>
-    /// The second line of a row: pixel size, frame rate, codec, HDR, file size, and whether
-    /// it is taller than every screen.
+    /// The second line of a row: pixel size, codec, file size, and whether it is taller than
+    /// every screen. Frame rate and HDR are already in the label.
     /// </summary>
     private string Detail(ResolutionOption option)
     {
         var f = option.Format;
         var parts = new List<string>();
         if (f.Width > 0) parts.Add($"{f.Width}×{f.Height}");
-        if (f.Fps is { } fps && fps > 0) parts.Add($"{fps:0.##} fps");
         parts.Add(f.CodecLabel);
-        if (f.Hdr) parts.Add("HDR");
         // 1048576 bytes make one MB; from 1024 MB on the size shows in GB.
         if (f.Bytes is { } bytes && bytes > 0)
             parts.Add(bytes >= 1024L * 1048576
