@@ -72,9 +72,9 @@ public partial class ResolutionPicker : Window
             var detail = Detail(option);
             var row = new StackPanel { Margin = new Thickness(2, 3, 2, 3) };
             row.Children.Add(new TextBlock { Text = heading, FontWeight = FontWeights.SemiBold });
-            var line = new TextBlock { Text = detail, TextWrapping = TextWrapping.Wrap };
-            line.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
-            row.Children.Add(line);
+            // The list keeps the system's own colours, so the second line is dimmed by opacity
+            // rather than drawn in the theme's muted brush.
+            row.Children.Add(new TextBlock { Text = detail, TextWrapping = TextWrapping.Wrap, Opacity = 0.75 });
 
             var item = new ListBoxItem { Content = row, Tag = option };
             AutomationProperties.SetName(item, heading + ", " + detail);
