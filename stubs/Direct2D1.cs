@@ -54,6 +54,13 @@ public class ID2D1Factory1 : ComObject
 
     /// <summary>Makes the Direct2D device that draws on a DXGI (Direct3D) device.</summary>
     public ID2D1Device CreateDevice(IDXGIDevice dxgiDevice) => new(0);
+
+    private readonly Dictionary<Guid, Type> _registeredEffects = new();
+
+    /// <summary>Registers a custom effect class under its class's GUID. The registration is
+    /// kept; <see cref="ID2D1DeviceContext.CreateEffect"/> still makes no effect here.</summary>
+    public void RegisterEffect<T>() where T : CustomEffectBase, new()
+        => _registeredEffects[typeof(T).GUID] = typeof(T);
 }
 
 /// <summary>A Direct2D device: makes device contexts.</summary>
@@ -132,6 +139,120 @@ public class ID2D1Effect : ComObject
     }
 }
 
+/// <summary>The base of a custom effect written in C#: Direct2D calls it to set the effect up
+/// and before each render.</summary>
+public abstract class CustomEffectBase : CallbackBase
+{
+    public virtual void Initialize(ID2D1EffectContext effectContext, ID2D1TransformGraph transformGraph) { }
+
+    public virtual void PrepareForRender(ChangeType changeType) { }
+
+    public virtual void SetGraph(ID2D1TransformGraph transformGraph) { }
+}
+
+/// <summary>Names a custom effect class for its registration.</summary>
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class CustomEffectAttribute : Attribute
+{
+    public CustomEffectAttribute(string displayName, string description, string category, string author)
+    {
+        DisplayName = displayName;
+        Description = description;
+        Category = category;
+        Author = author;
+    }
+
+    public string DisplayName { get; }
+    public string Description { get; }
+    public string Category { get; }
+    public string Author { get; }
+}
+
+/// <summary>Declares one input of a custom effect class, in order.</summary>
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+public sealed class CustomEffectInputAttribute : Attribute
+{
+    public CustomEffectInputAttribute(string input) => Input = input;
+
+    public string Input { get; }
+}
+
+/// <summary>Binds a property of a custom effect class to the effect property of that index.</summary>
+[AttributeUsage(AttributeTargets.Property)]
+public sealed class CustomEffectPropertyAttribute : Attribute
+{
+    public CustomEffectPropertyAttribute(PropertyType type, uint order)
+    {
+        Type = type;
+        Order = order;
+    }
+
+    public PropertyType Type { get; }
+    public uint Order { get; }
+}
+
+/// <summary>A node of an effect's transform graph: how many inputs it takes.</summary>
+public interface ID2D1TransformNode
+{
+    uint InputCount { get; }
+}
+
+/// <summary>A transform node that maps rectangles between its inputs and its output.</summary>
+public interface ID2D1Transform : ID2D1TransformNode
+{
+    void MapInputRectsToOutputRect(RawRect[] inputRects, RawRect[] inputOpaqueSubRects,
+        out RawRect outputRect, out RawRect outputOpaqueSubRect);
+
+    void MapOutputRectToInputRects(RawRect outputRect, RawRect[] inputRects);
+
+    RawRect MapInvalidRect(uint inputIndex, RawRect invalidInputRect);
+}
+
+/// <summary>A transform that draws with a shader, set up through its draw info.</summary>
+public interface ID2D1DrawTransform : ID2D1Transform
+{
+    void SetDrawInfo(ID2D1DrawInfo drawInfo);
+}
+
+/// <summary>What a custom effect is given to load its shaders.</summary>
+public class ID2D1EffectContext : ComObject
+{
+    private readonly Dictionary<Guid, byte[]> _pixelShaders = new();
+
+    public ID2D1EffectContext(nint nativePtr) : base(nativePtr) { }
+
+    public void LoadPixelShader(Guid shaderId, byte[] shaderBuffer) => _pixelShaders[shaderId] = shaderBuffer;
+}
+
+/// <summary>The graph of transforms behind a custom effect.</summary>
+public class ID2D1TransformGraph : ComObject
+{
+    public ID2D1TransformGraph(nint nativePtr) : base(nativePtr) { }
+
+    /// <summary>The node the whole graph was made of, once set.</summary>
+    internal ID2D1TransformNode? SingleNode { get; private set; }
+
+    public void SetSingleTransformNode(ID2D1TransformNode node) => SingleNode = node;
+}
+
+/// <summary>How a draw transform draws: its pixel shader and that shader's constants.</summary>
+public class ID2D1DrawInfo : ComObject
+{
+    public ID2D1DrawInfo(nint nativePtr) : base(nativePtr) { }
+
+    internal Guid PixelShader { get; private set; }
+    internal PixelOptions PixelOptions { get; private set; }
+    internal byte[]? PixelShaderConstantBuffer { get; private set; }
+
+    public void SetPixelShader(Guid shaderId, PixelOptions pixelOptions)
+    {
+        PixelShader = shaderId;
+        PixelOptions = pixelOptions;
+    }
+
+    public void SetPixelShaderConstantBuffer(byte[] buffer) => PixelShaderConstantBuffer = buffer;
+}
+
 /// <summary>How a bitmap is made: pixel format, DPI and options.</summary>
 public struct BitmapProperties1
 {
@@ -197,4 +318,15 @@ public enum BorderMode
 public enum PropertyType
 {
     Vector2 = 6,
+}
+
+public enum ChangeType
+{
+    None = 0,
+}
+
+[Flags]
+public enum PixelOptions
+{
+    None = 0,
 }
