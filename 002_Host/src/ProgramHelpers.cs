@@ -237,7 +237,7 @@ partial class Program {
                     WallpaperContent now = session.CurrentContent;
                     // Mirror, transition and volume are read back from the session so the
                     // remembered values are those the engine actually applied.
-                    RememberLast(new LastWallpaper(WallpaperKind.Video, videoPath, fit, muted, now.MirrorHorizontal,
+                    RememberLast(new LastWallpaper(WallpaperKind.Video, videoPath, videoFit, muted, now.MirrorHorizontal,
                         now.MirrorVertical, now.TransitionId, now.Volume, startupItem?.Id));
                 }
                 else if (imagePath != null)
@@ -256,7 +256,7 @@ partial class Program {
                         : "still image");
                     if (session.ContentNote is string note) Log("NOTE: " + note);
                     foreach (string warning in session.ResolutionWarnings) Log("QUALITY: " + warning);
-                    RememberLast(new LastWallpaper(WallpaperKind.Image, imagePath, fit, muted, false, false, null, volume, startupItem?.Id));
+                    RememberLast(new LastWallpaper(WallpaperKind.Image, imagePath, startupItem?.Fit ?? fit, muted, mirrorH, mirrorV, null, volume, startupItem?.Id));
                 }
                 else
                 {
