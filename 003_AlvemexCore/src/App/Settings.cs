@@ -74,7 +74,7 @@ public static class Settings
                 AllowTrailingCommas = true,
             });
             var root = doc.RootElement;
-            if (!root.TryGetProperty("power", out var power) || power.ValueKind != JsonValueKind.Object)
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("power", out var power) || power.ValueKind != JsonValueKind.Object)
                 return parsed;
             // Presence alone counts, so even an invalid onPowerSaving value blocks the old rule
             // from being carried over.
