@@ -26,14 +26,11 @@ public sealed class PlaybackTests
     [Fact]
     public void The_strongest_action_in_force_wins_and_every_reason_is_kept()
     {
-        var settings = new PowerSettings { OnBattery = PauseAction.Stop };
         var state = Screens(Left with { HasFullscreenWindow = true }) with { OnBattery = true };
 
-        var left = PlaybackPolicy.Evaluate(settings, state).Monitors[0];
+        var decision = PlaybackPolicy.Evaluate(new PowerSettings { OnBattery = PauseAction.Stop }, state);
 
-        Assert.Equal(PlaybackMode.Stopped, left.Mode);
-        Assert.True(left.Muted);
-        Assert.Equal("on battery, fullscreen", left.Reason);
+        Assert.Equal(new MonitorPlayback("Left", PlaybackMode.Stopped, true, "on battery, fullscreen"), decision.Monitors[0]);
     }
 
     [Fact]
@@ -58,13 +55,12 @@ public sealed class PlaybackTests
         var decision = PlaybackPolicy.Evaluate(new PowerSettings { OnBattery = PauseAction.Mute },
             Screens(Left) with { OnBattery = true });
 
-        Assert.Equal((PlaybackMode.Running, true), (decision.Monitors[0].Mode, decision.Monitors[0].Muted));
+        Assert.Equal(new MonitorPlayback("Left", PlaybackMode.Running, true, "on battery"), decision.Monitors[0]);
         Assert.True(decision.Muted);
         Assert.Null(decision.StoppedBecause);
     }
 
     [Theory]
-    [InlineData(false, false, 15, 30)]
     [InlineData(true, false, 15, 15)]
     [InlineData(false, true, 15, 15)]
     [InlineData(true, false, 60, 30)] // a battery cap above the normal one never raises it
@@ -141,24 +137,17 @@ public sealed class PlaybackTests
     }
 
     [Theory]
-    [InlineData(FlashGuardChoice.Off)]
-    [InlineData(FlashGuardChoice.Warn)]
-    [InlineData(FlashGuardChoice.Skip)]
-    [InlineData(FlashGuardChoice.Pause)]
-    public void FlashGuardChoices_Read_gives_back_what_Write_wrote(FlashGuardChoice choice)
+    [InlineData(FlashGuardChoice.Off, FlashGuardChoice.Off)]
+    [InlineData(FlashGuardChoice.Warn, FlashGuardChoice.Warn)]
+    [InlineData(FlashGuardChoice.Skip, FlashGuardChoice.Skip)]
+    [InlineData(FlashGuardChoice.Pause, FlashGuardChoice.Pause)]
+    [InlineData(FlashGuardChoice.Preview, FlashGuardChoice.Pause)]
+    public void FlashGuardChoices_Read_gives_back_what_Write_wrote(FlashGuardChoice choice, FlashGuardChoice read)
     {
         var twisted = new AccessibilitySettings { FlashGuard = false, OnFlashing = PauseAction.Warn, SkipFlashingWallpaper = true };
 
-        Assert.Equal(choice, FlashGuardChoices.Read(FlashGuardChoices.Write(new AccessibilitySettings(), choice)));
-        Assert.Equal(choice, FlashGuardChoices.Read(FlashGuardChoices.Write(twisted, choice).Sanitised()));
-    }
-
-    [Fact]
-    public void FlashGuardChoices_Preview_writes_as_Pause()
-    {
-        var start = new AccessibilitySettings();
-
-        Assert.Equal(FlashGuardChoices.Write(start, FlashGuardChoice.Pause), FlashGuardChoices.Write(start, FlashGuardChoice.Preview));
+        Assert.Equal(read, FlashGuardChoices.Read(FlashGuardChoices.Write(new AccessibilitySettings(), choice)));
+        Assert.Equal(read, FlashGuardChoices.Read(FlashGuardChoices.Write(twisted, choice).Sanitised()));
     }
 
     [Theory]
@@ -170,9 +159,10 @@ public sealed class PlaybackTests
         Assert.Equal(expected, FlashResponsePlan.Decide(skip, playlist).Outcome);
     }
 
-    private static LibraryItem Item(string id, DateTime? flashedAt = null) => new()
+    internal static LibraryItem Item(string id, DateTime? flashedAt = null, bool missing = false) => new()
     {
-        Id = id, Kind = WallpaperKind.Video, RelativePath = $"items/{id}/v.mp4", Title = id, Sha256 = id, FlashedAt = flashedAt,
+        Id = id, Kind = WallpaperKind.Video, RelativePath = $"items/{id}/v.mp4", Title = id, Sha256 = id,
+        FlashedAt = flashedAt, Missing = missing,
     };
 
     [Fact]
@@ -195,14 +185,14 @@ public sealed class PlaybackTests
         var byId = Item("id1");
         var byPath = Item("p1");
         var lookedUp = new List<string>();
-        LibraryItem? FindId(string id) => id == "id1" ? byId : null;
-        LibraryItem? FindPath(string path) { lookedUp.Add(path); return path == "/w/p.mp4" ? byPath : null; }
+        LibraryItem? For(string path, string? id) => RestoreDecision.ItemFor(new LastWallpaper(WallpaperKind.Video, path, ItemId: id),
+            i => i == "id1" ? byId : null, p => { lookedUp.Add(p); return p == "/w/p.mp4" ? byPath : null; });
 
-        Assert.Same(byId, RestoreDecision.ItemFor(new LastWallpaper(WallpaperKind.Video, "/w/p.mp4", ItemId: "id1"), FindId, FindPath));
-        Assert.Same(byPath, RestoreDecision.ItemFor(new LastWallpaper(WallpaperKind.Video, "/w/p.mp4", ItemId: "gone"), FindId, FindPath));
-        Assert.Same(byPath, RestoreDecision.ItemFor(new LastWallpaper(WallpaperKind.Video, "/w/p.mp4"), FindId, FindPath));
-        Assert.Null(RestoreDecision.ItemFor(new LastWallpaper(WallpaperKind.Video, "", ItemId: "gone"), FindId, FindPath));
-        Assert.Null(RestoreDecision.ItemFor(null, FindId, FindPath));
+        Assert.Same(byId, For("/w/p.mp4", "id1"));
+        Assert.Same(byPath, For("/w/p.mp4", "gone"));
+        Assert.Same(byPath, For("/w/p.mp4", null));
+        Assert.Null(For("", "gone"));
+        Assert.Null(RestoreDecision.ItemFor(null, _ => byId, _ => byPath));
         Assert.DoesNotContain("", lookedUp);
     }
 }

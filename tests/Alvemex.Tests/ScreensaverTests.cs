@@ -35,14 +35,9 @@ public sealed class ScreensaverTests
     private static readonly MonitorInfo Side = new("DISPLAY2", 1920, 0, 1920, 1080, false, 96);
     private static readonly Playlist Day = new("Day", ["a", "b"]);
 
-    private static LibraryItem Item(string id, bool missing = false) => new()
-    {
-        Id = id, Kind = WallpaperKind.Video, RelativePath = $"items/{id}/v.mp4", Title = id, Sha256 = id, Missing = missing,
-    };
-
     private static ScreensaverPlan Decide(AlvemexSettings settings, DesktopReport? desktop, params string[] missing) =>
         ScreensaverPlanner.Decide(settings, desktop, [Main, Side],
-            id => id is "a" or "b" or "c" ? Item(id, missing.Contains(id)) : null,
+            id => id is "a" or "b" or "c" ? PlaybackTests.Item(id, missing: missing.Contains(id)) : null,
             item => item.Id == "c" ? null : WallpaperContent.Video(item.RelativePath, loop: true, muted: false),
             Now, seed: 5);
 
