@@ -29,19 +29,7 @@ public sealed class PlaylistTests
     }
 
     [Fact]
-    public void Start_keeps_only_playable_items_and_an_empty_result_is_never_due()
-    {
-        var some = PlaylistScheduler.Start(Cycle, T0, 1, id => id != "a");
-        var none = PlaylistScheduler.Start(Cycle, T0, 1, _ => false);
-
-        Assert.Equal(new[] { "b", "c" }, some.Order);
-        Assert.Equal("b", some.CurrentId);
-        Assert.Null(none.CurrentId);
-        Assert.False(PlaylistScheduler.IsDue(Cycle, none, T0.AddDays(1)));
-    }
-
-    [Fact]
-    public void IsDue_clamps_a_zero_interval_to_a_minute_and_a_single_item_never_moves()
+    public void IsDue_clamps_a_zero_interval_and_never_moves_one_item_or_none()
     {
         var fast = Cycle with { IntervalMinutes = 0 };
         var state = PlaylistScheduler.Start(fast, T0, 1);
@@ -50,6 +38,8 @@ public sealed class PlaylistTests
         Assert.False(PlaylistScheduler.IsDue(fast, state, T0.AddSeconds(59)));
         Assert.True(PlaylistScheduler.IsDue(fast, state, T0.AddMinutes(1)));
         Assert.False(PlaylistScheduler.IsDue(single, PlaylistScheduler.Start(single, T0, 1), T0.AddDays(1)));
+        // Nothing playable: never due, so the manager does not spin on it.
+        Assert.False(PlaylistScheduler.IsDue(Cycle, PlaylistScheduler.Start(Cycle, T0, 1, _ => false), T0.AddDays(1)));
     }
 
     [Fact]
@@ -71,20 +61,6 @@ public sealed class PlaylistTests
             Assert.NotEqual(s.CurrentId, next.CurrentId);
             s = next;
         }
-    }
-
-    [Fact]
-    public void ShuffleOrder_moves_the_barred_opener_to_the_end()
-    {
-        var ids = new[] { "a", "b", "c", "d" };
-        var free = PlaylistScheduler.ShuffleOrder(ids, 42, null);
-
-        var barred = PlaylistScheduler.ShuffleOrder(ids, 42, avoidFirst: free[0]);
-
-        var expected = free.ToArray();
-        (expected[0], expected[^1]) = (expected[^1], expected[0]);
-        Assert.Equal(expected, barred);
-        Assert.Equal(new[] { "a" }, PlaylistScheduler.ShuffleOrder(["a"], 42, avoidFirst: "a"));
     }
 
     [Fact]

@@ -88,10 +88,14 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void Nulls_and_out_of_range_values_are_made_usable_on_read()
+    public void A_null_document_reads_as_the_defaults()
     {
         Assert.Equal(new AlvemexSettings(), Settings.Deserialize("null"));
+    }
 
+    [Fact]
+    public void Nulls_and_out_of_range_values_are_made_usable_on_read()
+    {
         var read = Settings.Deserialize(
             "{ \"power\": { \"fpsCap\": 0, \"fpsCapOnBattery\": 500 }, \"accessibility\": { \"onFlashing\": \"mute\" }," +
             "  \"playlists\": null, \"monitorWallpapers\": null, \"screensaver\": null }");
