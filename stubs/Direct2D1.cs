@@ -274,14 +274,12 @@ public struct BitmapProperties1
 public enum FactoryType
 {
     SingleThreaded = 0,
-    MultiThreaded = 1,
 }
 
 [Flags]
 public enum DeviceContextOptions
 {
     None = 0,
-    EnableMultithreadedOptimizations = 1,
 }
 
 [Flags]

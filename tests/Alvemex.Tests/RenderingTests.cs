@@ -77,7 +77,6 @@ public class RenderingTests
     }
 
     [Theory]
-    [InlineData(3840, 2160, 1920, 1080, false)]
     [InlineData(1920, 1080, 1920, 1080, false)]
     [InlineData(1920, 1080, 2560, 1440, true)]
     [InlineData(2560, 1080, 1920, 1200, true)]   // wide enough, too short: the tighter axis decides

@@ -18,9 +18,7 @@ public static class FramePlan
         // Ordinal, the same comparison the decoder pool uses for its keys.
         var bySource = new Dictionary<string, List<int>>(StringComparer.Ordinal);
         var order = new List<string>();
-        // Surfaces beyond the shorter of the two lists have no say.
-        int count = Math.Min(keys.Count, running.Count);
-        for (int i = 0; i < count; i++)
+        for (int i = 0; i < keys.Count; i++)
         {
             var key = keys[i];
             if (string.IsNullOrEmpty(key) || !running[i]) continue;
