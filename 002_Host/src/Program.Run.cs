@@ -56,11 +56,11 @@ static partial class Program
             return 0;
         }
 
-        DiagnosticLog.Start("host", string.Join(" ", args));
-        DiagnosticLog.CatchCrashes();
-
         if (options.ExitRunningHost) return ExitRunningHost();
         if (options.IsLibraryCommand) return RunLibraryCommand(options);
+
+        DiagnosticLog.Start("host", string.Join(" ", args));
+        DiagnosticLog.CatchCrashes();
         if (RunOneShot(options) is int oneShot) return oneShot;
 
         string settingsPath = options.SettingsPath ?? Settings.DefaultPath;

@@ -78,7 +78,6 @@ public sealed class HostTests : IDisposable
         Assert.Equal(0, code);
         Assert.StartsWith("Alvemex host", output.TrimStart());
         Assert.Contains("--import <file|folder>", output);
-        Assert.Contains("--volume", output);
     }
 
     [Fact]

@@ -672,7 +672,6 @@ public sealed record HostOptions
               --web-monitors all|primary  one browser per monitor (default) or one on the primary only
               --fit <mode>          Fill | Fit | Stretch | Center        (default Fill)
               --audio               unmute the wallpaper, video or web   (default muted)
-              --volume <0-100>      how loud, once unmuted               (default 100)
               --play <id>           a library item
               --playlist <name>     run a playlist from settings.json (interval/shuffle/schedule)
               (no content given: restores the last wallpaper from settings.json)
