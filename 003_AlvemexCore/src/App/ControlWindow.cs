@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using Alvemex.Core.Interop;
 
 namespace Alvemex.Core.App;
 
@@ -130,11 +131,11 @@ public sealed class ControlWindow : IDisposable
     /// </summary>
     public static bool PumpOnce()
     {
-        while (PeekMessageW(out var msg, 0, 0, 0, PM_REMOVE))
+        while (Win32.PeekMessageW(out var msg, 0, 0, 0, Win32.PM_REMOVE))
         {
             if (msg.message == WM_QUIT) return false;
-            TranslateMessage(ref msg);
-            DispatchMessageW(ref msg);
+            Win32.TranslateMessage(ref msg);
+            Win32.DispatchMessageW(ref msg);
         }
         return true;
     }
@@ -274,7 +275,6 @@ public sealed class ControlWindow : IDisposable
         WM_LBUTTONUP = 0x0202, WM_RBUTTONUP = 0x0205, WM_APP = 0x8000;
     private const nint PBT_APMRESUMEAUTOMATIC = 0x12, PBT_POWERSETTINGCHANGE = 0x8013, WTS_SESSION_UNLOCK = 0x8;
     private const uint WS_POPUP = 0x80000000, WS_EX_TOOLWINDOW = 0x80;
-    private const uint PM_REMOVE = 1;
     private const int DEVICE_NOTIFY_WINDOW_HANDLE = 0, NOTIFY_FOR_THIS_SESSION = 0;
     private const uint NIM_ADD = 0, NIM_MODIFY = 1, NIM_DELETE = 2, NIF_MESSAGE = 1, NIF_ICON = 2, NIF_TIP = 4;
     private const uint MF_STRING = 0, MF_GRAYED = 1, MF_CHECKED = 8, MF_SEPARATOR = 0x800;
@@ -304,18 +304,6 @@ public sealed class ControlWindow : IDisposable
     {
         public int X;
         public int Y;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MSG
-    {
-        public nint hwnd;
-        public uint message;
-        public nint wParam;
-        public nint lParam;
-        public uint time;
-        public POINT pt;
-        public uint lPrivate;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -365,15 +353,6 @@ public sealed class ControlWindow : IDisposable
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern uint RegisterWindowMessageW(string name);
-
-    [DllImport("user32.dll")]
-    private static extern bool PeekMessageW(out MSG msg, nint hwnd, uint min, uint max, uint remove);
-
-    [DllImport("user32.dll")]
-    private static extern bool TranslateMessage(ref MSG msg);
-
-    [DllImport("user32.dll")]
-    private static extern nint DispatchMessageW(ref MSG msg);
 
     [DllImport("user32.dll")]
     private static extern void PostQuitMessage(int exitCode);

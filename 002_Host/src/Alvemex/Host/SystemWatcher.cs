@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using Alvemex.Core.App;
 using Alvemex.Core.Desktop;
+using Alvemex.Core.Interop;
 using Alvemex.Core.Playback;
 
 namespace Alvemex.Host;
@@ -99,7 +100,7 @@ internal sealed class SystemWatcher
             DisplayOff = _displayOff,
             ManuallyPaused = ManuallyPaused,
             ScreensaverShowing = ScreensaverPid != null,
-            ReducedMotion = !AnimationsEnabled(),
+            ReducedMotion = !Win32.AnimationsEnabled(),
             ScreenShareAppRunning = _screenShareApps.Count > 0
                 && windows.Any(w => w.Counts && w.IsMeetingWindow(ProcessNameOf(w.Handle), _screenShareApps)),
             ScreenShareSafe = ScreenShareSafe,
@@ -119,7 +120,7 @@ internal sealed class SystemWatcher
         EnumWindows((hwnd, _) =>
         {
             // A hidden window never counts, so nothing more is asked of it.
-            if (!IsWindowVisible(hwnd)) return true;
+            if (!Win32.IsWindowVisible(hwnd)) return true;
             // The visible frame, without the invisible resize border GetWindowRect includes.
             if (DwmGetWindowAttribute(hwnd, DWMWA_EXTENDED_FRAME_BOUNDS, out RECT r, Marshal.SizeOf<RECT>()) != 0
                 && !GetWindowRect(hwnd, out r))
@@ -192,15 +193,7 @@ internal sealed class SystemWatcher
         }
     }
 
-    /// <summary>Windows' "Animation effects"; off is the person asking for less motion.</summary>
-    private static bool AnimationsEnabled()
-    {
-        bool enabled = true;
-        return !SystemParametersInfoW(SPI_GETCLIENTAREAANIMATION, 0, ref enabled, 0) || enabled;
-    }
-
     private const int SM_REMOTESESSION = 0x1000;
-    private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
     private const int DWMWA_EXTENDED_FRAME_BOUNDS = 9, DWMWA_CLOAKED = 14;
     private const int GWL_EXSTYLE = -20;
     private const long WS_EX_TRANSPARENT = 0x20, WS_EX_LAYERED = 0x80000;
@@ -260,13 +253,7 @@ internal sealed class SystemWatcher
     private static extern bool IsIconic(nint hwnd);
 
     [DllImport("user32.dll")]
-    private static extern bool IsWindowVisible(nint hwnd);
-
-    [DllImport("user32.dll")]
     private static extern int GetSystemMetrics(int index);
-
-    [DllImport("user32.dll")]
-    private static extern bool SystemParametersInfoW(uint action, uint param, ref bool value, uint winIni);
 
     [DllImport("user32.dll")]
     private static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
