@@ -320,7 +320,6 @@ public partial class MainWindow
         SyncNetwork(item);
         SyncDetailAppearance();
         DetailOverlay.Visibility = Visibility.Visible;
-        UpdateBrowserVisibility();
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ public static class DiagnosticLog
     private static bool _catching;
 
     /// <summary>Beside settings.json and the library, under LocalApplicationData.</summary>
-    private static string Folder => Path.Combine(
+    public static string Folder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Alvemex", "logs");
 
     /// <summary>
