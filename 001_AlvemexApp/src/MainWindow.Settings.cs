@@ -105,13 +105,7 @@ public partial class MainWindow
         // Index 1 is Primary. Every other value, including All, maps to index 0.
         WebMonitors.SelectedIndex = settings.Web.Monitors == Alvemex.Core.Playback.WebMonitors.Primary ? 1 : 0;
 
-        var desktops = Alvemex.Core.Desktop.VirtualDesktops.List();
-        // One row per desktop with its saved pick, and a wallpaper since removed kept selectable,
-        // so opening this page does not silently clear the mapping. Creating a desktop while the
-        // page is open does not add a row; the list is read only here.
-        VdList.ItemsSource = VirtualDesktopPage.Rows(desktops, _library.Items, settings.VirtualDesktopWallpapers,
-            VdList.ItemsSource as IEnumerable<VdRowVm>);
-        VdHint.Text = VirtualDesktopPage.Hint(desktops.Count, _library.Items.Count);
+        ShowVirtualDesktops();
 
         ShowChecked(StartWithWindows, AutoStart.IsEnabled());
         Browser.UseVideoRequested += Browser_UseVideoRequested;

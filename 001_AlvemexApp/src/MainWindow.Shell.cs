@@ -274,6 +274,31 @@ public partial class MainWindow
     private void UpdateBrowserVisibility() =>
         Browser.SetVisible(DetailOverlay.Visibility != Visibility.Visible);
 
+    /// <summary>What the virtual-desktop rows were last built from (<see cref="VirtualDesktopPage.Signature"/>).</summary>
+    private string? _vdSignature;
+
+    /// <summary>
+    /// One row per desktop with its saved pick, and a wallpaper since removed kept selectable, so
+    /// opening this page does not silently clear the mapping. The rows are built again only when a
+    /// desktop or a wallpaper came or went; picks not yet saved stay.
+    /// </summary>
+    private void ShowVirtualDesktops()
+    {
+        var desktops = Alvemex.Core.Desktop.VirtualDesktops.List();
+        string signature = VirtualDesktopPage.Signature(desktops, _library.Items);
+        if (signature == _vdSignature) return;
+        _vdSignature = signature;
+        VdList.ItemsSource = VirtualDesktopPage.Rows(desktops, _library.Items, _settings.VirtualDesktopWallpapers,
+            VdList.ItemsSource as IEnumerable<VdRowVm>);
+        VdHint.Text = VirtualDesktopPage.Hint(desktops.Count, _library.Items.Count);
+    }
+
+    /// <summary>A desktop made while Alvemex was open is listed when the page is shown again.</summary>
+    private void VirtualDesktopsPage_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if (e.NewValue is true) ShowVirtualDesktops();
+    }
+
     /// <summary>"Use this video" in the browser: fetched the way a pasted link is, on the Import tab where its progress shows.</summary>
     private async void Browser_UseVideoRequested(object? sender, string url)
     {
