@@ -342,6 +342,13 @@ static partial class Program
         if (!state.ApplyStartupWallpaper()) return 1;
         state.currentItem = state.startupItem;
         state.ScheduleThumbnailFor(state.startupItem);
+        // A screen the app gave its own wallpaper keeps it across a restart of the host.
+        foreach (MonitorInfo monitor in session.Monitors)
+        {
+            if (MonitorAssignments.EffectiveFor(state.settings.MonitorWallpapers, session.Monitors, monitor)?.ItemId is { } id
+                && state.library.Find(id) is { } item && LibraryCommands.ContentFor(state.library, item) is { } content)
+                session.SwitchTo(content, Log, monitor.StableId);
+        }
 
         SystemWatcher watcher = state.watcher!;
         watcher.SetOwnWindows(session.Surfaces.Select(s => s.Handle));
