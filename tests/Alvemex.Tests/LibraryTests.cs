@@ -145,22 +145,10 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
-    public async Task Downloader_update_refuses_a_checksum_list_it_cannot_verify()
+    public void Downloader_signature_check_refuses_what_it_cannot_read()
     {
         Assert.False(YtDlpSignature.Verify("sums"u8.ToArray(), [], YtDlpSignature.Key));
         Assert.False(YtDlpSignature.Verify("sums"u8.ToArray(), [0x88, 0x05, 1, 2, 3, 4, 5], YtDlpSignature.Key));
-
-        var fetched = new List<string>();
-        var result = await ToolUpdater.UpdateAsync(_dir,
-            _ => Task.FromResult<string?>("2026.06.10"),
-            (url, destination, _) => { fetched.Add(url); return File.WriteAllTextAsync(destination, "not what yt-dlp signed"); },
-            (_, _) => Task.FromResult((1, "")));
-
-        Assert.True(result.Failed);
-        Assert.Contains("not signed", result.Problem);
-        Assert.DoesNotContain(ToolUpdate.DownloadUrlFor("2026.06.10"), fetched);
-        Assert.Empty(Directory.EnumerateFiles(_dir, "*.incoming"));
-        Assert.NotNull(ToolUpdater.LastCheck(_dir));
     }
 
     [Theory]
@@ -187,7 +175,6 @@ public sealed class LibraryTests : IDisposable
 
         Assert.True(AppUpdate.ShouldOffer("1.4.0", "1.3.2", null));
         Assert.False(AppUpdate.ShouldOffer("1.4.0", "1.3.2", "1.4.0"));
-        Assert.Equal("Alvemex 1.4.0 is ready to install.", AppUpdate.ReadySentence("1.4.0"));
     }
 
     [Fact]

@@ -131,7 +131,8 @@ public static class AppUpdater
     /// <summary>
     /// Asks <paramref name="feed"/> for the newest release and, when it is newer than this one,
     /// not skipped and verifies, stages its installer. Returns the version now waiting to be
-    /// installed, or null when there is none. Every outcome is logged; never throws.
+    /// installed, staged by this check or an earlier one, or null when there is none. Every
+    /// outcome is logged; never throws.
     /// </summary>
     /// <param name="feed">The feed's address (the host's <c>--update-feed</c>). Without one nothing is asked.</param>
     /// <param name="prefix">
@@ -140,10 +141,7 @@ public static class AppUpdater
     public static async Task<string?> RunAsync(string? feed, string? prefix)
     {
         if (string.IsNullOrWhiteSpace(feed))
-        {
-            Diagnostics.DiagnosticLog.Write("app update: no update feed is set, so nothing was checked");
-            return null;
-        }
+            return Log(null, "app update: no update feed is set, so nothing was checked");
 
         var directory = Directory;
         var incoming = "";
@@ -241,9 +239,10 @@ public static class AppUpdater
         return Convert.ToHexStringLower(SHA256.HashData(stream));
     }
 
+    /// <summary>Logs why, and answers <paramref name="result"/> or, without one, the update an earlier check left waiting.</summary>
     private static string? Log(string? result, string message)
     {
         Diagnostics.DiagnosticLog.Write(message);
-        return result;
+        return result ?? Pending(Directory, RunningVersion)?.Version;
     }
 }

@@ -300,7 +300,7 @@ public static class ToolUpdater
     /// Fetches a file, following the release's own redirect, and writes no more
     /// than <see cref="MaxDownloadBytes"/> of it.
     /// </summary>
-    static async Task DownloadAsync(string url, string destination, CancellationToken ct)
+    internal static async Task DownloadAsync(string url, string destination, CancellationToken ct)
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct)

@@ -31,7 +31,7 @@ public static class Upscaler
         if (IsAnimated(sourcePath)) return UpscaleResult.Failed(Upscale.AnimatedMessage);
 
         // The models are named to the tool explicitly rather than left to its working directory.
-        var models = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(tool))!, "models");
+        var models = UpscalerInstaller.ModelDirectory(Path.GetDirectoryName(Path.GetFullPath(tool))!);
         var missing = Upscale.RequiredModelFiles(model).FirstOrDefault(f => !File.Exists(Path.Combine(models, f)));
         // Explained in the words the tool's own failure to open the file gets.
         if (missing is not null) return UpscaleResult.Failed(Upscale.Explain("fopen " + Path.Combine(models, missing) + " failed"));

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Net.Http;
 
 namespace Alvemex.Core.Library;
 
@@ -42,12 +41,6 @@ public static class UpscalerInstaller
     public const string ArchiveUrl =
         "https://github.com/xinntao/Real-ESRGAN/releases/download/v0.2.5.0/realesrgan-ncnn-vulkan-20220424-windows.zip";
 
-    /// <summary>
-    /// The most bytes the archive may amount to. The release is about 45 MB; 200 MB is far above
-    /// that and far below what would fill a disk.
-    /// </summary>
-    public const long MaxDownloadBytes = 200L * 1024 * 1024;
-
     /// <summary>The folder beside the executable that holds the model files.</summary>
     public const string ModelFolderName = "models";
 
@@ -72,7 +65,8 @@ public static class UpscalerInstaller
         try
         {
             Directory.CreateDirectory(directory);
-            await DownloadAsync(archiveUrl ?? ArchiveUrl, archive, ct).ConfigureAwait(false);
+            // Fetched as the downloader's releases are, and bounded as they are (the archive is about 45 MB).
+            await ToolUpdater.DownloadAsync(archiveUrl ?? ArchiveUrl, archive, ct).ConfigureAwait(false);
             result = File.Exists(archive)
                 ? Extract(archive, directory, Upscale.DefaultModel)
                 : UpscalerInstallResult.No("the download produced no file");
@@ -169,22 +163,5 @@ public static class UpscalerInstaller
         var name = entryName.Replace('\\', '/');
         var slash = name.LastIndexOf('/');
         return slash < 0 ? "" : name[..slash];
-    }
-
-    /// <summary>
-    /// Fetches the archive, following the release's own redirect, and writes no more than
-    /// <see cref="MaxDownloadBytes"/> of it.
-    /// </summary>
-    static async Task DownloadAsync(string url, string destination, CancellationToken ct)
-    {
-        using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-        using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct)
-            .ConfigureAwait(false);
-        // An error status throws here, before the destination file is created.
-        response.EnsureSuccessStatusCode();
-        await using var file = File.Create(destination);
-        await AppUpdater.CopyBoundedAsync(
-            await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false),
-            file, MaxDownloadBytes, url, ct).ConfigureAwait(false);
     }
 }
