@@ -41,7 +41,7 @@ public sealed record AlvemexSettings
 
     public bool TrayNoticeShown { get; init; }
 
-    /// <summary>alvemex's own per-virtual-desktop record: the wallpaper path last seen on each desktop,
+    /// <summary>alvemex's own per-virtual-desktop record: the library item id chosen for each desktop,
     /// keyed by desktop identity.</summary>
     public IReadOnlyDictionary<string, string> VirtualDesktopWallpapers { get; init; } =
         new Dictionary<string, string>();
