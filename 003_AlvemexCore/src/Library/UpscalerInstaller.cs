@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Net.Http;
 
 namespace Alvemex.Core.Library;
 
@@ -65,7 +66,6 @@ public static class UpscalerInstaller
         try
         {
             Directory.CreateDirectory(directory);
-            // Fetched as the downloader's releases are, and bounded as they are (the archive is about 45 MB).
             await ToolUpdater.DownloadAsync(archiveUrl ?? ArchiveUrl, archive, ct).ConfigureAwait(false);
             result = File.Exists(archive)
                 ? Extract(archive, directory, Upscale.DefaultModel)
