@@ -9,7 +9,7 @@ namespace Alvemex.Core.Diagnostics;
 /// </summary>
 /// <remarks>
 /// Nothing is written until <see cref="Start(string, string?)"/> has named the session: a
-/// process that never starts a log (a test, say) leaves no file behind, and
+/// process that never starts a log (a library command, a test) leaves no file behind, and
 /// <see cref="Write"/> before that is a no-op rather than an error. Every line goes through
 /// <see cref="Redact.Secrets"/> first, and starting a session removes the logs that
 /// <see cref="LogRetention"/> says have aged out. Safe to call from any thread.
