@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using Alvemex.Core;
 using Alvemex.Core.Library;
+using Alvemex.Core.Rendering;
 using Xunit;
 
 namespace Alvemex.Tests;
@@ -73,6 +74,26 @@ public sealed class LibraryTests : IDisposable
         var reopened = new WallpaperLibrary(Path.Combine(_dir, "lib"));
         Assert.Equal(library.Items.Select(i => i.Id).Order(), reopened.Items.Select(i => i.Id).Order());
         Assert.Equal(WallpaperKind.Video, reopened.Find(video!.Id)?.Kind);
+    }
+
+    [Fact]
+    public void A_library_item_plays_as_its_own_file_with_its_own_settings_or_not_at_all_once_gone()
+    {
+        var library = new WallpaperLibrary(Path.Combine(_dir, "lib"));
+        var video = library.Import(MakeVideo("clip.mp4", fragmented: false))!;
+        Assert.True(library.Update(video with { Fit = FitMode.Stretch, TrimStart = 0.2, MirrorHorizontal = true, TransitionId = "wipe" }));
+        var site = Directory.CreateDirectory(Path.Combine(_dir, "site")).FullName;
+        File.WriteAllText(Path.Combine(site, "index.html"), "<html></html>");
+        var web = library.Import(site)! with { AllowNetwork = true };
+
+        var played = LibraryCommands.ContentFor(library, library.Find(video.Id)!)!.Value;
+        Assert.Equal((WallpaperKind.Video, library.PathOf(video), FitMode.Stretch, 0.2, double.PositiveInfinity, true, "wipe"),
+            (played.Kind, played.Path, played.Fit, played.TrimStart, played.TrimEnd, played.MirrorHorizontal, played.TransitionId));
+        var page = LibraryCommands.ContentFor(library, web)!.Value;
+        Assert.Equal((new Uri(library.PathOf(web)).AbsoluteUri, true), (page.Path, page.AllowNetwork));
+
+        File.Delete(library.PathOf(video));
+        Assert.Null(LibraryCommands.ContentFor(library, video));
     }
 
     [Fact]
