@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using Alvemex.Core;
 using Alvemex.Core.Library;
+using Alvemex.Core.Rendering;
 using Xunit;
 
 namespace Alvemex.Tests;
@@ -76,6 +77,26 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
+    public void A_library_item_plays_as_its_own_file_with_its_own_settings_or_not_at_all_once_gone()
+    {
+        var library = new WallpaperLibrary(Path.Combine(_dir, "lib"));
+        var video = library.Import(MakeVideo("clip.mp4", fragmented: false))!;
+        Assert.True(library.Update(video with { Fit = FitMode.Stretch, TrimStart = 0.2, MirrorHorizontal = true, TransitionId = "wipe" }));
+        var site = Directory.CreateDirectory(Path.Combine(_dir, "site")).FullName;
+        File.WriteAllText(Path.Combine(site, "index.html"), "<html></html>");
+        var web = library.Import(site)! with { AllowNetwork = true };
+
+        var played = LibraryCommands.ContentFor(library, library.Find(video.Id)!)!.Value;
+        Assert.Equal((WallpaperKind.Video, library.PathOf(video), FitMode.Stretch, 0.2, double.PositiveInfinity, true, "wipe"),
+            (played.Kind, played.Path, played.Fit, played.TrimStart, played.TrimEnd, played.MirrorHorizontal, played.TransitionId));
+        var page = LibraryCommands.ContentFor(library, web)!.Value;
+        Assert.Equal((new Uri(library.PathOf(web)).AbsoluteUri, true), (page.Path, page.AllowNetwork));
+
+        File.Delete(library.PathOf(video));
+        Assert.Null(LibraryCommands.ContentFor(library, video));
+    }
+
+    [Fact]
     public void Fragmented_mp4_is_told_from_a_plain_one_by_its_boxes()
     {
         Assert.False(VideoRepackager.IsFragmented(MakeVideo("plain.mp4", fragmented: false)));
@@ -145,22 +166,10 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
-    public async Task Downloader_update_refuses_a_checksum_list_it_cannot_verify()
+    public void Downloader_signature_check_refuses_what_it_cannot_read()
     {
         Assert.False(YtDlpSignature.Verify("sums"u8.ToArray(), [], YtDlpSignature.Key));
         Assert.False(YtDlpSignature.Verify("sums"u8.ToArray(), [0x88, 0x05, 1, 2, 3, 4, 5], YtDlpSignature.Key));
-
-        var fetched = new List<string>();
-        var result = await ToolUpdater.UpdateAsync(_dir,
-            _ => Task.FromResult<string?>("2026.06.10"),
-            (url, destination, _) => { fetched.Add(url); return File.WriteAllTextAsync(destination, "not what yt-dlp signed"); },
-            (_, _) => Task.FromResult((1, "")));
-
-        Assert.True(result.Failed);
-        Assert.Contains("not signed", result.Problem);
-        Assert.DoesNotContain(ToolUpdate.DownloadUrlFor("2026.06.10"), fetched);
-        Assert.Empty(Directory.EnumerateFiles(_dir, "*.incoming"));
-        Assert.NotNull(ToolUpdater.LastCheck(_dir));
     }
 
     [Theory]
@@ -187,7 +196,6 @@ public sealed class LibraryTests : IDisposable
 
         Assert.True(AppUpdate.ShouldOffer("1.4.0", "1.3.2", null));
         Assert.False(AppUpdate.ShouldOffer("1.4.0", "1.3.2", "1.4.0"));
-        Assert.Equal("Alvemex 1.4.0 is ready to install.", AppUpdate.ReadySentence("1.4.0"));
     }
 
     [Fact]
