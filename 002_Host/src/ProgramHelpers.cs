@@ -340,7 +340,7 @@ partial class Program {
             Log($"FLASH WARNING: '{Path.GetFileName(trip.Content.Path)}' on {trip.DeviceName} exceeds 3 flashes/s " +
                 $"(peak {trip.PeakFlashesPerSecond}/s) - WCAG 2.3.1 seizure risk. " +
                 (access.FlashGuard && access.OnFlashing != PauseAction.KeepRunning
-                    ? "Applying the 'flashing' rule. Set accessibility.onFlashing to keep to override."
+                    ? "Applying the 'flashing' rule. Set accessibility.onFlashing to keepRunning to override."
                     : "Rule is keep: continuing."));
             // With the guard off or the rule set to keep, nothing is recorded and the playlist is
             // not advanced; only the warning is logged.

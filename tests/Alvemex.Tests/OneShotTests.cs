@@ -9,8 +9,10 @@ namespace Alvemex.Tests;
 
 /// <summary>
 /// The rules the host's one-shot update and install commands rest on, run against a release
-/// server on 127.0.0.1.
+/// server on 127.0.0.1. They run alone, as one of them points the user's data folder at its own.
 /// </summary>
+[Collection(nameof(OneShotTests))]
+[CollectionDefinition(nameof(OneShotTests), DisableParallelization = true)]
 public sealed class OneShotTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("alvemex-oneshot-").FullName;
@@ -65,6 +67,35 @@ public sealed class OneShotTests : IDisposable
         Assert.Contains("not signed by yt-dlp's key", result.ToString());
         Assert.DoesNotContain(release + "download/" + tag + "/yt-dlp.exe", server.Requested);
         Assert.Equal(["yt-dlp.checked"], Directory.GetFiles(_dir).Select(Path.GetFileName));
+    }
+
+    /// <summary>
+    /// --update-feed, through the host: a newer release whose installer matches the feed's sha256
+    /// is staged as the pending update (exit 0); one that does not match stages nothing (exit 1).
+    /// </summary>
+    [Theory]
+    [InlineData(true, 0)]
+    [InlineData(false, 1)]
+    public void App_update_from_the_feed_is_staged_only_when_the_installer_matches(bool matches, int code)
+    {
+        var installer = "an installer"u8.ToArray();
+        var sha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(matches ? installer : [0]));
+        var routes = new Dictionary<string, (int Status, byte[] Body)>();
+        using var server = new LoopbackServer(routes);
+        routes["/feed/setup.exe"] = (200, installer);
+        routes["/feed/alvemex.json"] = (200, Encoding.UTF8.GetBytes(
+            $$"""{"version":"99.0","installer":"{{server.Base}}feed/setup.exe","sha256":"{{sha}}","notes":"n"}"""));
+        var was = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+        try
+        {
+            Assert.Equal(code, Program.Run(["--update-feed", server.Base + "feed/alvemex.json"]));
+            Assert.Equal(matches ? "99.0" : null, AppUpdater.Pending(AppUpdater.Directory, AppUpdater.RunningVersion)?.Version);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", was);
+        }
     }
 
     /// <summary>
