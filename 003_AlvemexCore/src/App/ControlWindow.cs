@@ -27,7 +27,7 @@ public sealed class ControlWindow : IDisposable
     private const uint CmdPause = 1, CmdScreenShareSafe = 2, CmdChangeWallpaper = 3, CmdOpen = 4, CmdSettings = 5, CmdExit = 6;
 
     /// <summary>Held for the life of the process so the collector never frees what Windows calls.</summary>
-    private static readonly WndProc Procedure = WindowProcedure;
+    private static readonly Win32.WndProc Procedure = WindowProcedure;
     private static readonly Dictionary<nint, ControlWindow> Windows = new();
     private static uint _taskbarCreated;
 
@@ -53,16 +53,16 @@ public sealed class ControlWindow : IDisposable
         _quitOnClose = quitOnClose;
         var instance = GetModuleHandleW(null);
         if (_taskbarCreated == 0) _taskbarCreated = RegisterWindowMessageW("TaskbarCreated");
-        var wc = new WNDCLASSEXW
+        var wc = new Win32.WNDCLASSEXW
         {
-            cbSize = Marshal.SizeOf<WNDCLASSEXW>(),
+            cbSize = (uint)Marshal.SizeOf<Win32.WNDCLASSEXW>(),
             lpfnWndProc = Marshal.GetFunctionPointerForDelegate(Procedure),
             hInstance = instance,
             lpszClassName = ClassName,
         };
         // A second window in the same process finds the class already registered, which is fine.
-        RegisterClassExW(ref wc);
-        _hwnd = CreateWindowExW(WS_EX_TOOLWINDOW, ClassName, title, WS_POPUP, 0, 0, 0, 0, 0, 0, instance, 0);
+        Win32.RegisterClassExW(ref wc);
+        _hwnd = Win32.CreateWindowExW(WS_EX_TOOLWINDOW, ClassName, title, WS_POPUP, 0, 0, 0, 0, 0, 0, instance, 0);
         if (_hwnd == 0) throw new Win32Exception(Marshal.GetLastWin32Error(), "could not create the control window");
         Windows[_hwnd] = this;
 
@@ -155,7 +155,7 @@ public sealed class ControlWindow : IDisposable
     {
         // Messages sent while the window is still being created arrive before it is listed.
         if (Windows.TryGetValue(hwnd, out var window) && window.Handle(msg, wParam, lParam) is { } handled) return handled;
-        return DefWindowProcW(hwnd, msg, wParam, lParam);
+        return Win32.DefWindowProcW(hwnd, msg, wParam, lParam);
     }
 
     /// <summary>Null leaves the message to Windows' default handling.</summary>
@@ -229,7 +229,7 @@ public sealed class ControlWindow : IDisposable
             AppendMenuW(menu, MF_SEPARATOR, 0, null);
             AppendMenuW(menu, MF_STRING, CmdExit, "Exit");
             SetMenuDefaultItem(menu, CmdOpen, 0);
-            GetCursorPos(out var at);
+            Win32.GetCursorPos(out var at);
             // Without the window in front, the menu stays open when the person clicks elsewhere.
             SetForegroundWindow(_hwnd);
             var chosen = TrackPopupMenuEx(menu, TPM_RETURNCMD | TPM_RIGHTBUTTON | TPM_NONOTIFY, at.X, at.Y, _hwnd, 0);
@@ -264,11 +264,10 @@ public sealed class ControlWindow : IDisposable
         if (_displayNotification != 0) UnregisterPowerSettingNotification(_displayNotification);
         if (_sessionNotification) WTSUnRegisterSessionNotification(_hwnd);
         Windows.Remove(_hwnd);
-        DestroyWindow(_hwnd);
+        Win32.DestroyWindow(_hwnd);
         if (_ownsIcon) DestroyIcon(_icon);
     }
 
-    private delegate nint WndProc(nint hwnd, uint msg, nint wParam, nint lParam);
 
     private const uint WM_NULL = 0x0000, WM_CLOSE = 0x0010, WM_QUIT = 0x0012, WM_DISPLAYCHANGE = 0x007E,
         WM_POWERBROADCAST = 0x0218, WM_WTSSESSION_CHANGE = 0x02B1, WM_DPICHANGED = 0x02E0,
@@ -282,29 +281,7 @@ public sealed class ControlWindow : IDisposable
     private const int SW_SHOW = 5, SW_RESTORE = 9;
     private const nint IDI_APPLICATION = 32512;
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASSEXW
-    {
-        public int cbSize;
-        public uint style;
-        public nint lpfnWndProc;
-        public int cbClsExtra;
-        public int cbWndExtra;
-        public nint hInstance;
-        public nint hIcon;
-        public nint hCursor;
-        public nint hbrBackground;
-        public string? lpszMenuName;
-        public string lpszClassName;
-        public nint hIconSm;
-    }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct POINT
-    {
-        public int X;
-        public int Y;
-    }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct NOTIFYICONDATAW
@@ -338,18 +315,9 @@ public sealed class ControlWindow : IDisposable
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern nint GetModuleHandleW(string? name);
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern ushort RegisterClassExW(ref WNDCLASSEXW wc);
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint CreateWindowExW(uint exStyle, string className, string title, uint style,
-        int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
 
-    [DllImport("user32.dll")]
-    private static extern bool DestroyWindow(nint hwnd);
 
-    [DllImport("user32.dll")]
-    private static extern nint DefWindowProcW(nint hwnd, uint msg, nint wParam, nint lParam);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern uint RegisterWindowMessageW(string name);
@@ -399,8 +367,6 @@ public sealed class ControlWindow : IDisposable
     [DllImport("user32.dll")]
     private static extern bool DestroyMenu(nint menu);
 
-    [DllImport("user32.dll")]
-    private static extern bool GetCursorPos(out POINT point);
 
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint hwnd);

@@ -33,47 +33,13 @@ public sealed class WallpaperWindow : IDisposable
     private const uint WM_MBUTTONDOWN = 0x0207;
     private const uint WM_XBUTTONDOWN = 0x020B;
 
-    private delegate nint WndProc(nint hwnd, uint msg, nint wParam, nint lParam);
 
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WNDCLASSEXW
-    {
-        public uint cbSize;
-        public uint style;
-        public nint lpfnWndProc;
-        public int cbClsExtra;
-        public int cbWndExtra;
-        public nint hInstance;
-        public nint hIcon;
-        public nint hCursor;
-        public nint hbrBackground;
-        public string? lpszMenuName;
-        public string lpszClassName;
-        public nint hIconSm;
-    }
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct POINT
-    {
-        public int X;
-        public int Y;
-    }
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern ushort RegisterClassExW(ref WNDCLASSEXW wc);
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint CreateWindowExW(uint exStyle, string className, string title, uint style,
-        int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
 
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool DestroyWindow(nint hwnd);
 
-    [DllImport("user32.dll")]
-    private static extern nint DefWindowProcW(nint hwnd, uint msg, nint wParam, nint lParam);
 
-    [DllImport("user32.dll")]
-    private static extern bool GetCursorPos(out POINT point);
 
     [DllImport("user32.dll")]
     private static extern nint SetCursor(nint cursor);
@@ -85,8 +51,8 @@ public sealed class WallpaperWindow : IDisposable
     /// The window procedures handed to Windows. Kept in static fields for the life of the
     /// process: a collected delegate would leave the class calling into freed memory.
     /// </summary>
-    private static readonly WndProc WallpaperProc = DefWindowProcW;
-    private static readonly WndProc SaverProc = ScreensaverWndProc;
+    private static readonly Win32.WndProc WallpaperProc = Win32.DefWindowProcW;
+    private static readonly Win32.WndProc SaverProc = ScreensaverWndProc;
     private static readonly object ClassLock = new();
     private static bool _classesRegistered;
 
@@ -128,7 +94,7 @@ public sealed class WallpaperWindow : IDisposable
         int x, int y, int width, int height, string title)
     {
         if (!EnsureClasses()) return null;
-        var hwnd = CreateWindowExW(exStyle, className, title, style, x, y, width, height,
+        var hwnd = Win32.CreateWindowExW(exStyle, className, title, style, x, y, width, height,
             nint.Zero, nint.Zero, GetModuleHandleW(null), nint.Zero);
         return hwnd == nint.Zero ? null : new WallpaperWindow(hwnd);
     }
@@ -139,9 +105,9 @@ public sealed class WallpaperWindow : IDisposable
         {
             if (_classesRegistered) return true;
             var instance = GetModuleHandleW(null);
-            var wallpaper = new WNDCLASSEXW
+            var wallpaper = new Win32.WNDCLASSEXW
             {
-                cbSize = (uint)Marshal.SizeOf<WNDCLASSEXW>(),
+                cbSize = (uint)Marshal.SizeOf<Win32.WNDCLASSEXW>(),
                 lpfnWndProc = Marshal.GetFunctionPointerForDelegate(WallpaperProc),
                 hInstance = instance,
                 lpszClassName = WallpaperClass,
@@ -152,7 +118,7 @@ public sealed class WallpaperWindow : IDisposable
                 lpfnWndProc = Marshal.GetFunctionPointerForDelegate(SaverProc),
                 lpszClassName = ScreensaverClass,
             };
-            if (RegisterClassExW(ref wallpaper) == 0 || RegisterClassExW(ref saver) == 0) return false;
+            if (Win32.RegisterClassExW(ref wallpaper) == 0 || Win32.RegisterClassExW(ref saver) == 0) return false;
             _classesRegistered = true;
             return true;
         }
@@ -168,7 +134,7 @@ public sealed class WallpaperWindow : IDisposable
                 return 1;
             case WM_MOUSEMOVE:
                 // Screen coordinates rather than lParam's client ones, which differ per window.
-                if (GetCursorPos(out var at) && SaverInput.MouseMovedEnough(at.X, at.Y))
+                if (Win32.GetCursorPos(out var at) && SaverInput.MouseMovedEnough(at.X, at.Y))
                     End("mouse moved");
                 break;
             case WM_LBUTTONDOWN:
@@ -182,7 +148,7 @@ public sealed class WallpaperWindow : IDisposable
                 End("key pressed");
                 break;
         }
-        return DefWindowProcW(hwnd, msg, wParam, lParam);
+        return Win32.DefWindowProcW(hwnd, msg, wParam, lParam);
     }
 
     /// <summary>The first reason stands.</summary>
@@ -199,7 +165,7 @@ public sealed class WallpaperWindow : IDisposable
     public void Dispose()
     {
         if (Handle == nint.Zero) return;
-        _ = DestroyWindow(Handle);
+        _ = Win32.DestroyWindow(Handle);
         Handle = nint.Zero;
     }
 }
