@@ -657,10 +657,19 @@ public partial class MainWindow
         // restart above only knows about the file that was current
         foreach (var (otherScreen, id) in _screenAssignments.ToList())
         {
+            await WaitForSwitchAsync();
             await HostLink.SendAsync("play", HostLink.Args(("id", id), ("screen", otherScreen)));
         }
 
         await RefreshScreensAsync();
+    }
+
+    /// <summary>The host refuses a play while a switch runs, so this polls its status until none
+    /// does, for up to 20 s.</summary>
+    private static async Task WaitForSwitchAsync()
+    {
+        for (var tries = 0; tries < 80 && HostLink.Bool((await HostLink.SendAsync("status")).Data, "switching"); tries++)
+            await Task.Delay(250);
     }
 
     private void SaveScreenAssignments()

@@ -277,7 +277,7 @@ public partial class MainWindow : Window
         SetAsidePanel.Visibility = rows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private void ForgetSetAside_Click(object sender, RoutedEventArgs e)
+    private async void ForgetSetAside_Click(object sender, RoutedEventArgs e)
     {
         // Removal matches paths ignoring case, so every entry for that file is dropped, including
         // duplicates that differ only in case.
@@ -287,10 +287,9 @@ public partial class MainWindow : Window
             FlashingPaths = _settings.FlashingPaths
                 .Where(f => !string.Equals(f.Path, path, StringComparison.OrdinalIgnoreCase)).ToList()
         };
-        // The save happens at once rather than through SaveSettingsAsync, and the list is redrawn
-        // from the settings whether or not saving failed.
-        var error = Settings.TrySave(_settings, null);
-        Status(error ?? $"Alvemex will check '{Path.GetFileName(path)}' for flashing again.");
+        // SaveSettingsAsync keeps what other switches saved since and asks the host to reload; the
+        // list is redrawn from the settings whether or not saving failed.
+        await SaveSettingsAsync($"Alvemex will check '{Path.GetFileName(path)}' for flashing again.");
         ShowSetAsideFiles();
     }
 

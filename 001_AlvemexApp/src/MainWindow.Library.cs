@@ -219,13 +219,15 @@ public partial class MainWindow
     private void SetWallpaper_Click(object sender, RoutedEventArgs e) => Play((string)((FrameworkElement)sender).Tag);
 
     /// <summary>A click on a card opens its detail; a double-click sets it as the wallpaper.</summary>
-    private void LibraryCard_MouseDown(object sender, MouseButtonEventArgs e)
+    private async void LibraryCard_MouseDown(object sender, MouseButtonEventArgs e)
     {
         if (((FrameworkElement)sender).Tag is not string id) return;
-        // A double-click also sends a ClickCount of 1 first, so the detail opens before the
-        // wallpaper is set.
+        var click = ++_cardClicks;
         if (e.ClickCount == 2) { Play(id); return; }
-        if (e.ClickCount == 1) OpenLibraryDetail(id);
+        // The detail covers the card, so it opens only once no second click has come within the
+        // double-click time; a double-click sets the wallpaper and opens nothing.
+        await Task.Delay((int)GetDoubleClickTime());
+        if (click == _cardClicks && e.ClickCount == 1) OpenLibraryDetail(id);
     }
 
     private async void Play(string id)

@@ -394,11 +394,20 @@ public partial class MainWindow
         var error = Alvemex.Core.App.Settings.TrySave(
             current with { Accessibility = current.Accessibility with { FlashGuard = false } });
         if (error is not null) { Status(error); return; }
+        ShowFlashGuardOff();
         var reply = await HostLink.SendAsync("reload");
         // The setting is saved even when the reload fails; only the message differs.
         Status(reply.Ok ? "flash guard turned off — Settings ▸ Accessibility turns it back on" : "flash guard setting saved, but the host did not reload");
         GuardBar.Visibility = Visibility.Collapsed;
         RefreshStatus();
+    }
+
+    /// <summary>The flash guard is off on disk (here or in the clip editor): the window's copy and
+    /// the combo follow, so the next save from any page keeps it off.</summary>
+    internal void ShowFlashGuardOff()
+    {
+        _settings = _settings with { Accessibility = _settings.Accessibility with { FlashGuard = false } };
+        FlashChoice.SelectedIndex = (int)Alvemex.Core.Playback.FlashGuardChoice.Off;
     }
 
     // ---- app tools --------------------------------------------------------------------------
@@ -428,6 +437,7 @@ public partial class MainWindow
             ShowChecked(AutoUpdateDownloader, !on);
             return;
         }
+        _ = HostLink.SendAsync("reload");
         Status(on ? "Alvemex will check for a newer downloader once a day" : "Alvemex will not check for a newer downloader");
         ShowDownloaderState();
     }
@@ -481,4 +491,25 @@ public partial class MainWindow
 
     private void AskUpdatesYes_Click(object sender, RoutedEventArgs e) => AnswerUpdates(true);
     private void AskUpdatesNo_Click(object sender, RoutedEventArgs e) => AnswerUpdates(false);
+
+    private async void UpdateInstall_Click(object sender, RoutedEventArgs e)
+    {
+        var reply = await HostLink.SendAsync("update-install");
+        Status(reply.Message);
+        // The host has exited so the installer can replace its files; the status timer would start it again.
+        if (reply.Ok) _statusTimer.Stop();
+    }
+
+    private void UpdateLater_Click(object sender, RoutedEventArgs e)
+    {
+        _updateLater = _updateShowing;
+        UpdateBar.Visibility = Visibility.Collapsed;
+    }
+
+    private async void UpdateSkip_Click(object sender, RoutedEventArgs e)
+    {
+        var reply = await HostLink.SendAsync("update-skip");
+        Status(reply.Message);
+        RefreshStatus();
+    }
 }

@@ -28,6 +28,7 @@ public partial class MainWindow : Window
     private bool _reopenedDuringTrayNotice;
     private CancellationTokenSource? _linkCts;
     private LibraryItem? _detailLibraryItem;
+    private int _cardClicks;
     private bool _hostPaused;
     private bool _loadingSettingsUi;
     private bool _echoingUi;
@@ -61,6 +62,9 @@ public partial class MainWindow : Window
 
     [DllImport("shell32.dll")]
     private static extern nint SHAppBarMessage(uint message, ref AppBarData data);
+
+    [DllImport("user32.dll")]
+    private static extern uint GetDoubleClickTime();
 
     private static string ScreensaverPath
     {
@@ -388,8 +392,9 @@ public partial class MainWindow : Window
         string[] args = Environment.GetCommandLineArgs();
         int index = Array.IndexOf(args, "--library-root");
         // If the flag is missing, or is the last argument with no value after it, the default root
-        // is used.
-        return index >= 0 && index + 1 < args.Length ? args[index + 1] : WallpaperLibrary.DefaultRoot;
+        // is used. A relative root is made full, as the host started from the app's folder and
+        // the thumbnails' file URIs need it so.
+        return index >= 0 && index + 1 < args.Length ? System.IO.Path.GetFullPath(args[index + 1]) : WallpaperLibrary.DefaultRoot;
     }
 
     private readonly IScreensaverRegistry _screensaverRegistry = new WindowsScreensaverRegistry();
