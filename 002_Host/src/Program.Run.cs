@@ -40,6 +40,8 @@ static partial class Program
         switch (ScreensaverArgs.Parse(args, launchedAsScr))
         {
             case ScreensaverLaunch.Run:
+                // Its windows and swap chains need real pixel sizes as much as the wallpaper's do.
+                WallpaperSession.ConfigureDpiAwareness();
                 return ScreensaverRunner.Run();
             case ScreensaverLaunch.Configure:
                 return ScreensaverRunner.Configure();
@@ -165,7 +167,7 @@ static partial class Program
     /// last wallpaper when the rules allow putting it back. Without any of those the host shows
     /// its own still. Non-null is an exit code: what was asked for cannot be played.
     /// </summary>
-    static int? ChooseStartupContent(HostOptions options, LiveState state)
+    internal static int? ChooseStartupContent(HostOptions options, LiveState state)
     {
         bool contentGiven = options.ImagePath != null || options.VideoPath != null || options.WebSource != null;
         if (contentGiven) return null;
@@ -237,13 +239,7 @@ static partial class Program
         }
         else
         {
-            UseAtStartup(state, last.Kind switch
-            {
-                WallpaperKind.Image => WallpaperContent.Image(last.Path, last.Fit),
-                WallpaperKind.Video => WallpaperContent.Video(last.Path, true, last.Muted, last.Fit),
-                WallpaperKind.Web => WallpaperContent.Web(last.Path, false, last.Muted),
-                _ => WallpaperContent.None,
-            });
+            UseAtStartup(state, ScreensaverPlanner.FromBarePath(last));
         }
         return null;
     }
@@ -339,7 +335,9 @@ static partial class Program
         // The self-tests draw their own picture; the benches put the startup wallpaper up
         // themselves when it is not up yet.
         if (RunSessionTest(options, state) is int tested) return tested;
-        if (!state.ApplyStartupWallpaper()) return 1;
+        // Only what the command line asked for ends the host when it cannot be shown.
+        if (!state.ApplyStartupWallpaper(options.ImagePath != null || options.VideoPath != null
+                || options.WebSource != null || options.PlayId != null || options.PlaylistName != null)) return 1;
         state.currentItem = state.startupItem;
         state.ScheduleThumbnailFor(state.startupItem);
         // A screen the app gave its own wallpaper keeps it across a restart of the host.

@@ -18,7 +18,7 @@ partial class Program {
     /// All mutable host state lives here and is touched from the main loop and the IPC handlers on
     /// the same thread; fields are read and replaced without locking.
     /// </summary>
-    sealed class LiveState
+    internal sealed class LiveState
     {
         public GraphicsDevice? gfx;
         public string? playlistName;
@@ -181,9 +181,26 @@ partial class Program {
             thumbDeadline = DateTime.UtcNow.AddSeconds(20);
         }
 
-        /// <summary>Show the wallpaper this process was started with, or the built-in still.</summary>
-        public bool ApplyStartupWallpaper()
+        /// <summary>
+        /// Show the wallpaper this process was started with, or the built-in still. Only content
+        /// that was asked for fails the start; a remembered one that no longer plays gives way to
+        /// the still, so the host stays up for the app to choose another.
+        /// </summary>
+        public bool ApplyStartupWallpaper(bool asked = true)
         {
+            bool Failed(string why)
+            {
+                if (asked)
+                {
+                    Console.Error.WriteLine(why);
+                    return false;
+                }
+                Log("WARNING: " + why + "; showing the Alvemex still instead");
+                webSource = videoPath = imagePath = null;
+                startupItem = null;
+                return ApplyStartupWallpaper();
+            }
+
             try
             {
                 if (webSource != null)
@@ -195,8 +212,7 @@ partial class Program {
                     // failure.
                     if (!WallpaperSession.RunUntilComplete(started, TimeSpan.FromSeconds(20)) || !started.Result)
                     {
-                        Console.Error.WriteLine("Could not start web wallpaper: " + (session.WebLastError ?? "timed out"));
-                        return false;
+                        return Failed("Could not start web wallpaper: " + (session.WebLastError ?? "timed out"));
                     }
                     Log("WebView2 " + session.WebBrowserVersion + "; " + (session.WebMonitors == WebMonitors.Primary
                         ? "one browser on the primary monitor only"
@@ -222,10 +238,9 @@ partial class Program {
                     string? transition = saved?.TransitionId ?? startupItem?.TransitionId
                         ?? settings.LastWallpaper?.TransitionId;
                     if (!session.StartVideo(videoPath, true, muted, videoFit, crop, cropByMonitor, trimStart, trimEnd,
-                            null, mirrorH, mirrorV, transition, volume))
+                            null, mirrorH, mirrorV, transition, volume, saved?.EnhanceOverride))
                     {
-                        Console.Error.WriteLine("Could not start video: " + session.LastRenderError);
-                        return false;
+                        return Failed("Could not start video: " + session.LastRenderError);
                     }
                     // Pumps for 1.2 s so the engine can report readiness and native size before
                     // resolution is assessed.
@@ -245,10 +260,9 @@ partial class Program {
                     Log($"image: {Path.GetFileName(imagePath)} (fit {fit})");
                     bool mirrorH = startupItem?.MirrorHorizontal ?? settings.LastWallpaper?.MirrorHorizontal ?? false;
                     bool mirrorV = startupItem?.MirrorVertical ?? settings.LastWallpaper?.MirrorVertical ?? false;
-                    if (!session.ShowImage(imagePath, startupItem?.Fit ?? fit, null, mirrorH, mirrorV))
+                    if (!session.ShowImage(imagePath, startupItem?.Fit ?? fit, null, mirrorH, mirrorV, startupContent?.EnhanceOverride))
                     {
-                        Console.Error.WriteLine("Present failed: " + session.LastRenderError);
-                        return false;
+                        return Failed("Present failed: " + session.LastRenderError);
                     }
                     Log(session.ImageIsAnimated
                         ? $"animated: {session.AnimatedFrameCount} frames, loop {session.AnimatedLoopDuration.TotalSeconds:F1}s, " +
@@ -271,8 +285,7 @@ partial class Program {
             }
             catch (Exception e)
             {
-                Console.Error.WriteLine("Could not apply wallpaper: " + e.Message);
-                return false;
+                return Failed("Could not apply wallpaper: " + e.Message);
             }
         }
 
@@ -290,7 +303,10 @@ partial class Program {
             // command.
             if (settings.LastWallpaper == wallpaper) return;
             settings = settings with { LastWallpaper = wallpaper };
-            string? error = Settings.TrySave(settings, settingsPath);
+            // Only this field is written, onto the settings as they are on disk: what the app saved
+            // since the host loaded them stays.
+            AlvemexSettings current = Settings.Load(settingsPath).Settings;
+            string? error = Settings.TrySave(current with { LastWallpaper = wallpaper }, settingsPath);
             if (error != null) Log("WARNING: " + error);
         }
 

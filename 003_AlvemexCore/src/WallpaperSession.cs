@@ -358,11 +358,12 @@ public sealed class WallpaperSession : IDisposable
     /// <para>A file that does not animate is shown as a still image.</para>
     /// </summary>
     public bool ShowImage(string path, FitMode fit = FitMode.Fill, string? monitorStableId = null,
-        bool mirrorHorizontal = false, bool mirrorVertical = false)
+        bool mirrorHorizontal = false, bool mirrorVertical = false, Enhance? enhanceOverride = null)
     {
         var content = WallpaperContent.Image(path, fit) with {
             MirrorHorizontal = mirrorHorizontal,
-            MirrorVertical = mirrorVertical };
+            MirrorVertical = mirrorVertical,
+            EnhanceOverride = enhanceOverride };
         ContentNote = null;
         var targets = Targets(monitorStableId);
         // Returns before Adopt, so a request for an unknown monitor leaves the recorded
@@ -622,13 +623,14 @@ public sealed class WallpaperSession : IDisposable
         IReadOnlyDictionary<string, CropRect>? cropByMonitor = null, double trimStart = 0,
         double trimEnd = double.PositiveInfinity, string? monitorStableId = null,
         bool mirrorHorizontal = false, bool mirrorVertical = false, string? transitionId = null,
-        double volume = 1.0)
+        double volume = 1.0, Enhance? enhanceOverride = null)
     {
         var content = WallpaperContent.Video(path, loop, muted, fit, crop, cropByMonitor, trimStart, trimEnd) with {
             MirrorHorizontal = mirrorHorizontal,
             MirrorVertical = mirrorVertical,
             TransitionId = transitionId,
-            Volume = Sound.Clamp(volume) };
+            Volume = Sound.Clamp(volume),
+            EnhanceOverride = enhanceOverride };
         ContentNote = null;
         var targets = Targets(monitorStableId);
         // Checked before Adopt, so a missing device or unknown monitor leaves the arrangement as
@@ -993,7 +995,7 @@ public sealed class WallpaperSession : IDisposable
         // Only a still image is redrawn; video and animation pick up the enhance on their next
         // frame.
         if(content.Kind!=WallpaperKind.Image||content.Path is null)return true;
-        return ShowImage(content.Path,content.Fit,null,content.MirrorHorizontal,content.MirrorVertical);
+        return ShowImage(content.Path,content.Fit,null,content.MirrorHorizontal,content.MirrorVertical,content.EnhanceOverride);
     }
 
     /// <summary>
@@ -1309,7 +1311,7 @@ public sealed class WallpaperSession : IDisposable
         // Animated images are native: the honest unit is one decoded frame.
         if (ImageIsAnimated) return BenchAnimatedFrame();
         if (content.Kind == WallpaperKind.Image && content.Path is not null)
-            return ShowImage(content.Path, content.Fit, null, content.MirrorHorizontal, content.MirrorVertical);
+            return ShowImage(content.Path, content.Fit, null, content.MirrorHorizontal, content.MirrorVertical, content.EnhanceOverride);
         return false;
     }
 
@@ -1727,11 +1729,11 @@ public sealed class WallpaperSession : IDisposable
             return content.Kind switch
             {
                 WallpaperKind.Solid => ShowSolidColour(content.R, content.G, content.B, monitorStableId),
-                WallpaperKind.Image => ShowImage(content.Path!, content.Fit, monitorStableId, content.MirrorHorizontal, content.MirrorVertical),
+                WallpaperKind.Image => ShowImage(content.Path!, content.Fit, monitorStableId, content.MirrorHorizontal, content.MirrorVertical, content.EnhanceOverride),
                 WallpaperKind.Video => StartVideo(content.Path!, content.Loop, content.Muted, content.Fit,
                     content.Crop, content.CropByMonitor, content.TrimStart, content.TrimEnd, monitorStableId,
                     content.MirrorHorizontal, content.MirrorVertical,
-                    content.TransitionId, volume: content.Volume),
+                    content.TransitionId, volume: content.Volume, enhanceOverride: content.EnhanceOverride),
                 WallpaperKind.Web => await StartWebAsync(content.Path!, content.AllowNetwork, log, crossFade, content.Muted, volume: content.Volume),
                 _ => true,
             };

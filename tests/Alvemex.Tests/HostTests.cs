@@ -1,6 +1,9 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using Alvemex.Core;
+using Alvemex.Core.App;
 using Alvemex.Core.Diagnostics;
+using Alvemex.Core.Library;
 using Alvemex.Core.Playback;
 using Alvemex.Core.Rendering;
 using Alvemex.Host;
@@ -256,5 +259,59 @@ public sealed class HostTests : IDisposable
         Assert.False(access.FlashGuard);
         // The power trigger is the other overload's, and a token with no '=' is passed over here.
         Assert.Equal(new[] { "unknown action 'wobble' in 'reduced-motion=wobble'" }, bad);
+    }
+
+    [Fact]
+    public void A_remembered_wallpaper_that_will_not_show_gives_way_to_the_still_and_stays_remembered()
+    {
+        var path = Path.Combine(_dir, "settings.json");
+        var last = new LastWallpaper(WallpaperKind.Image, Path.Combine(_dir, "damaged.png"));
+        var settings = new AlvemexSettings { LastWallpaper = last };
+        Settings.TrySave(settings, path);
+        // Never attached, so no picture can be shown here.
+        using var session = new WallpaperSession();
+        Program.LiveState Starting() => new() { settings = settings, settingsPath = path, session = session, imagePath = last.Path };
+
+        Assert.False(Starting().ApplyStartupWallpaper(asked: true));
+        var state = Starting();
+        Assert.True(state.ApplyStartupWallpaper(asked: false));
+        Assert.Null(state.imagePath);
+        Assert.Equal(WallpaperKind.None, session.CurrentContent.Kind);
+        Assert.Equal(last, Settings.Load(path).Settings.LastWallpaper);
+    }
+
+    [Fact]
+    public void A_remembered_video_outside_the_library_comes_back_with_its_mirror_and_transition()
+    {
+        var last = new LastWallpaper(WallpaperKind.Video, Clip(), MirrorHorizontal: true, TransitionId: "wipe");
+        var state = new Program.LiveState
+        {
+            settings = new AlvemexSettings { LastWallpaper = last },
+            access = new AccessibilitySettings(),
+            library = new WallpaperLibrary(Root),
+        };
+
+        Assert.Null(Program.ChooseStartupContent(HostOptions.Parse([]), state));
+
+        Assert.Equal(last.Path, state.videoPath);
+        Assert.True(state.startupContent!.Value.MirrorHorizontal);
+        Assert.Equal("wipe", state.startupContent.Value.TransitionId);
+    }
+
+    [Fact]
+    public void Remembering_the_wallpaper_writes_only_that_onto_the_settings_on_disk()
+    {
+        var path = Path.Combine(_dir, "settings.json");
+        var state = new Program.LiveState { settings = new AlvemexSettings(), settingsPath = path };
+        // The app turned the downloader off after the host had loaded its settings.
+        Settings.TrySave(new AlvemexSettings { Tools = new ToolSettings { AutoUpdateDownloader = false } }, path);
+        var last = new LastWallpaper(WallpaperKind.Image, "sea.jpg", MirrorVertical: true);
+
+        state.RememberLast(last);
+
+        var saved = Settings.Load(path).Settings;
+        Assert.Equal(last, saved.LastWallpaper);
+        Assert.False(saved.Tools.AutoUpdateDownloader);
+        Assert.Equal(last, state.settings.LastWallpaper);
     }
 }

@@ -159,7 +159,7 @@ public static class ScreensaverPlanner
     /// <summary>
     /// The last wallpaper when it was a bare file rather than a library item.
     /// </summary>
-    private static WallpaperContent FromBarePath(LastWallpaper last) => (last.Kind switch
+    public static WallpaperContent FromBarePath(LastWallpaper last) => (last.Kind switch
     {
         WallpaperKind.Image => WallpaperContent.Image(last.Path, last.Fit),
         WallpaperKind.Web => WallpaperContent.Web(last.Path, allowNetwork: false),
