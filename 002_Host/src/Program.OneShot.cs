@@ -52,11 +52,6 @@ static partial class Program
             return result.Failed ? 1 : 0;
         }
 
-        // Given with other work, --update-feed only names the feed the running host checks;
-        // given alone, it is the check itself.
-        if (options.UpdateFeed is string feed && IsOnlyUpdateFeed(options))
-            return CheckForAppUpdate(feed);
-
         if (options.InstallUpscaler)
         {
             UpscalerInstallResult result = Task.Run(() => UpscalerInstaller.RunAsync()).GetAwaiter().GetResult();
@@ -79,37 +74,6 @@ static partial class Program
             return ProbeDecode(file, options);
 
         return null;
-    }
-
-    /// <summary>
-    /// True when nothing but the feed was asked: no content, no session command and no hold, so
-    /// the host would otherwise start a desktop session only to check a feed.
-    /// </summary>
-    static bool IsOnlyUpdateFeed(HostOptions options) =>
-        options.ImagePath == null && options.VideoPath == null && options.WebSource == null
-        && options.PlayId == null && options.PlaylistName == null
-        && !options.SelfTest && !options.WebTest && !options.Meter && !options.WebSwitchTest
-        && options.Cycle == 0 && options.AnimBench == 0 && options.EnhanceBench == 0
-        && options.HoldSeconds == 0;
-
-    /// <summary>
-    /// Check the feed once, now, and say what it found: 0 when a newer Alvemex is downloaded and
-    /// waiting to be installed, 1 when none is. The updater writes its reasons to the session log.
-    /// </summary>
-    static int CheckForAppUpdate(string feed)
-    {
-        Log("app update: checking " + feed + " (running " + AppUpdater.RunningVersion + ")");
-        string? ready = Task.Run(() => AppUpdater.RunAsync(feed, null)).GetAwaiter().GetResult();
-        PendingUpdate? pending = ready == null ? null : AppUpdater.Pending(AppUpdater.Directory, AppUpdater.RunningVersion);
-        if (pending == null)
-        {
-            Console.Error.WriteLine("app update: no newer Alvemex was downloaded from " + feed + "; the session log says why");
-            return 1;
-        }
-        Log("app update: " + AppUpdate.ReadySentence(pending.Version)
-            + (string.IsNullOrWhiteSpace(pending.Notes) ? "" : " " + pending.Notes)
-            + " (" + pending.InstallerPath + ")");
-        return 0;
     }
 
     /// <summary>

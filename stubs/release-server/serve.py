@@ -1,14 +1,14 @@
 #!/usr/bin/env python3
 # Stand-in for the release servers the host's update commands download from: GitHub's release
-# pages and downloads (yt-dlp for --update-downloader, Real-ESRGAN for --install-upscaler) and
-# the app's update feed (--update-feed). None of them can be reached from this machine, so this
-# serves real files from a folder, on 127.0.0.1 only, at the paths the code requests:
+# pages and downloads (yt-dlp for --update-downloader, Real-ESRGAN for --install-upscaler). None
+# of them can be reached from this machine, so this serves real files from a folder, on
+# 127.0.0.1 only, at the paths the code requests:
 #
 #   <root>/<owner>/<repo>/releases/download/<tag>/<file>   served as it is
 #   /<owner>/<repo>/releases/latest                        302 to .../releases/tag/<newest tag>
 #   /<owner>/<repo>/releases/latest/download/<file>        302 to .../releases/download/<newest tag>/<file>
 #   /<owner>/<repo>/releases/tag/<tag>                     200 when that tag's folder exists
-#   anything else under <root>                             served as it is (a feed, for one)
+#   anything else under <root>                             served as it is
 #
 # The code's own release addresses are https://github.com/...; an HTTPS client reaches them
 # through this server only as its proxy (HTTPS_PROXY=http://127.0.0.1:PORT). For that the server

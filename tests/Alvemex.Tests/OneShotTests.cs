@@ -70,13 +70,13 @@ public sealed class OneShotTests : IDisposable
     }
 
     /// <summary>
-    /// --update-feed, through the host: a newer release whose installer matches the feed's sha256
-    /// is staged as the pending update (exit 0); one that does not match stages nothing (exit 1).
+    /// The host's update check of the --update-feed feed: a newer release whose installer matches
+    /// the feed's sha256 is staged as the pending update; one that does not match stages nothing.
     /// </summary>
     [Theory]
-    [InlineData(true, 0)]
-    [InlineData(false, 1)]
-    public void App_update_from_the_feed_is_staged_only_when_the_installer_matches(bool matches, int code)
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task App_update_from_the_feed_is_staged_only_when_the_installer_matches(bool matches)
     {
         var installer = "an installer"u8.ToArray();
         var sha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(matches ? installer : [0]));
@@ -89,7 +89,7 @@ public sealed class OneShotTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
         try
         {
-            Assert.Equal(code, Program.Run(["--update-feed", server.Base + "feed/alvemex.json"]));
+            Assert.Equal(matches ? "99.0" : null, await AppUpdater.RunAsync(server.Base + "feed/alvemex.json", null));
             Assert.Equal(matches ? "99.0" : null, AppUpdater.Pending(AppUpdater.Directory, AppUpdater.RunningVersion)?.Version);
         }
         finally

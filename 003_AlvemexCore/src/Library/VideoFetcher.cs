@@ -35,7 +35,7 @@ public static class VideoFetcher
         if (ytdlp is null) return (null, NotInstalledMessage);
 
         var run = await RunAsync(ytdlp, [.. CommonArguments(), "-J", "--", reference.Url], null, ct);
-        if (run.ExitCode != 0) return (null, Explain(run.Error));
+        if (run.ExitCode != 0) return (null, run.Error);
 
         VideoMetadata metadata;
         try
@@ -95,7 +95,7 @@ public static class VideoFetcher
         {
             if (ReadProgress(line) is { } p) progress?.Report(p);
         }, ct);
-        if (run.ExitCode != 0) return (null, Explain(run.Error));
+        if (run.ExitCode != 0) return (null, run.Error);
 
         // The folder is this download's own, so the video is the largest file left in it.
         var file = new DirectoryInfo(directory).EnumerateFiles()
@@ -184,33 +184,6 @@ public static class VideoFetcher
             return false;
         bytes = (long)value;
         return true;
-    }
-
-    /// <summary>The downloader's error as a person can act on it.</summary>
-    private static string Explain(string? stderr)
-    {
-        var error = (stderr ?? "").Split('\n').Select(l => l.Trim())
-            .LastOrDefault(l => l.StartsWith("ERROR:", StringComparison.Ordinal)) ?? "";
-        if (error.Contains("confirm your age", StringComparison.OrdinalIgnoreCase))
-            return "that video is age-restricted; choose a browser to sign in with in the import settings";
-        if (error.Contains("not a bot", StringComparison.OrdinalIgnoreCase) || error.Contains("Sign in", StringComparison.OrdinalIgnoreCase))
-            return "YouTube wants a signed-in browser for that video; choose one in the import settings";
-        if (error.Contains("could not copy", StringComparison.OrdinalIgnoreCase) && error.Contains("cookie", StringComparison.OrdinalIgnoreCase))
-            return "the browser's sign-in could not be read; close that browser and try again";
-        if (error.Contains("Private video", StringComparison.OrdinalIgnoreCase))
-            return "that video is private";
-        if (error.Contains("Requested format is not available", StringComparison.OrdinalIgnoreCase))
-            return "that resolution is no longer offered; try another";
-        if (error.Contains("unavailable", StringComparison.OrdinalIgnoreCase))
-            return "that video is not available";
-        if (error.Length > 0)
-        {
-            // "ERROR: [youtube] abc: reason" reads as "reason".
-            var reason = error["ERROR:".Length..].Trim();
-            var colon = reason.StartsWith('[') ? reason.IndexOf(": ", StringComparison.Ordinal) : -1;
-            return colon > 0 ? reason[(colon + 2)..] : reason;
-        }
-        return "the downloader stopped without saying why";
     }
 
     private static string? Text(JsonElement e, string name) =>

@@ -84,7 +84,7 @@ internal sealed class CostMeter : IDisposable
             var seconds = (now - _before).TotalSeconds;
             if (!first && seconds > 0)
             {
-                _latest = new CostSample(now, ram,
+                _latest = new CostSample(ram,
                     Math.Max(0, cpu.TotalSeconds / seconds / Environment.ProcessorCount * 100),
                     gpu, (presents - _presentsBefore) / seconds, seen.Count);
             }

@@ -6,14 +6,12 @@ namespace Alvemex.Host;
 /// What the wallpaper cost over one metering interval: the process and the helpers it started
 /// (the browser processes behind a web wallpaper among them).
 /// </summary>
-/// <param name="At">When the interval ended (UTC).</param>
 /// <param name="RamBytes">Working set of the whole process tree.</param>
 /// <param name="CpuPercent">Share of the whole machine's CPU time, all cores counted as 100%.</param>
 /// <param name="GpuPercentByAdapter">Busiest engine's share on each adapter the tree used, by adapter LUID.</param>
 /// <param name="Fps">Frames presented per second.</param>
 /// <param name="Processes">How many processes the tree held.</param>
 internal sealed record CostSample(
-    DateTime At,
     long RamBytes,
     double CpuPercent,
     IReadOnlyDictionary<long, double> GpuPercentByAdapter,
