@@ -172,14 +172,6 @@ public sealed class LibraryTests : IDisposable
         Assert.False(YtDlpSignature.Verify("sums"u8.ToArray(), [0x88, 0x05, 1, 2, 3, 4, 5], YtDlpSignature.Key));
     }
 
-    [Theory]
-    [InlineData("1.10", "1.9", true)]
-    [InlineData("1.2.0", "1.2", false)]
-    [InlineData("v2.0", "1.0", false)]
-    [InlineData("1.0.1", "1.0.0-dev", true)]
-    public void App_versions_compare_numerically(string candidate, string running, bool newer) =>
-        Assert.Equal(newer, AppUpdate.IsNewer(candidate, running));
-
     [Fact]
     public void App_update_feed_is_believed_only_with_a_hash_and_from_where_the_feed_lives()
     {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 
 namespace Alvemex.Core.Library;
@@ -43,7 +42,7 @@ public static class AppUpdate
     /// </summary>
     public static string? Refusal(AppRelease release, string feedUrl, string? prefix)
     {
-        if (ParseVersion(release.Version) is null)
+        if (ToolUpdate.ParseVersion(release.Version, 2) is null)
             return $"the feed names \"{release.Version}\", which is not a version";
         if (release.Sha256.Length != 64 || !release.Sha256.All(Uri.IsHexDigit))
             return "the feed gives no sha256 for the installer, so a download could not be checked";
@@ -55,23 +54,11 @@ public static class AppUpdate
     }
 
     /// <summary>
-    /// Whether <paramref name="candidate"/> is a newer Alvemex than <paramref name="running"/>.
-    /// Versions compare numerically part by part, a missing part counting as zero ("1.2" equals
-    /// "1.2.0"). A candidate that does not read is never newer; a running version that does not
-    /// read (a developer build) is older than any real one.
-    /// </summary>
-    public static bool IsNewer(string? candidate, string? running)
-    {
-        if (ParseVersion(candidate) is not { } next) return false;
-        return ParseVersion(running) is not { } now || next > now;
-    }
-
-    /// <summary>
     /// Whether a release should be fetched and offered: newer than what runs, and not the one
     /// the person said not to offer again.
     /// </summary>
     public static bool ShouldOffer(string candidate, string running, string? skipped) =>
-        IsNewer(candidate, running) && !string.Equals(candidate.Trim(), skipped?.Trim(), StringComparison.OrdinalIgnoreCase);
+        ToolUpdate.IsNewer(candidate, running, 2) && !string.Equals(candidate.Trim(), skipped?.Trim(), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The staged installer's file name.</summary>
     public static string InstallerFileName(string version) =>
@@ -82,19 +69,6 @@ public static class AppUpdate
         Uri.TryCreate(feedUrl, UriKind.Absolute, out var feed)
             ? new Uri(feed, ".").AbsoluteUri
             : feedUrl;
-
-    /// <summary>Two to four numeric parts ("1.4", "1.4.2"), with missing parts as zero; null for anything else.</summary>
-    private static Version? ParseVersion(string? text)
-    {
-        if (string.IsNullOrWhiteSpace(text)) return null;
-        var parts = text.Trim().Split('.');
-        if (parts.Length is < 2 or > 4) return null;
-        var numbers = new int[4];
-        for (var i = 0; i < parts.Length; i++)
-            if (!int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out numbers[i]))
-                return null;
-        return new Version(numbers[0], numbers[1], numbers[2], numbers[3]);
-    }
 
     private static string? Text(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String && v.GetString() is { } s && s.Trim().Length > 0

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Alvemex.Core.Library;
@@ -93,7 +92,7 @@ public static class AppUpdater
         try
         {
             if (!File.Exists(update.InstallerPath)) return (null, "the downloaded installer is gone; check for updates again");
-            if (HashOf(update.InstallerPath) != update.Sha256.ToLowerInvariant())
+            if (WallpaperLibrary.HashFile(update.InstallerPath) != update.Sha256.ToLowerInvariant())
             {
                 File.Delete(update.InstallerPath);
                 return (null, "the downloaded installer has changed since it was checked, so it was deleted; check for updates again");
@@ -167,18 +166,12 @@ public static class AppUpdater
 
             var installer = Path.Combine(directory, AppUpdate.InstallerFileName(release.Version));
             if (Pending(directory, RunningVersion) is { } waiting && waiting.Version == release.Version
-                && HashOf(waiting.InstallerPath) == release.Sha256)
+                && WallpaperLibrary.HashFile(waiting.InstallerPath) == release.Sha256)
                 return Log(release.Version, "app update: " + release.Version + " is already downloaded");
 
             incoming = installer + ".incoming";
-            using (var response = await http.GetAsync(release.InstallerUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
-            {
-                response.EnsureSuccessStatusCode();
-                await using var file = File.Create(incoming);
-                await CopyBoundedAsync(await response.Content.ReadAsStreamAsync().ConfigureAwait(false),
-                    file, ToolUpdater.MaxDownloadBytes, release.InstallerUrl, default).ConfigureAwait(false);
-            }
-            if (HashOf(incoming) != release.Sha256)
+            await ToolUpdater.DownloadAsync(release.InstallerUrl, incoming, default).ConfigureAwait(false);
+            if (WallpaperLibrary.HashFile(incoming) != release.Sha256)
                 return Log(null, "app update: the installer does not match the sha256 the feed gave, so it was deleted");
 
             // Verified: only now does it become the staged installer, and older ones go.
@@ -230,13 +223,6 @@ public static class AppUpdater
     {
         var path = Path.Combine(directory, SkippedFileName);
         return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
-    }
-
-    /// <summary>Lowercase hex, as the feed's hash is kept.</summary>
-    private static string HashOf(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexStringLower(SHA256.HashData(stream));
     }
 
     /// <summary>Logs why, and answers <paramref name="result"/> or, without one, the update an earlier check left waiting.</summary>

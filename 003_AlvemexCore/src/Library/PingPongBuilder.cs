@@ -186,10 +186,11 @@ public static class PingPongBuilder
         return (null, run.Error);
     }
 
-    readonly record struct RunResult(int ExitCode, string? Error);
+    internal readonly record struct RunResult(int ExitCode, string? Error);
 
     /// <summary>Run ffmpeg and wait for it, killing it and its children when cancelled.</summary>
-    static async Task<RunResult> RunAsync(string exe, string[] arguments, Action<string>? onOutput, CancellationToken ct)
+    /// <param name="onError">Sees each stderr line first; a line it takes (the upscaler's progress) is not kept.</param>
+    internal static async Task<RunResult> RunAsync(string exe, string[] arguments, Action<string>? onOutput, CancellationToken ct, Func<string, bool>? onError = null)
     {
         var start = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
         foreach (var a in arguments) start.ArgumentList.Add(a);
@@ -198,8 +199,8 @@ public static class PingPongBuilder
         process.OutputDataReceived += (_, e) => { if (e.Data is not null) onOutput?.Invoke(e.Data); };
         // Only about the first 4000 characters of stderr are kept, enough for an explanation
         // without growing with a long encode.
-        process.ErrorDataReceived += (_, e) => { if (e.Data is not null && errors.Length < 4000) errors.AppendLine(e.Data); };
-        if (!process.Start()) return new RunResult(-1, "ffmpeg would not start.");
+        process.ErrorDataReceived += (_, e) => { if (e.Data is not null && onError?.Invoke(e.Data) != true && errors.Length < 4000) errors.AppendLine(e.Data); };
+        if (!process.Start()) return new RunResult(-1, Path.GetFileNameWithoutExtension(exe) + " would not start.");
         process.BeginOutputReadLine(); process.BeginErrorReadLine();
         try { await process.WaitForExitAsync(ct); }
         catch (OperationCanceledException) { try { process.Kill(entireProcessTree: true); } catch { } throw; }

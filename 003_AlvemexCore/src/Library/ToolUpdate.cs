@@ -89,15 +89,16 @@ public static class ToolUpdate
     /// ("2026.06.04.211033"), so the comparison is componentwise and numeric — string
     /// comparison gets ".9" for ".10" wrong. A candidate that does not parse is not "newer".
     /// A current that does not parse makes any real candidate newer: replacing an UNKNOWN
-    /// build with a known-good one is the point of the feature.
+    /// build with a known-good one is the point of the feature. Alvemex's own versions may have
+    /// <paramref name="fewestParts"/> = 2.
     /// </summary>
-    public static bool IsNewer(string? candidate, string? current)
+    public static bool IsNewer(string? candidate, string? current, int fewestParts = 3)
     {
-        var candidateParts = ParseVersion(candidate);
+        var candidateParts = ParseVersion(candidate, fewestParts);
         // A candidate with an unreadable version is never installed, however the current version
         // reads.
         if (candidateParts is null) return false;
-        var currentParts = ParseVersion(current);
+        var currentParts = ParseVersion(current, fewestParts);
         // Equal versions are not newer, so reinstalling the same build never happens.
         return currentParts is null || Compare(candidateParts, currentParts) > 0;
     }
@@ -143,7 +144,7 @@ public static class ToolUpdate
     /// for anything else: a release NAME is not a version, and neither is yt-dlp printing an
     /// error page instead of one (the grounds Accept turns into a refusal).
     /// </summary>
-    private static int[]? ParseVersion(string? text)
+    internal static int[]? ParseVersion(string? text, int fewestParts = 3)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
         // Components must be plain digits: NumberStyles.None rejects signs and spaces, and a value
@@ -152,7 +153,7 @@ public static class ToolUpdate
         // There is no version with fewer than three components: a release NAME such as "tag"
         // or a random exception string must not pass as a version — it would read as "newer
         // than anything" and would let such a download replace the working downloader.
-        if (parts.Length < 3) return null;
+        if (parts.Length < fewestParts) return null;
         var numbers = new int[parts.Length];
         for (var i = 0; i < parts.Length; i++)
             if (!int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out numbers[i]))

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
@@ -47,8 +46,14 @@ public static class Upscaler
         {
             Directory.CreateDirectory(Path.GetDirectoryName(output)!);
             progress?.Report(0);
-            var run = await RunAsync(tool, Upscale.BuildArguments(sourcePath, work, model, scale, models),
-                p => progress?.Report(p), ct);
+            // The tool's percentages arrive on stderr; the rest of stderr is kept for the explanation.
+            var run = await PingPongBuilder.RunAsync(tool, Upscale.BuildArguments(sourcePath, work, model, scale, models), null, ct,
+                line =>
+                {
+                    if (Upscale.ReadProgress(line) is not { } p) return false;
+                    progress?.Report(p);
+                    return true;
+                });
             if (run.ExitCode != 0 || !File.Exists(work) || new FileInfo(work).Length == 0)
                 return UpscaleResult.Failed(Upscale.Explain(run.Error ?? ""));
 
@@ -191,33 +196,5 @@ public static class Upscaler
             g.DrawImage(large, new Rectangle(0, 0, width, height), 0, 0, large.Width, large.Height, GraphicsUnit.Pixel, edges);
         }
         using (resized) resized.Save(path, ImageFormat.Png);
-    }
-
-    readonly record struct RunResult(int ExitCode, string? Error);
-
-    /// <summary>
-    /// Run the tool and wait for it, killing it when cancelled. Its percentages arrive on stderr
-    /// and go to <paramref name="onProgress"/>; the rest of stderr is kept for the explanation.
-    /// </summary>
-    static async Task<RunResult> RunAsync(string exe, string[] arguments, Action<double> onProgress, CancellationToken ct)
-    {
-        var start = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
-        foreach (var a in arguments) start.ArgumentList.Add(a);
-        using var process = new Process { StartInfo = start };
-        var errors = new System.Text.StringBuilder();
-        void Line(string? line)
-        {
-            if (line is null) return;
-            if (Upscale.ReadProgress(line) is { } p) { onProgress(p); return; }
-            // Only about the first 4000 characters are kept, enough for an explanation.
-            lock (errors) { if (errors.Length < 4000) errors.AppendLine(line); }
-        }
-        process.OutputDataReceived += (_, e) => Line(e.Data);
-        process.ErrorDataReceived += (_, e) => Line(e.Data);
-        if (!process.Start()) return new RunResult(-1, "the upscaler would not start.");
-        process.BeginOutputReadLine(); process.BeginErrorReadLine();
-        try { await process.WaitForExitAsync(ct); }
-        catch (OperationCanceledException) { try { process.Kill(entireProcessTree: true); } catch { } throw; }
-        lock (errors) return new RunResult(process.ExitCode, errors.Length > 0 ? errors.ToString() : null);
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
 using Alvemex.Core.App;
@@ -11,7 +10,7 @@ namespace Alvemex.Core.Library;
 /// offers, then once to download the chosen one into a folder, reporting bytes as they arrive.
 /// </summary>
 /// <remarks>
-/// Neither call throws for a failure the person can act on; it comes back as a sentence.
+/// Neither call throws for a failure the person can act on; it comes back as yt-dlp's own error.
 /// Cancellation ends the downloader and throws <see cref="OperationCanceledException"/>.
 /// </remarks>
 public static class VideoFetcher
@@ -34,13 +33,14 @@ public static class VideoFetcher
         var ytdlp = YtDlpBinary.Locate();
         if (ytdlp is null) return (null, NotInstalledMessage);
 
-        var run = await RunAsync(ytdlp, [.. CommonArguments(), "-J", "--", reference.Url], null, ct);
+        var output = new System.Text.StringBuilder();
+        var run = await PingPongBuilder.RunAsync(ytdlp, [.. CommonArguments(), "-J", "--", reference.Url], line => output.AppendLine(line), ct);
         if (run.ExitCode != 0) return (null, run.Error);
 
         VideoMetadata metadata;
         try
         {
-            using var doc = JsonDocument.Parse(run.Output);
+            using var doc = JsonDocument.Parse(output.ToString());
             var root = doc.RootElement;
             metadata = new VideoMetadata(
                 Title: Text(root, "title") ?? reference.Url,
@@ -59,7 +59,7 @@ public static class VideoFetcher
         // yt-dlp says when it skipped streams it could not get, e.g. without a signed-in browser.
         var incomplete = (run.Error ?? "").Split('\n').Any(line =>
             line.StartsWith("WARNING", StringComparison.Ordinal) && line.Contains("format", StringComparison.OrdinalIgnoreCase));
-        return (new VideoDescription(metadata, VideoFormats.Parse(run.Output), incomplete), null);
+        return (new VideoDescription(metadata, VideoFormats.Parse(output.ToString()), incomplete), null);
     }
 
     /// <summary>
@@ -91,7 +91,7 @@ public static class VideoFetcher
         if (FfmpegBinary.Locate() is { } ffmpeg) arguments.AddRange(["--ffmpeg-location", ffmpeg]);
         arguments.AddRange(["--", reference.Url]);
 
-        var run = await RunAsync(ytdlp, arguments, line =>
+        var run = await PingPongBuilder.RunAsync(ytdlp, [.. arguments], line =>
         {
             if (ReadProgress(line) is { } p) progress?.Report(p);
         }, ct);
@@ -188,37 +188,4 @@ public static class VideoFetcher
 
     private static string? Text(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String && v.GetString() is { Length: > 0 } s ? s : null;
-
-    readonly record struct RunResult(int ExitCode, string Output, string? Error);
-
-    /// <summary>
-    /// Run yt-dlp and wait for it, killing it and its children when cancelled. With
-    /// <paramref name="onLine"/> each stdout line goes there; without it stdout is kept whole.
-    /// </summary>
-    private static async Task<RunResult> RunAsync(string exe, IEnumerable<string> arguments, Action<string>? onLine, CancellationToken ct)
-    {
-        var start = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
-        foreach (var a in arguments) start.ArgumentList.Add(a);
-        using var process = new Process { StartInfo = start };
-        var output = new System.Text.StringBuilder();
-        var errors = new System.Text.StringBuilder();
-        process.OutputDataReceived += (_, e) =>
-        {
-            if (e.Data is null) return;
-            if (onLine is not null) onLine(e.Data);
-            else lock (output) output.AppendLine(e.Data);
-        };
-        // Only about the first 8000 characters of stderr are kept, enough for the warnings and the error.
-        process.ErrorDataReceived += (_, e) => { if (e.Data is not null) lock (errors) { if (errors.Length < 8000) errors.AppendLine(e.Data); } };
-        try
-        {
-            if (!process.Start()) return new RunResult(-1, "", "ERROR: the downloader would not start");
-        }
-        catch (System.ComponentModel.Win32Exception e) { return new RunResult(-1, "", "ERROR: the downloader would not start: " + e.Message); }
-        process.BeginOutputReadLine(); process.BeginErrorReadLine();
-        try { await process.WaitForExitAsync(ct); }
-        catch (OperationCanceledException) { try { process.Kill(entireProcessTree: true); } catch { } throw; }
-        lock (output) lock (errors)
-            return new RunResult(process.ExitCode, output.ToString(), errors.Length > 0 ? errors.ToString() : null);
-    }
 }
