@@ -249,24 +249,14 @@ static partial class Program
     }
 
     /// <summary>
-    /// Starts the chosen playlist the way the app's "playlist" request does, skipping items known
-    /// to flash when the person asked for that. Returns its first item, or null (and no playlist)
-    /// when it has nothing playable.
+    /// Starts the chosen playlist the way the app's "playlist" request does. Returns its first
+    /// item, or null (and no playlist) when it has nothing playable.
     /// </summary>
     static LibraryItem? StartPlaylist(LiveState state)
     {
-        Playlist playlist = state.playlist!;
-        bool skipFlashing = state.access.FlashGuard && state.access.SkipFlashingWallpaper;
-        PlaylistState started = PlaylistScheduler.Start(playlist, DateTime.Now, Environment.TickCount,
-            skipFlashing ? new Func<string, bool>(state.CanSafelySwitchTo) : state.CanSwitchTo);
-        if (started.CurrentId == null && skipFlashing)
+        if (state.StartOf(state.playlist!, state.access) is not { } started)
         {
-            Log("every wallpaper in this playlist is known to flash; starting anyway");
-            started = PlaylistScheduler.Start(playlist, DateTime.Now, Environment.TickCount, state.CanSwitchTo);
-        }
-        if (started.CurrentId == null)
-        {
-            Log($"WARNING: playlist {playlist.Name} has no playable items");
+            Log($"WARNING: playlist {state.playlist!.Name} has no playable items");
             state.playlist = null;
             return null;
         }
@@ -501,26 +491,13 @@ static partial class Program
     }
 
     /// <summary>
-    /// Moves the playlist on when it is due, unless a switch is running or a virtual desktop's
-    /// own wallpaper is up. Items known to flash are passed over when the person asked for that.
+    /// Moves the playlist on as the screensaver does, unless a switch is running or a virtual
+    /// desktop's own wallpaper is up.
     /// </summary>
     static void AdvancePlaylist(LiveState state)
     {
         if (state.playlist is not { } playlist || state.SwitchInFlight() || state.vdOverride) return;
-        if (!PlaylistScheduler.IsDue(playlist, state.playlistState, DateTime.Now)) return;
-        if (state.access.FlashGuard && state.access.SkipFlashingWallpaper)
-        {
-            var avoid = state.library.Items.Where(i => i.KnownToFlash).Select(i => i.Id).ToHashSet();
-            var (next, moved) = PlaylistScheduler.AdvanceAvoiding(playlist, state.playlistState, DateTime.Now, avoid);
-            // Nowhere better to go still uses up the interval, or it is asked again next frame.
-            state.playlistState = moved ? next : state.playlistState with { ChangedAt = DateTime.Now };
-        }
-        else
-        {
-            state.playlistState = PlaylistScheduler.Advance(playlist, state.playlistState, DateTime.Now);
-        }
-        if (state.playlistState.CurrentId is { } id && state.library.Find(id) is { } item
-            && LibraryCommands.ContentFor(state.library, item) is { } content)
+        if (ScreensaverRunner.Advance(playlist, ref state.playlistState, state.access, state.library) is (var item, var content))
         {
             state.StartSwitch(content, "playlist -> " + item.Title, ok =>
             {

@@ -104,6 +104,25 @@ partial class Program {
             return current != null && !current.Missing && !current.KnownToFlash;
         }
 
+        /// <summary>
+        /// Where <paramref name="chosen"/> starts, skipping items known to flash when
+        /// <paramref name="access"/> asks for that; null when it has no playable item.
+        /// </summary>
+        public PlaylistState? StartOf(Playlist chosen, AccessibilitySettings access)
+        {
+            bool skipFlashing = access.FlashGuard && access.SkipFlashingWallpaper;
+            PlaylistState state = PlaylistScheduler.Start(chosen, DateTime.Now, Environment.TickCount,
+                skipFlashing ? new Func<string, bool>(CanSafelySwitchTo) : CanSwitchTo);
+            // When every item is known to flash, the playlist still starts rather than
+            // failing.
+            if (state.CurrentId == null && skipFlashing)
+            {
+                Log("every wallpaper in this playlist is known to flash; starting anyway");
+                state = PlaylistScheduler.Start(chosen, DateTime.Now, Environment.TickCount, CanSwitchTo);
+            }
+            return state.CurrentId == null ? null : state;
+        }
+
         public bool SwitchInFlight() => pendingSwitch != null || session.IsSwitching;
 
         public bool StartSwitch(WallpaperContent content, string what, Action<bool>? done = null,
@@ -774,18 +793,8 @@ partial class Program {
                     string name = request.Arg("name", "");
                     Playlist? chosen = settings.Playlists.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
                     if (chosen == null) return IpcResponse.Failure("no playlist '" + name + "'");
-                    bool skipFlashing = loaded.Accessibility.FlashGuard && loaded.Accessibility.SkipFlashingWallpaper;
-                    PlaylistState state = PlaylistScheduler.Start(chosen, DateTime.Now, Environment.TickCount,
-                        skipFlashing ? new Func<string, bool>(CanSafelySwitchTo) : CanSwitchTo);
-                    // When every item is known to flash, the playlist still starts rather than
-                    // failing.
-                    if (state.CurrentId == null && skipFlashing)
-                    {
-                        Log("every wallpaper in this playlist is known to flash; starting anyway");
-                        state = PlaylistScheduler.Start(chosen, DateTime.Now, Environment.TickCount, CanSwitchTo);
-                    }
                     // Without a playable item the current playlist is left unchanged.
-                    if (state.CurrentId == null) return IpcResponse.Failure("playlist has no playable items");
+                    if (StartOf(chosen, loaded.Accessibility) is not { } state) return IpcResponse.Failure("playlist has no playable items");
                     playlist = chosen;
                     playlistState = state;
                     LibraryItem? first = library.Find(state.CurrentId);

@@ -221,31 +221,11 @@ internal static class ScreensaverRunner
                 switching = null;
             }
             // The playlist waits for any switch in flight, so a switch never cuts in over another.
-            if (playlist is not null && switching is null && !session.IsSwitching && PlaylistScheduler.IsDue(playlist, playlistState, DateTime.Now))
+            if (playlist is not null && switching is null && !session.IsSwitching
+                && Advance(playlist, ref playlistState, accessibility, library) is (var item, var content))
             {
-                // Flashing items are skipped when the user asked for that.
-                if (accessibility.FlashGuard && accessibility.SkipFlashingWallpaper)
-                {
-                    // The set is rebuilt on each due tick, so items marked as flashing since the
-                    // last change are avoided too.
-                    var avoid = library.Items.Where(i => i.KnownToFlash).Select(i => i.Id).ToHashSet();
-                    var (next, moved) = PlaylistScheduler.AdvanceAvoiding(playlist, playlistState, DateTime.Now, avoid);
-                    // Nowhere better to go still consumes the timer, or the next call asks again a
-                    // tick later and loops on a list that will not answer.
-                    playlistState = moved ? next : playlistState with { ChangedAt = DateTime.Now };
-                }
-                else
-                {
-                    playlistState = PlaylistScheduler.Advance(playlist, playlistState, DateTime.Now);
-                }
-                // Each lookup can come back empty: no current id, an item gone from the library,
-                // or no playable content. In those cases the state still advances, but the screen
-                // keeps what it had.
-                if (playlistState.CurrentId is { } id && library.Find(id) is { } item && LibraryCommands.ContentFor(library, item) is { } content)
-                {
-                    Log($"playlist -> {item.Title}");
-                    switching = session.SwitchToAsync(content, Log);
-                }
+                Log($"playlist -> {item.Title}");
+                switching = session.SwitchToAsync(content, Log);
             }
             // Throttled: probing the other apps every frame would keep the loop from idling.
             if (now >= probedAt)
@@ -383,6 +363,37 @@ internal static class ScreensaverRunner
         {
             log("could not tell the desktop the screensaver ended (" + e.Message + "); it will notice on its own");
         }
+    }
+
+    /// <summary>
+    /// Moves the playlist on when it is due: the item now current and its content, or null when
+    /// it was not due or the screen keeps what it has.
+    /// </summary>
+    internal static (LibraryItem Item, WallpaperContent Content)? Advance(Playlist playlist, ref PlaylistState playlistState,
+        AccessibilitySettings accessibility, WallpaperLibrary library)
+    {
+        if (!PlaylistScheduler.IsDue(playlist, playlistState, DateTime.Now)) return null;
+        // Flashing items are skipped when the user asked for that.
+        if (accessibility.FlashGuard && accessibility.SkipFlashingWallpaper)
+        {
+            // The set is rebuilt on each due tick, so items marked as flashing since the
+            // last change are avoided too.
+            var avoid = library.Items.Where(i => i.KnownToFlash).Select(i => i.Id).ToHashSet();
+            var (next, moved) = PlaylistScheduler.AdvanceAvoiding(playlist, playlistState, DateTime.Now, avoid);
+            // Nowhere better to go still consumes the timer, or the next call asks again a
+            // tick later and loops on a list that will not answer.
+            playlistState = moved ? next : playlistState with { ChangedAt = DateTime.Now };
+        }
+        else
+        {
+            playlistState = PlaylistScheduler.Advance(playlist, playlistState, DateTime.Now);
+        }
+        // Each lookup can come back empty: no current id, an item gone from the library,
+        // or no playable content. In those cases the state still advances, but the screen
+        // keeps what it had.
+        if (playlistState.CurrentId is { } id && library.Find(id) is { } item && LibraryCommands.ContentFor(library, item) is { } content)
+            return (item, content);
+        return null;
     }
 
     private static string DesktopName()
