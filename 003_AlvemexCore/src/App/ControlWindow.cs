@@ -51,7 +51,7 @@ public sealed class ControlWindow : IDisposable
     public ControlWindow(string title, bool quitOnClose)
     {
         _quitOnClose = quitOnClose;
-        var instance = GetModuleHandleW(null);
+        var instance = Win32.GetModuleHandleW(null);
         if (_taskbarCreated == 0) _taskbarCreated = RegisterWindowMessageW("TaskbarCreated");
         var wc = new Win32.WNDCLASSEXW
         {
@@ -147,7 +147,7 @@ public sealed class ControlWindow : IDisposable
     public static void RestoreAndActivate(nint window)
     {
         if (window == 0) return;
-        ShowWindow(window, IsIconic(window) ? SW_RESTORE : SW_SHOW);
+        ShowWindow(window, Win32.IsIconic(window) ? SW_RESTORE : SW_SHOW);
         SetForegroundWindow(window);
     }
 
@@ -268,7 +268,6 @@ public sealed class ControlWindow : IDisposable
         if (_ownsIcon) DestroyIcon(_icon);
     }
 
-
     private const uint WM_NULL = 0x0000, WM_CLOSE = 0x0010, WM_QUIT = 0x0012, WM_DISPLAYCHANGE = 0x007E,
         WM_POWERBROADCAST = 0x0218, WM_WTSSESSION_CHANGE = 0x02B1, WM_DPICHANGED = 0x02E0,
         WM_LBUTTONUP = 0x0202, WM_RBUTTONUP = 0x0205, WM_APP = 0x8000;
@@ -280,8 +279,6 @@ public sealed class ControlWindow : IDisposable
     private const uint TPM_RIGHTBUTTON = 0x2, TPM_NONOTIFY = 0x80, TPM_RETURNCMD = 0x100;
     private const int SW_SHOW = 5, SW_RESTORE = 9;
     private const nint IDI_APPLICATION = 32512;
-
-
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     private struct NOTIFYICONDATAW
@@ -311,13 +308,6 @@ public sealed class ControlWindow : IDisposable
         public uint DataLength;
         public uint Data;
     }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? name);
-
-
-
-
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern uint RegisterWindowMessageW(string name);
@@ -367,13 +357,9 @@ public sealed class ControlWindow : IDisposable
     [DllImport("user32.dll")]
     private static extern bool DestroyMenu(nint menu);
 
-
     [DllImport("user32.dll")]
     private static extern bool SetForegroundWindow(nint hwnd);
 
     [DllImport("user32.dll")]
     private static extern bool ShowWindow(nint hwnd, int command);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsIconic(nint hwnd);
 }

@@ -33,19 +33,8 @@ public sealed class WallpaperWindow : IDisposable
     private const uint WM_MBUTTONDOWN = 0x0207;
     private const uint WM_XBUTTONDOWN = 0x020B;
 
-
-
-
-
-
-
-
-
     [DllImport("user32.dll")]
     private static extern nint SetCursor(nint cursor);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? module);
 
     /// <summary>
     /// The window procedures handed to Windows. Kept in static fields for the life of the
@@ -95,7 +84,7 @@ public sealed class WallpaperWindow : IDisposable
     {
         if (!EnsureClasses()) return null;
         var hwnd = Win32.CreateWindowExW(exStyle, className, title, style, x, y, width, height,
-            nint.Zero, nint.Zero, GetModuleHandleW(null), nint.Zero);
+            nint.Zero, nint.Zero, Win32.GetModuleHandleW(null), nint.Zero);
         return hwnd == nint.Zero ? null : new WallpaperWindow(hwnd);
     }
 
@@ -104,7 +93,7 @@ public sealed class WallpaperWindow : IDisposable
         lock (ClassLock)
         {
             if (_classesRegistered) return true;
-            var instance = GetModuleHandleW(null);
+            var instance = Win32.GetModuleHandleW(null);
             var wallpaper = new Win32.WNDCLASSEXW
             {
                 cbSize = (uint)Marshal.SizeOf<Win32.WNDCLASSEXW>(),

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace Alvemex.Core.Interop;
 
 /// <summary>
-/// The user32 and shcore calls the desktop, monitor and session code shares: DPI awareness,
+/// The user32, shcore and kernel32 calls the desktop, monitor and session code shares: DPI awareness,
 /// the message pump, monitor and display-device enumeration, window style, parent and z-order.
 /// Names, values and layouts are Windows' own.
 /// </summary>
@@ -123,6 +123,9 @@ public static class Win32
     [DllImport("user32.dll")]
     public static extern bool GetCursorPos(out POINT point);
 
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    public static extern nint GetModuleHandleW(string? module);
+
     // ---- Window lookup ----
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -130,6 +133,12 @@ public static class Win32
 
     [DllImport("user32.dll")]
     public static extern bool AllowSetForegroundWindow(int dwProcessId);
+
+    /// <summary>Called once per top-level window; returning false stops the enumeration.</summary>
+    public delegate bool EnumWindowsProc(nint hwnd, nint data);
+
+    [DllImport("user32.dll")]
+    public static extern bool EnumWindows(EnumWindowsProc proc, nint data);
 
     // ---- Monitors ----
 
@@ -170,6 +179,9 @@ public static class Win32
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     public static extern bool GetMonitorInfoW(nint hMonitor, ref MONITORINFOEXW lpmi);
 
+    [DllImport("user32.dll")]
+    public static extern int GetSystemMetrics(int index);
+
     // ---- Display devices ----
 
     public const uint DISPLAY_DEVICE_ACTIVE = 0x00000001;
@@ -208,8 +220,11 @@ public static class Win32
     [DllImport("user32.dll")]
     public static extern bool IsWindowVisible(nint hWnd);
 
+    [DllImport("user32.dll")]
+    public static extern bool IsIconic(nint hWnd);
+
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern nint GetWindowLongPtrW(nint hWnd, int nIndex);
+    public static extern nint GetWindowLongPtrW(nint hWnd, int nIndex);
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern nint SetWindowLongPtrW(nint hWnd, int nIndex, nint dwNewLong);

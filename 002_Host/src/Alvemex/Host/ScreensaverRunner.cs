@@ -19,7 +19,7 @@ namespace Alvemex.Host;
 /// </summary>
 internal static class ScreensaverRunner
 {
-    private const int UOI_NAME = 2;
+    internal const int UOI_NAME = 2;
 
     [DllImport("user32.dll")]
     private static extern nint GetThreadDesktop(uint threadId);
@@ -28,7 +28,7 @@ internal static class ScreensaverRunner
     private static extern uint GetCurrentThreadId();
 
     [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool GetUserObjectInformationW(nint handle, int index, byte[] buffer, int length, out int needed);
+    internal static extern bool GetUserObjectInformationW(nint handle, int index, byte[] buffer, int length, out int needed);
 
     /// <summary>
     /// Opens Alvemex on the Screensaver tab and ends. The Settings button does this rather than

@@ -96,7 +96,7 @@ internal sealed class SystemWatcher
             OnBattery = onBattery,
             PowerSaving = batterySaver || _powerModeSaving,
             Locked = IsLocked(),
-            RemoteSession = GetSystemMetrics(SM_REMOTESESSION) != 0,
+            RemoteSession = Win32.GetSystemMetrics(SM_REMOTESESSION) != 0,
             DisplayOff = _displayOff,
             ManuallyPaused = ManuallyPaused,
             ScreensaverShowing = ScreensaverPid != null,
@@ -117,7 +117,7 @@ internal sealed class SystemWatcher
         var self = Environment.ProcessId;
         var className = new StringBuilder(64);
         var pids = new HashSet<int>();
-        EnumWindows((hwnd, _) =>
+        Win32.EnumWindows((hwnd, _) =>
         {
             // A hidden window never counts, so nothing more is asked of it.
             if (!Win32.IsWindowVisible(hwnd)) return true;
@@ -126,7 +126,7 @@ internal sealed class SystemWatcher
                 && !GetWindowRect(hwnd, out r))
                 return true;
             DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out int cloaked, sizeof(int));
-            long exStyle = GetWindowLongPtrW(hwnd, GWL_EXSTYLE);
+            long exStyle = Win32.GetWindowLongPtrW(hwnd, GWL_EXSTYLE);
             className.Clear();
             GetClassNameW(hwnd, className, className.Capacity);
             GetWindowThreadProcessId(hwnd, out var pid);
@@ -137,7 +137,7 @@ internal sealed class SystemWatcher
                 IsMaximized: IsZoomed(hwnd),
                 IsShell: ShellClasses.Contains(className.ToString()),
                 IsOurs: _ownWindows.Contains(hwnd) || pid == self,
-                IsMinimized: IsIconic(hwnd),
+                IsMinimized: Win32.IsIconic(hwnd),
                 IsCloaked: cloaked != 0,
                 // Overlays that let clicks through (layered and transparent) sit over everything
                 // without hiding it.
@@ -183,7 +183,7 @@ internal sealed class SystemWatcher
         try
         {
             var buffer = new byte[256];
-            if (!GetUserObjectInformationW(desktop, UOI_NAME, buffer, buffer.Length, out var needed)) return false;
+            if (!ScreensaverRunner.GetUserObjectInformationW(desktop, ScreensaverRunner.UOI_NAME, buffer, buffer.Length, out var needed)) return false;
             var name = Encoding.Unicode.GetString(buffer, 0, Math.Max(0, needed - 2));
             return !name.Equals("Default", StringComparison.OrdinalIgnoreCase);
         }
@@ -199,10 +199,8 @@ internal sealed class SystemWatcher
     private const long WS_EX_TRANSPARENT = 0x20, WS_EX_LAYERED = 0x80000;
     private const int QUNS_RUNNING_D3D_FULL_SCREEN = 3;
     private const uint DESKTOP_READOBJECTS = 0x0001;
-    private const int UOI_NAME = 2;
     private const uint EFFECTIVE_POWER_MODE_V2 = 2;
 
-    private delegate bool EnumWindowsProc(nint hwnd, nint data);
     private delegate void PowerModeCallback(int mode, nint context);
 
     [StructLayout(LayoutKind.Sequential)]
@@ -223,9 +221,6 @@ internal sealed class SystemWatcher
     }
 
     [DllImport("user32.dll")]
-    private static extern bool EnumWindows(EnumWindowsProc callback, nint data);
-
-    [DllImport("user32.dll")]
     private static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll")]
@@ -237,9 +232,6 @@ internal sealed class SystemWatcher
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out int value, int size);
 
-    [DllImport("user32.dll")]
-    private static extern long GetWindowLongPtrW(nint hwnd, int index);
-
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     private static extern int GetClassNameW(nint hwnd, StringBuilder name, int capacity);
 
@@ -250,19 +242,10 @@ internal sealed class SystemWatcher
     private static extern bool IsZoomed(nint hwnd);
 
     [DllImport("user32.dll")]
-    private static extern bool IsIconic(nint hwnd);
-
-    [DllImport("user32.dll")]
-    private static extern int GetSystemMetrics(int index);
-
-    [DllImport("user32.dll")]
     private static extern nint OpenInputDesktop(uint flags, bool inherit, uint access);
 
     [DllImport("user32.dll")]
     private static extern bool CloseDesktop(nint desktop);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool GetUserObjectInformationW(nint handle, int index, byte[] buffer, int length, out int needed);
 
     [DllImport("shell32.dll")]
     private static extern int SHQueryUserNotificationState(out int state);
