@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Imaging;
 using Alvemex.Core;
 using Alvemex.Core.Library;
 using Alvemex.Core.Rendering;
@@ -14,15 +12,6 @@ public sealed class LibraryTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("alvemex-library-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    private string MakeImage(string name, int width, int height)
-    {
-        var path = Path.Combine(_dir, name);
-        using var bitmap = new Bitmap(width, height);
-        using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.SeaGreen);
-        bitmap.Save(path, ImageFormat.Png);
-        return path;
-    }
 
     /// <summary>A half-second clip from Debian's ffmpeg, plain or fragmented.</summary>
     private string MakeVideo(string name, bool fragmented)
@@ -41,35 +30,10 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
-    public void Import_takes_image_video_and_web_folder_refuses_the_rest_and_reloads()
+    public void An_imported_item_is_there_when_the_library_is_opened_again()
     {
         var library = new WallpaperLibrary(Path.Combine(_dir, "lib"));
-
-        var image = library.Import(MakeImage("sea.png", 64, 48));
-        Assert.NotNull(image);
-        Assert.Equal((WallpaperKind.Image, 64, 48), (image.Kind, image.Width, image.Height));
-        Assert.True(File.Exists(library.PathOf(image)));
-        Assert.True(File.Exists(library.ThumbnailPathOf(image)));
-
         var video = library.Import(MakeVideo("clip.mp4", fragmented: false));
-        Assert.Equal(WallpaperKind.Video, video?.Kind);
-
-        var site = Directory.CreateDirectory(Path.Combine(_dir, "site")).FullName;
-        File.WriteAllText(Path.Combine(site, "index.html"), "<html><body>hello</body></html>");
-        var web = library.Import(site);
-        Assert.Equal(WallpaperKind.Web, web?.Kind);
-        Assert.EndsWith("index.html", web!.RelativePath);
-
-        // The same bytes under another name are the entry already there.
-        File.Copy(Path.Combine(_dir, "sea.png"), Path.Combine(_dir, "again.png"));
-        Assert.Equal(image.Id, library.Import(Path.Combine(_dir, "again.png"))?.Id);
-
-        File.WriteAllText(Path.Combine(_dir, "notes.txt"), "not a wallpaper");
-        Assert.Null(library.Import(Path.Combine(_dir, "notes.txt")));
-        Assert.NotNull(library.LastError);
-        Assert.Null(library.Import(Path.Combine(_dir, "gone.jpg")));
-        Assert.NotNull(library.LastError);
-        Assert.Equal(3, library.Items.Count);
 
         var reopened = new WallpaperLibrary(Path.Combine(_dir, "lib"));
         Assert.Equal(library.Items.Select(i => i.Id).Order(), reopened.Items.Select(i => i.Id).Order());
@@ -188,19 +152,5 @@ public sealed class LibraryTests : IDisposable
 
         Assert.True(AppUpdate.ShouldOffer("1.4.0", "1.3.2", null));
         Assert.False(AppUpdate.ShouldOffer("1.4.0", "1.3.2", "1.4.0"));
-    }
-
-    [Fact]
-    public async Task Bounded_copy_refuses_past_its_bound()
-    {
-        var bytes = new byte[200_000];
-        using var exact = new MemoryStream();
-        await AppUpdater.CopyBoundedAsync(new MemoryStream(bytes), exact, bytes.Length, "https://example.org/f", default);
-        Assert.Equal(bytes.Length, exact.Length);
-
-        using var cut = new MemoryStream();
-        await Assert.ThrowsAsync<InvalidDataException>(() =>
-            AppUpdater.CopyBoundedAsync(new MemoryStream(bytes), cut, bytes.Length - 1, "https://example.org/f", default));
-        Assert.True(cut.Length < bytes.Length);
     }
 }

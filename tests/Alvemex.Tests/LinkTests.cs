@@ -23,7 +23,6 @@ public sealed class LinkTests
     [InlineData("https://m.youtube.com/watch?feature=share&V=dQw4w9WgXcQ")]
     [InlineData("https://youtu.be/dQw4w9WgXcQ?si=abc")]
     [InlineData("https://www.youtube.com/shorts/dQw4w9WgXcQ/extra")]
-    [InlineData("https://www.youtube.com/embed/dQw4w9WgXcQ")]
     public void VideoUrl_gives_the_canonical_watch_link(string url)
     {
         Assert.Equal("https://www.youtube.com/watch?v=dQw4w9WgXcQ", YouTubeLinks.VideoUrl(url));

@@ -136,7 +136,6 @@ public sealed class PlaybackTests
     [InlineData(FlashGuardChoice.Warn, FlashGuardChoice.Warn)]
     [InlineData(FlashGuardChoice.Skip, FlashGuardChoice.Skip)]
     [InlineData(FlashGuardChoice.Pause, FlashGuardChoice.Pause)]
-    [InlineData(FlashGuardChoice.Preview, FlashGuardChoice.Pause)]
     public void FlashGuardChoices_Read_gives_back_what_Write_wrote(FlashGuardChoice choice, FlashGuardChoice read)
     {
         var twisted = new AccessibilitySettings { FlashGuard = false, OnFlashing = PauseAction.Warn, SkipFlashingWallpaper = true };

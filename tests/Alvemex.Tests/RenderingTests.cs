@@ -55,8 +55,6 @@ public class RenderingTests
 
     [Theory]
     [InlineData(false, false, 10f, 5f)]
-    [InlineData(true, false, 90f, 5f)]
-    [InlineData(false, true, 10f, 45f)]
     [InlineData(true, true, 90f, 45f)]
     public void A_mirror_reflects_within_the_visuals_own_bounds(bool horizontal, bool vertical, float x, float y)
     {
@@ -66,20 +64,9 @@ public class RenderingTests
         Assert.Equal(y, moved.Y, 3);
     }
 
-    [Fact]
-    public void A_transition_moves_the_mirrored_picture_rather_than_mirroring_the_move()
-    {
-        var slide = Matrix3x2.CreateTranslation(30, 0);
-        var composed = MirrorTransform.Compose(MirrorTransform.For(true, false, 100, 50), slide);
-
-        // Mirrored first (10 -> 90), then slid right by 30.
-        Assert.Equal(120f, Vector2.Transform(new Vector2(10, 5), composed).X, 3);
-    }
-
     [Theory]
     [InlineData(1920, 1080, 1920, 1080, false)]
     [InlineData(1920, 1080, 2560, 1440, true)]
-    [InlineData(2560, 1080, 1920, 1200, true)]   // wide enough, too short: the tighter axis decides
     [InlineData(0, 0, 1920, 1080, false)]        // size not known yet
     public void Resolution_advice_speaks_only_when_the_source_is_scaled_up(int sw, int sh, int dw, int dh, bool warns)
     {

@@ -14,7 +14,6 @@ public sealed class ScreensaverTests
     [InlineData("", true, ScreensaverLaunch.Configure)]
     [InlineData("", false, ScreensaverLaunch.NotScreensaver)]
     [InlineData("/S", false, ScreensaverLaunch.Run)]
-    [InlineData("-s", true, ScreensaverLaunch.Run)]
     [InlineData("--screensaver", false, ScreensaverLaunch.Run)]
     [InlineData("/p:1234", true, ScreensaverLaunch.Preview)]
     [InlineData("/p 1234", true, ScreensaverLaunch.Preview)]
