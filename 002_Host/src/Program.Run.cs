@@ -254,7 +254,7 @@ static partial class Program
     /// </summary>
     static LibraryItem? StartPlaylist(LiveState state)
     {
-        if (state.StartOf(state.playlist!, state.access) is not { } started)
+        if (state.StartOf(state.playlist!, state.access) is not { CurrentId: not null } started)
         {
             Log($"WARNING: playlist {state.playlist!.Name} has no playable items");
             state.playlist = null;

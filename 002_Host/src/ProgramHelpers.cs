@@ -794,7 +794,7 @@ partial class Program {
                     Playlist? chosen = settings.Playlists.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
                     if (chosen == null) return IpcResponse.Failure("no playlist '" + name + "'");
                     // Without a playable item the current playlist is left unchanged.
-                    if (StartOf(chosen, loaded.Accessibility) is not { } state) return IpcResponse.Failure("playlist has no playable items");
+                    if (StartOf(chosen, loaded.Accessibility) is not { CurrentId: not null } state) return IpcResponse.Failure("playlist has no playable items");
                     playlist = chosen;
                     playlistState = state;
                     LibraryItem? first = library.Find(state.CurrentId);
