@@ -36,7 +36,7 @@ public static class Win32
     private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
 
     [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW", SetLastError = true)]
-    private static extern bool SystemParametersInfoW(uint action, uint param, ref int pv, uint flags);
+    public static extern bool SystemParametersInfoW(uint action, uint param, ref int pv, uint flags);
 
     /// <summary>
     /// Whether "Show animations in Windows" is on. False means the user asked for reduced
@@ -219,6 +219,9 @@ public static class Win32
 
     [DllImport("user32.dll")]
     public static extern bool IsWindowVisible(nint hWnd);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    public static extern int GetClassNameW(nint hwnd, System.Text.StringBuilder name, int max);
 
     [DllImport("user32.dll")]
     public static extern bool IsIconic(nint hWnd);

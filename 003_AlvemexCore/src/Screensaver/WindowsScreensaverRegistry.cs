@@ -1,3 +1,4 @@
+using Alvemex.Core.Interop;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 
@@ -17,10 +18,6 @@ public sealed class ScreensaverNotAppliedException(string message) : Exception(m
 public sealed class WindowsScreensaverRegistry : IScreensaverRegistry
 {
     private const string Key = @"Control Panel\Desktop";
-
-    [DllImport("user32.dll", EntryPoint = "SystemParametersInfoW", SetLastError = true)]
-    private static extern bool SystemParametersInfoW(uint action, uint param,
-        ref int pv, uint flags);
 
     [DllImport("user32.dll", EntryPoint = "SendNotifyMessageW", SetLastError = true)]
     private static extern bool SendNotifyMessageW(nint hwnd, uint msg,
@@ -83,7 +80,7 @@ public sealed class WindowsScreensaverRegistry : IScreensaverRegistry
             // These actions take their value in the param argument; the pointer only fills the
             // signature.
             int ignored = (int)value;
-            if (SystemParametersInfoW(action, value, ref ignored, SPIF_UPDATEINIFILE))
+            if (Win32.SystemParametersInfoW(action, value, ref ignored, SPIF_UPDATEINIFILE))
                 return;
 
             var error = Marshal.GetLastWin32Error();

@@ -128,7 +128,7 @@ internal sealed class SystemWatcher
             DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out int cloaked, sizeof(int));
             long exStyle = Win32.GetWindowLongPtrW(hwnd, GWL_EXSTYLE);
             className.Clear();
-            GetClassNameW(hwnd, className, className.Capacity);
+            Win32.GetClassNameW(hwnd, className, className.Capacity);
             GetWindowThreadProcessId(hwnd, out var pid);
             pids.Add(pid);
             found.Add(new WindowSnapshot(
@@ -231,9 +231,6 @@ internal sealed class SystemWatcher
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmGetWindowAttribute(nint hwnd, int attribute, out int value, int size);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int GetClassNameW(nint hwnd, StringBuilder name, int capacity);
 
     [DllImport("user32.dll")]
     private static extern uint GetWindowThreadProcessId(nint hwnd, out int processId);
