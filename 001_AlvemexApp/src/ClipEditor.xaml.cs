@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -755,10 +756,10 @@ public partial class ClipEditor : Window
         // until Save.
         var c = CurrentCrop;
         var args = HostLink.Args(
-            ("cropX", c.X.ToString("R")), ("cropY", c.Y.ToString("R")),
-            ("cropW", c.Width.ToString("R")), ("cropH", c.Height.ToString("R")),
-            ("trimStart", _trimStart.ToString("R")),
-            ("trimEnd", double.IsInfinity(_trimEnd) ? "" : _trimEnd.ToString("R")));
+            ("cropX", c.X.ToString("R", CultureInfo.InvariantCulture)), ("cropY", c.Y.ToString("R", CultureInfo.InvariantCulture)),
+            ("cropW", c.Width.ToString("R", CultureInfo.InvariantCulture)), ("cropH", c.Height.ToString("R", CultureInfo.InvariantCulture)),
+            ("trimStart", _trimStart.ToString("R", CultureInfo.InvariantCulture)),
+            ("trimEnd", double.IsInfinity(_trimEnd) ? "" : _trimEnd.ToString("R", CultureInfo.InvariantCulture)));
         await HostLink.SendAsync("edit", args);
         // The banner is refreshed after each push, because the host's status reflects the edited
         // clip.

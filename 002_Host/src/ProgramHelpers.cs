@@ -601,14 +601,14 @@ partial class Program {
                     CropRect? crop = null;
                     // All four crop values must parse; any missing one leaves crop null and no
                     // crop is applied.
-                    if (double.TryParse(request.Arg("cropX", ""), out double cx) &&
-                        double.TryParse(request.Arg("cropY", ""), out double cy) &&
-                        double.TryParse(request.Arg("cropW", ""), out double cw) &&
-                        double.TryParse(request.Arg("cropH", ""), out double ch))
+                    if (double.TryParse(request.Arg("cropX", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double cx) &&
+                        double.TryParse(request.Arg("cropY", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double cy) &&
+                        double.TryParse(request.Arg("cropW", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double cw) &&
+                        double.TryParse(request.Arg("cropH", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double ch))
                         crop = new CropRect((float)cx, (float)cy, (float)cw, (float)ch).Sanitised();
 
-                    double start = double.TryParse(request.Arg("trimStart", ""), out double ts) ? ts : 0;
-                    double end = double.TryParse(request.Arg("trimEnd", ""), out double te)
+                    double start = double.TryParse(request.Arg("trimStart", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double ts) ? ts : 0;
+                    double end = double.TryParse(request.Arg("trimEnd", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out double te)
                         ? te : double.PositiveInfinity;
 
                     string? h = OptionalArg(request, "mirrorH");
@@ -713,7 +713,8 @@ partial class Program {
                             Threshold = session.Enhance.Threshold
                         }.Sanitised()
                     };
-                    Settings.TrySave(settings, settingsPath);
+                    string? error = Settings.TrySave(settings, settingsPath);
+                    if (error != null) return IpcResponse.Failure("enhance applied but not saved: " + error);
                     return IpcResponse.Success("enhance " + session.Enhance.Describe(), null);
                 }
 
