@@ -61,6 +61,28 @@ public sealed class LibraryTests : IDisposable
     }
 
     [Fact]
+    public void A_folder_with_an_index_is_judged_by_its_entry_and_not_by_its_own_name()
+    {
+        Assert.Equal(ImportVerdict.Imported, LibraryRules.DecideImport(true, true, true, Path.Combine(_dir, "aurora")).Verdict);
+        Assert.Equal(ImportVerdict.Rejected, LibraryRules.DecideImport(true, false, false, Path.Combine(_dir, "notes.txt")).Verdict);
+    }
+
+    [Fact]
+    public async Task A_reversed_copy_that_cannot_be_made_is_a_failed_result_and_not_a_throw()
+    {
+        var clip = Path.Combine(_dir, "clip.mp4");
+        File.WriteAllText(clip, "frames");
+
+        var noTool = await PingPongBuilder.BuildAsync(clip, "ab", 0, double.PositiveInfinity, 2, 64, 36, 10,
+            Path.Combine(_dir, "cache"), ffmpegPath: Path.Combine(_dir, "no-ffmpeg"));
+        var cancelled = await PingPongBuilder.BuildAsync(clip, "ab", 0, double.PositiveInfinity, 2, 64, 36, 10,
+            Path.Combine(_dir, "cache"), ct: new CancellationToken(true), ffmpegPath: "ffmpeg");
+
+        Assert.False(noTool.Ok);
+        Assert.Equal((false, "The reversed copy was cancelled."), (cancelled.Ok, cancelled.Problem));
+    }
+
+    [Fact]
     public void Fragmented_mp4_is_told_from_a_plain_one_by_its_boxes()
     {
         Assert.False(VideoRepackager.IsFragmented(MakeVideo("plain.mp4", fragmented: false)));

@@ -135,7 +135,7 @@ public static class LibraryRules {
             return new ImportOutcome(ImportVerdict.Rejected, "file not found");
         }
 
-        if (KindOf(file) == WallpaperKind.None) {
+        if (!isFolder && KindOf(file) == WallpaperKind.None) {
             string extension = FileExtension(LastComponent(file));
             string shown = extension.Length == 0 ? "" : "." + extension;
             return new ImportOutcome(

@@ -31,40 +31,40 @@ public static class PingPongBuilder
         if (ffmpeg is null) return PingPongResult.Failed("ffmpeg is not installed beside Alvemex, so the reversed copy cannot be built.");
         if (!File.Exists(sourcePath)) return PingPongResult.Failed("That clip is no longer on disk.");
 
-        var source = new FileInfo(sourcePath);
-        // The probe's findings are read from stderr, not the exit code, so a probe that fails
-        // still yields whatever it printed, possibly nothing.
-        var probe = await RunAsync(ffmpeg, PingPong.ProbeArguments(sourcePath), null, ct);
-        var detail = PingPong.ParseProbe(probe.Error);
-        // What the file itself reports wins; the caller's figures are only used where the probe has nothing to say.
-        if (detail.Seconds is { } d) durationSeconds = d;
-        if (detail.Fps is { } f) fps = f;
-        if (detail.Width is { } w) width = w;
-        if (detail.Height is { } h) height = h;
-
-        // A whole-source forward leg ignores trimStart and uses the probed duration as the length.
-        var forwardIsWhole = PingPong.ForwardIsWholeSource(trimStart, trimEnd, durationSeconds);
-        var start = forwardIsWhole ? 0 : Math.Clamp(trimStart, 0, durationSeconds);
-        // An infinite trimEnd means "to the end"; otherwise end is held between start and the
-        // duration, so a reversed trim gives length zero and the plan decides.
-        var end = double.IsInfinity(trimEnd) ? durationSeconds : Math.Clamp(trimEnd, start, durationSeconds);
-        var length = forwardIsWhole ? durationSeconds : end - start;
-        // When the free space cannot be read this is long.MaxValue, so the disk check never blocks
-        // a build.
-        var free = FreeBytesOn(cacheRoot);
-        var plan = PingPong.Assess(length, width, height, fps, memoryBudgetBytes, free, source.Length, start);
-        if (!plan.Allowed) return PingPongResult.Failed(plan.Reason);
-
-        // The cache key uses the caller's trim values, not the clamped ones, so FindUsable must be
-        // given the same figures to hit.
-        var output = PingPong.CachePath(cacheRoot, sourceSha256, trimStart, trimEnd);
-        Directory.CreateDirectory(Path.GetDirectoryName(output)!);
         // Work files live in the system temp, never the cache: a cancelled build must leave nothing that looks like a copy.
         var work = Path.Combine(Path.GetTempPath(), "alvemex-pingpong-" + Guid.NewGuid().ToString("N")[..12]);
-        Directory.CreateDirectory(work);
-
         try
         {
+            var source = new FileInfo(sourcePath);
+            // The probe's findings are read from stderr, not the exit code, so a probe that fails
+            // still yields whatever it printed, possibly nothing.
+            var probe = await RunAsync(ffmpeg, PingPong.ProbeArguments(sourcePath), null, ct);
+            var detail = PingPong.ParseProbe(probe.Error);
+            // What the file itself reports wins; the caller's figures are only used where the probe has nothing to say.
+            if (detail.Seconds is { } d) durationSeconds = d;
+            if (detail.Fps is { } f) fps = f;
+            if (detail.Width is { } w) width = w;
+            if (detail.Height is { } h) height = h;
+
+            // A whole-source forward leg ignores trimStart and uses the probed duration as the length.
+            var forwardIsWhole = PingPong.ForwardIsWholeSource(trimStart, trimEnd, durationSeconds);
+            var start = forwardIsWhole ? 0 : Math.Clamp(trimStart, 0, durationSeconds);
+            // An infinite trimEnd means "to the end"; otherwise end is held between start and the
+            // duration, so a reversed trim gives length zero and the plan decides.
+            var end = double.IsInfinity(trimEnd) ? durationSeconds : Math.Clamp(trimEnd, start, durationSeconds);
+            var length = forwardIsWhole ? durationSeconds : end - start;
+            // When the free space cannot be read this is long.MaxValue, so the disk check never blocks
+            // a build.
+            var free = FreeBytesOn(cacheRoot);
+            var plan = PingPong.Assess(length, width, height, fps, memoryBudgetBytes, free, source.Length, start);
+            if (!plan.Allowed) return PingPongResult.Failed(plan.Reason);
+
+            // The cache key uses the caller's trim values, not the clamped ones, so FindUsable must be
+            // given the same figures to hit.
+            var output = PingPong.CachePath(cacheRoot, sourceSha256, trimStart, trimEnd);
+            Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+            Directory.CreateDirectory(work);
+
             // Source bits per second plus 10%, held between 400 kbit/s and 40 Mbit/s. A 50 MB clip
             // lasting 20 s gives 50,000,000 × 8 / 20 × 1.1 = 22 Mbit/s.
             var bitrate = (int)Math.Clamp(source.Length * 8d / Math.Max(1, durationSeconds) * 1.1, 400_000, 40_000_000);
