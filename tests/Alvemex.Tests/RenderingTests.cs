@@ -26,6 +26,17 @@ public class RenderingTests
     }
 
     [Fact]
+    public void An_animated_png_declares_its_frames_and_a_chunk_longer_than_any_file_declares_none()
+    {
+        byte[] signature = [137, 80, 78, 71, 13, 10, 26, 10];
+        byte[] acTL = [0, 0, 0, 8, .."acTL"u8, 0, 0, 0, 24, 0, 0, 0, 0, 0, 0, 0, 0];
+        byte[] huge = [0x7F, 0xFF, 0xFF, 0xF0, .."tEXt"u8, 0, 0, 0, 0];
+
+        Assert.Equal(24, AnimatedPng.DeclaredFrames([.. signature, .. acTL]));
+        Assert.Equal(0, AnimatedPng.DeclaredFrames([.. signature, .. huge, .. acTL]));
+    }
+
+    [Fact]
     public void Paused_monitors_and_monitors_without_a_decoder_are_not_planned()
     {
         // Monitor 1 holds no decoder; monitor 2 shows clip B but is paused, so B gets no job.

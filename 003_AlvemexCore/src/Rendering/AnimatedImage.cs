@@ -54,9 +54,9 @@ public static class AnimatedPng
                 return frames is <= 1 or >= int.MaxValue ? 0 : (int)frames;
             }
 
-            // Chunk length is bounded so that length + 12 still fits in an int: without that
+            // Chunk length is bounded so that i + length + 12 still fits in an int: without that
             // check an adversarial 0xFFFFFFFF length would turn negative and walk backwards.
-            if (length > (uint)int.MaxValue - 12) return 0;
+            if (length > (uint)(int.MaxValue - 12 - i)) return 0;
             // Example: a 13-byte IHDR moves i by 25, from 8 to 33.
             i += (int)length + 12; // length + type + data + CRC
         }

@@ -111,6 +111,8 @@ public sealed class DcompSurface : IDisposable
             _root = _gd.Composition.CreateVisual();
             _visual = _gd.Composition.CreateVisual();
             _visual.SetContent(_swapChain);
+            // Flags set before initialisation reach the primary as they reach overlays and incoming.
+            ApplyMirror(_visual);
             // QueryInterfaceOrNull: a failed QI leaves the opacity handle null rather than throwing.
             _visual3 = _visual.QueryInterfaceOrNull<IDCompositionVisual3>();
             _root.AddVisual(_visual, false, null);
