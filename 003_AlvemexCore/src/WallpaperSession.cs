@@ -276,6 +276,8 @@ public sealed class WallpaperSession : IDisposable
     public bool ShowSolidColour(byte r, byte g, byte b, string? monitorStableId = null)
     {
         var content = WallpaperContent.Solid(r, g, b);
+        // An unknown monitor leaves the recorded arrangement untouched, as ShowImage does.
+        if (monitorStableId is not null && Targets(monitorStableId).Count == 0) return false;
         // Content is recorded before decoders are released and the colour drawn, so the mirror and
         // content are in place for the presents below.
         Adopt(content, monitorStableId);
@@ -995,7 +997,15 @@ public sealed class WallpaperSession : IDisposable
         // Only a still image is redrawn; video and animation pick up the enhance on their next
         // frame.
         if(content.Kind!=WallpaperKind.Image||content.Path is null)return true;
-        return ShowImage(content.Path,content.Fit,null,content.MirrorHorizontal,content.MirrorVertical,content.EnhanceOverride);
+        if(!HasPerScreenWallpapers)return ShowImage(content.Path,content.Fit,null,content.MirrorHorizontal,content.MirrorVertical,content.EnhanceOverride);
+        // Only the screens showing the shared image are redrawn; those with their own wallpaper
+        // keep it, and the arrangement is put back as it was.
+        var arrangement=_content;
+        bool allOk=true;
+        foreach(var (stableId,shown) in arrangement.Bind(Monitors))
+            if(shown.Equals(content))allOk&=ShowImage(content.Path,content.Fit,stableId,content.MirrorHorizontal,content.MirrorVertical,content.EnhanceOverride);
+        _content=arrangement;
+        return allOk;
     }
 
     /// <summary>
@@ -1041,11 +1051,12 @@ public sealed class WallpaperSession : IDisposable
                 : _content.With(s.Monitor.StableId, content);
         }
 
-        // Silence is worked out once from the given values and applied to every live video and
-        // web, not only the targets.
+        // Silence is worked out once from the given values. A named screen changes only its own
+        // video; pages are whole-desktop, so only a change for every screen reaches them.
         bool silent = Sound.IsSilent(muted, _policyMuted, v);
-        foreach (var src in LiveVideos) { src.Video.SetVolume(v); src.Video.SetMuted(silent); }
-        foreach (var web in _webs) { web.SetVolume(v); web.SetMuted(silent); }
+        var videos = monitorStableId is null ? LiveVideos : targets.Select(s => s.Player.Video).OfType<VideoSource>();
+        foreach (var src in videos) { src.Video.SetVolume(v); src.Video.SetMuted(silent); }
+        if (monitorStableId is null) foreach (var web in _webs) { web.SetVolume(v); web.SetMuted(silent); }
         return true;
     }
 
@@ -1587,7 +1598,7 @@ public sealed class WallpaperSession : IDisposable
             bool ok;
             try
             {
-                ok = await RestoreUnderPolicyAsync(target, log, crossFade: true);
+                ok = await RestoreUnderPolicyAsync(target, log, crossFade: true, monitorStableId);
             }
             finally
             {
@@ -1634,7 +1645,7 @@ public sealed class WallpaperSession : IDisposable
         return task.Status == TaskStatus.RanToCompletion && task.Result;
     }
 
-    private async Task<bool> RestoreUnderPolicyAsync(SessionContent content, Action<string>? log, bool crossFade)
+    private async Task<bool> RestoreUnderPolicyAsync(SessionContent content, Action<string>? log, bool crossFade, string? monitorStableId = null)
     {
         // Policy state is captured and then lifted to Running for the length of the restore,
         // because the Show* calls and StartVideo only start decoders playing in Running mode. Both
@@ -1645,7 +1656,7 @@ public sealed class WallpaperSession : IDisposable
         _stoppedByPolicy = false;
         _decoderMode = PlaybackMode.Running;
 
-        bool contentOk = await RestoreContentAsync(content, log, crossFade);
+        bool contentOk = await RestoreContentAsync(content, log, crossFade, monitorStableId);
 
         if (contentOk && mode != PlaybackMode.Running)
         {
@@ -1705,8 +1716,15 @@ public sealed class WallpaperSession : IDisposable
         return task.Status == TaskStatus.RanToCompletion && task.Result;
     }
 
-    private async Task<bool> RestoreContentAsync(SessionContent content, Action<string>? log, bool crossFade)
+    private async Task<bool> RestoreContentAsync(SessionContent content, Action<string>? log, bool crossFade, string? monitorStableId = null)
     {
+        // A switch of one screen restores that screen alone, fading over what it had.
+        if (monitorStableId is not null)
+        {
+            bool oneOk = await RestoreOneAsync(content.ByMonitor![monitorStableId], monitorStableId, log, crossFade);
+            ForgetFlashesOffScreen();
+            return oneOk;
+        }
         bool allOk = await RestoreOneAsync(content.Shared, null, log, crossFade);
         var bound = content.Bind(Monitors);
         foreach (var s in _surfaces)

@@ -90,6 +90,8 @@ public static class DesktopAttach
         }
 
         _ = Win32.SetParent(hwnd, nint.Zero);
+        // Back to the popup style Attach took away, so the window is top-level again.
+        Win32.SetWindowLongPtrW(hwnd, Win32.GWL_STYLE, (nint)((Win32.GetStyle(hwnd) & ~Win32.WS_CHILD) | Win32.WS_POPUP));
     }
 
     /// <summary>

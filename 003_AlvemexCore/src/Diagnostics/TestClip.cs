@@ -329,9 +329,10 @@ public static class TestClip
     {
         int yBytes = Width * Height;
 
-        // Frames per strobe half-period, never below one.
-        int slot = Math.Max(1, Fps / (2 * StrobeFlashesPerSecond));
-        byte y = (index / slot) % 2 == 0 ? (byte)16 : (byte)235;
+        // The half-period this frame falls in, counted without rounding the half-period (1.5
+        // frames at 30 fps) to whole frames, so the strobe keeps its rate.
+        int halfPeriod = index * 2 * StrobeFlashesPerSecond / Fps;
+        byte y = halfPeriod % 2 == 0 ? (byte)16 : (byte)235;
         Array.Fill(nv12, y, 0, yBytes);
         // Neutral chroma, 128, makes the two frames pure black and white.
         Array.Fill(nv12, (byte)128, yBytes, yBytes / 2);

@@ -27,8 +27,9 @@ public sealed class LenientEnumConverter<T> : JsonConverter<T> where T : struct,
         }
 
         // Null, numbers and unknown names all give the fallback. A numeric string that TryParse
-        // accepts is still taken as a value.
-        if (reader.TokenType != JsonTokenType.String || !Enum.TryParse<T>(reader.GetString(), true, out var value))
+        // accepts is still taken as a value when it is a defined member.
+        if (reader.TokenType != JsonTokenType.String || !Enum.TryParse<T>(reader.GetString(), true, out var value)
+            || !Enum.IsDefined(value))
         {
             return _fallback;
         }

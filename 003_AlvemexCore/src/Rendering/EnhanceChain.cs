@@ -145,15 +145,15 @@ public sealed class EnhanceChain : global::System.IDisposable
                         _lanczosUsable = false;
                         _lanczos?.Dispose();
                         _lanczos = null;
-                        // When the settings do not stick, this draw goes on with the unscaled
-                        // image, and later draws use the built-in Scale because _lanczosUsable is
+                        // When the settings do not stick, this draw falls through to the
+                        // built-in Scale below, and later draws use it because _lanczosUsable is
                         // false.
                         lanczos = null;
                     }
                     else
                         current = lanczos.Output;
                 }
-                else
+                if (lanczos is null)
                 {
                     _scale ??= new Scale(_d2d);
                     _scale.SetInput(0, current, true);

@@ -33,8 +33,9 @@ public sealed class VideoWallpaper : IDisposable
     public bool IsReady { get; private set; }           // loadeddata / canplay seen
     public bool FirstFrameSeen { get; private set; }
 
-    /// <summary>The engine's events in the order they arrived, capped at 60.</summary>
-    public IReadOnlyList<string> EventLog => _events;
+    /// <summary>The engine's events in the order they arrived, capped at 60: a copy taken under
+    /// the lock, since MF's thread may still be adding.</summary>
+    public IReadOnlyList<string> EventLog { get { lock (_events) return _events.ToArray(); } }
 
     public int ReadyState
     {
