@@ -80,15 +80,15 @@ public sealed class LibraryCard : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Null parts are dropped. Width 1920, Height 1080, Source "local" and no author gives
-    /// "1920x1080 · Local". A zero width drops the size.
+    /// Null and empty parts are dropped. Width 1920, Height 1080, Source "local" and no author
+    /// gives "1920x1080 · Local". A zero width drops the size, and a blank source its name.
     /// </summary>
     public string Subtitle => string.Join(" · ", new[]
     {
         Item.Width > 0 ? $"{Item.Width}x{Item.Height}" : null,
         ProviderName(Item.Source),
         Item.Author is null ? null : "by " + Item.Author,
-   }.Where(s => s is not null));
+   }.Where(s => !string.IsNullOrEmpty(s)));
 
     /// <summary>
     /// Size is in units of 1,048,576 bytes: 5,242,880 bytes shows "5.0 MB". The licence line

@@ -460,9 +460,11 @@ public partial class ClipEditor : Window
         if (dy < 0) top += dv;
         else if (dy > 0) bottom += dv;
 
-        // Keep at least 2 % in each direction so the rectangle never collapses.
-        left = Math.Clamp(left, 0, right - 0.02);
-        top = Math.Clamp(top, 0, bottom - 0.02);
+        // Keep at least 2 % in each direction so the rectangle never collapses. Math.Max keeps the
+        // upper bound at 0 or more when a right or bottom edge is dragged past the frame's left or
+        // top; Math.Clamp throws when max < min.
+        left = Math.Clamp(left, 0, Math.Max(0, right - 0.02));
+        top = Math.Clamp(top, 0, Math.Max(0, bottom - 0.02));
         right = Math.Clamp(right, left + 0.02, 1);
         bottom = Math.Clamp(bottom, top + 0.02, 1);
 
@@ -715,9 +717,10 @@ public partial class ClipEditor : Window
         if (!_loaded) return;
 
         // SeekTo returns a target only when the position has left the range. Otherwise the preview
-        // keeps playing where it is.
+        // keeps playing where it is. Only a playing preview is sent back: a paused play-head stays
+        // where Home, End or a scrub put it, even outside the range.
         var range = new TrimRange(_trimStart, _trimEnd);
-        if (range.SeekTo(Preview.Position.TotalSeconds, _duration) is { } to)
+        if (_playing && range.SeekTo(Preview.Position.TotalSeconds, _duration) is { } to)
             Preview.Position = TimeSpan.FromSeconds(to);
 
         UpdateTimeText();
@@ -733,6 +736,8 @@ public partial class ClipEditor : Window
     {
         // Negative and NaN positions, for example before media opens, show as zero.
         if (seconds < 0 || double.IsNaN(seconds)) return "0:00.0";
+        // Rounded to the tenth shown first, so 119.97 s shows as "2:00.0" rather than "1:60.0".
+        seconds = Math.Round(seconds, 1, MidpointRounding.AwayFromZero);
         // m:ss.s
         int minutes = (int)(seconds / 60);
         // For example, 75.3 s shows as "1:15.3".

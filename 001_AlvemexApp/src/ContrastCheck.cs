@@ -124,6 +124,14 @@ public static class ContrastCheck
                 return null; // something between this and the window already filled it
             }
 
+            // A border or panel that paints a gradient or picture as its own background lies under
+            // everything inside it. Artwork checks the element itself first, so it names that one.
+            if (node is Panel { Background: not (null or SolidColorBrush) }
+                or Border { Background: not (null or SolidColorBrush) })
+            {
+                return Artwork(node);
+            }
+
             if (VisualTreeHelper.GetParent(node) is not { } parent)
             {
                 return null;
@@ -420,19 +428,23 @@ public static class ContrastCheck
 
     /// <summary>
     /// Source-over compositing, which is what the GPU does with an alpha-blended
-    /// Border. The result is opaque.
+    /// Border. The result is opaque when the under colour is.
     /// </summary>
     private static Color Flatten(Color over, Color under)
     {
         var a = over.A / 255.0;
-        // Each channel is o·a + u·(1−a). White at A 128 over black gives a ≈ 0.502 and a channel
-        // of 128. The under colour's own alpha is not used, and the result is always opaque.
-        static byte Channel(double o, double u, double am) => (byte)Math.Round(o * am + u * (1 - am));
+        // The under colour shows through by its own alpha, in the share the over colour leaves.
+        var ua = under.A / 255.0 * (1 - a);
+        // Each channel is (o·a + u·ua) / (a + ua), and the alpha is a + ua. White at A 128 over
+        // opaque black gives a ≈ 0.502, ua ≈ 0.498 and a channel of 128, opaque. Over a
+        // translucent colour the result stays translucent, so the layers below still count.
+        static byte Channel(double o, double u, double am, double um)
+            => (byte)Math.Round((o * am + u * um) / (am + um));
         return Color.FromArgb(
-            255,
-            Channel(over.R, under.R, a),
-            Channel(over.G, under.G, a),
-            Channel(over.B, under.B, a));
+            (byte)Math.Round((a + ua) * 255),
+            Channel(over.R, under.R, a, ua),
+            Channel(over.G, under.G, a, ua),
+            Channel(over.B, under.B, a, ua));
     }
 
     /// <summary>WCAG large text: 24 px, or 18.66 px (14 pt) where it is bold.</summary>

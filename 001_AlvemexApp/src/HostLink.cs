@@ -66,7 +66,8 @@ public static class HostLink
                     start.ArgumentList.Add("--library-root");
                     start.ArgumentList.Add(LibraryRoot);
                 }
-                Process.Start(start);
+                // Only the handle is released; the host keeps running.
+                Process.Start(start)?.Dispose();
             }
             catch (Exception ex)
             {

@@ -437,10 +437,11 @@ public partial class MainWindow
         // a time can update the panel.
         _upscaleCancel?.Cancel();
         _upscaleCancel = new CancellationTokenSource();
+        var cancel = _upscaleCancel;
         DetailUpscaleProgress.Visibility = Visibility.Visible;
         DetailUpscaleCancel.Visibility = Visibility.Visible;
         DetailUpscaleProgress.Value = 0;
-        // The switch is locked during the build. The finally block always unlocks it.
+        // The switch is locked during the build. The finally block of the newest build unlocks it.
         DetailUpscale.IsEnabled = false;
         DetailUpscaleNote.Text = "Building a larger copy: " + Upscale.Estimate(item.Width, item.Height, scale, 1_200_000);
 
@@ -471,7 +472,8 @@ public partial class MainWindow
                 DetailUpscaleNote.Text = "The larger copy could not be saved.";
                 return;
             }
-            _detailLibraryItem = done;
+            // The open card is only replaced when it is still this one, not a card opened since.
+            if (_detailLibraryItem?.Id == item.Id) _detailLibraryItem = done;
             // The cache is trimmed only after a successful save, and the new output is passed in
             // so it is not the file removed.
             Upscaler.TrimCache(UpscaleCacheRoot, UpscaleCacheBudgetBytes, result.OutputPath);
@@ -485,14 +487,22 @@ public partial class MainWindow
         }
         finally
         {
-            // The source is disposed and cleared on every path, so a late Cancel click finds null
-            // and does nothing.
-            _upscaleCancel?.Dispose();
-            _upscaleCancel = null;
-            DetailUpscale.IsEnabled = true;
-            DetailUpscaleProgress.Visibility = Visibility.Collapsed;
-            DetailUpscaleCancel.Visibility = Visibility.Collapsed;
-            if (_detailLibraryItem is { } current) SyncUpscale(current);
+            // Each build disposes its own source on every path. Only the build whose source is still
+            // the current one clears it, so a late Cancel click finds null and does nothing, and puts
+            // the panel back; a build started since owns both until it ends.
+            cancel.Dispose();
+            if (_upscaleCancel == cancel)
+            {
+                _upscaleCancel = null;
+                DetailUpscale.IsEnabled = true;
+                DetailUpscaleProgress.Visibility = Visibility.Collapsed;
+                DetailUpscaleCancel.Visibility = Visibility.Collapsed;
+                // SyncUpscale writes the card's usual note; on this build's own card the note it
+                // left (why it failed, that it was cancelled, or what it built) is kept.
+                var note = DetailUpscaleNote.Text;
+                if (_detailLibraryItem is { } current) SyncUpscale(current);
+                if (_detailLibraryItem?.Id == item.Id) DetailUpscaleNote.Text = note;
+            }
         }
     }
 

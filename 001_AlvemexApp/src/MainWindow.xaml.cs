@@ -356,7 +356,8 @@ public partial class MainWindow : Window
                 UseShellExecute = false,
                 WorkingDirectory = AppContext.BaseDirectory,
             };
-            Process.Start(start);
+            // Only the handle is released; the preview keeps running.
+            Process.Start(start)?.Dispose();
             Status("Previewing the screensaver. Press any key to end it.");
         }
         catch (Exception error)

@@ -98,8 +98,13 @@ public partial class YouTubeBrowser : IDisposable
             DiagnosticLog.Error("the built-in browser would not start", error);
             BrowserStatus.Text = "The browser would not start: " + error.Message;
             OpenBrowserButton.IsEnabled = true;
-            // Release returns at once here because _view was never set, so the half-built view
-            // stays in BrowserHost.
+            // Release returns at once when _view was never set, so the half-built view is taken out
+            // of BrowserHost and disposed here first; the message above stays in view.
+            if (_view is null && BrowserHost.Child is IDisposable halfBuilt)
+            {
+                BrowserHost.Child = null;
+                halfBuilt.Dispose();
+            }
             Release();
         }
         finally
