@@ -108,8 +108,6 @@ public partial class MainWindow
         ShowVirtualDesktops();
 
         ShowChecked(StartWithWindows, AutoStart.IsEnabled());
-        // Taken off first, so loading the page again does not subscribe the handler a second time.
-        Browser.UseVideoRequested -= Browser_UseVideoRequested;
         Browser.UseVideoRequested += Browser_UseVideoRequested;
         ThemeModeCombo.SelectedIndex = settings.Appearance.Theme switch
         {
