@@ -997,9 +997,9 @@ public sealed class WallpaperSession : IDisposable
         // Only a still image is redrawn; video and animation pick up the enhance on their next
         // frame.
         if(content.Kind!=WallpaperKind.Image||content.Path is null)return true;
-        if(!HasPerScreenWallpapers)return ShowImage(content.Path,content.Fit,null,content.MirrorHorizontal,content.MirrorVertical,content.EnhanceOverride);
+        if(_content.ByMonitor is null)return ShowImage(content.Path,content.Fit,null,content.MirrorHorizontal,content.MirrorVertical,content.EnhanceOverride);
         // Only the screens showing the shared image are redrawn; those with their own wallpaper
-        // keep it, and the arrangement is put back as it was.
+        // keep it, and the arrangement, with the entries of screens not plugged in, is put back.
         var arrangement=_content;
         bool allOk=true;
         foreach(var (stableId,shown) in arrangement.Bind(Monitors))
