@@ -82,9 +82,9 @@ public static class TestClip
             File.Delete(path);
         }
 
-        Vortice.MediaFoundation.MediaFactory.MFStartup(true).CheckError();
+        MFStartup(true).CheckError();
 
-        using IMFMediaType output = Vortice.MediaFoundation.MediaFactory.MFCreateMediaType();
+        using IMFMediaType output = MFCreateMediaType();
         output.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
         output.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
         output.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)BitrateBitsPerSecond);
@@ -95,7 +95,7 @@ public static class TestClip
         output.Set(MediaTypeAttributeKeys.FrameRate, Pack(Fps, 1));
         output.Set(MediaTypeAttributeKeys.PixelAspectRatio, Pack(1, 1));
 
-        using IMFMediaType input = Vortice.MediaFoundation.MediaFactory.MFCreateMediaType();
+        using IMFMediaType input = MFCreateMediaType();
         input.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
         input.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.NV12);
         input.Set(MediaTypeAttributeKeys.InterlaceMode, InterlaceProgressive);
@@ -103,12 +103,12 @@ public static class TestClip
         input.Set(MediaTypeAttributeKeys.FrameRate, Pack(Fps, 1));
         input.Set(MediaTypeAttributeKeys.PixelAspectRatio, Pack(1, 1));
 
-        using IMFAttributes attrs = Vortice.MediaFoundation.MediaFactory.MFCreateAttributes(2);
+        using IMFAttributes attrs = MFCreateAttributes(2);
 
         // Allow a hardware encoder when the machine has one.
         attrs.Set(SinkWriterAttributeKeys.ReadwriteEnableHardwareTransforms, 1u);
 
-        using IMFSinkWriter sink = Vortice.MediaFoundation.MediaFactory.MFCreateSinkWriterFromURL(path, null, attrs);
+        using IMFSinkWriter sink = MFCreateSinkWriterFromURL(path, null, attrs);
         int stream = sink.AddStream(output);
         // The input type is set after AddStream and before BeginWriting, the order the sink writer
         // requires.
@@ -139,7 +139,7 @@ public static class TestClip
                     break;
             }
 
-            using IMFMediaBuffer buffer = Vortice.MediaFoundation.MediaFactory.MFCreateMemoryBuffer(frameBytes);
+            using IMFMediaBuffer buffer = MFCreateMemoryBuffer(frameBytes);
             // The buffer's own length goes unused; MFCreateMemoryBuffer was asked for exactly
             // frameBytes.
             buffer.Lock(out nint ptr, out int _, out int _);
@@ -148,7 +148,7 @@ public static class TestClip
             // CurrentLength must be set, or the sample carries an empty buffer.
             buffer.CurrentLength = frameBytes;
 
-            using IMFSample sample = Vortice.MediaFoundation.MediaFactory.MFCreateSample();
+            using IMFSample sample = MFCreateSample();
             sample.AddBuffer(buffer);
             // For example, frame 299 stamps 299*333,333 = 99,666,567 ticks, about 9.97 s.
             sample.SampleTime = i * duration;
