@@ -23,7 +23,7 @@ public sealed record AlvemexSettings
     public ImportSettings Import                  { get; init; } = new();
 
     /// <summary>Playlists. <see cref="ActivePlaylist"/> names the one in use; null means none.</summary>
-    public IReadOnlyList<Playlist> Playlists      { get; init; } = System.Array.Empty<Playlist>();
+    public IReadOnlyList<Playlist> Playlists      { get; init; } = Array.Empty<Playlist>();
     /// <summary>
     /// Matched by name against Playlists; it is never checked that a playlist with this name
     /// exists.
@@ -31,7 +31,7 @@ public sealed record AlvemexSettings
     public string? ActivePlaylist                 { get; init; }
     public LastWallpaper? LastWallpaper           { get; init; }
 
-    public IReadOnlyList<FlashingPath> FlashingPaths { get; init; } = System.Array.Empty<FlashingPath>();
+    public IReadOnlyList<FlashingPath> FlashingPaths { get; init; } = Array.Empty<FlashingPath>();
 
     /// <summary>
     /// Defaults to false, so a file written before this flag existed shows the first-run screen
@@ -83,6 +83,6 @@ public sealed record AlvemexSettings
     /// Hashes only a subset of the fields Equals compares, which is allowed: equal settings still
     /// hash alike, and values that differ only in the other fields collide.
     /// </summary>
-    public override int GetHashCode() => System.HashCode.Combine(
+    public override int GetHashCode() => HashCode.Combine(
         Appearance, Power, Accessibility, Web, LastWallpaper, ActivePlaylist, FirstRunShown);
 }

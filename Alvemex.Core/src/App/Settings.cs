@@ -16,7 +16,7 @@ public static class Settings
 {
     /// <summary><c>%LocalAppData%\Alvemex\settings.json</c>.</summary>
     public static string DefaultPath =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Alvemex", "settings.json");
 
     /// <summary>Loads from <paramref name="path"/> (default <see cref="DefaultPath"/>). A missing file is
@@ -117,8 +117,8 @@ public static class Settings
             Web = read.Web ?? new WebSettings(),
             Tools = read.Tools ?? new ToolSettings(),
             Import        = (read.Import ?? new ImportSettings()).Sanitised(),
-            Playlists     = read.Playlists ?? System.Array.Empty<Playlist>(),
-            FlashingPaths = read.FlashingPaths ?? System.Array.Empty<FlashingPath>(),
+            Playlists     = read.Playlists ?? Array.Empty<Playlist>(),
+            FlashingPaths = read.FlashingPaths ?? Array.Empty<FlashingPath>(),
             VirtualDesktopWallpapers = read.VirtualDesktopWallpapers ?? new Dictionary<string, string>(),
             MonitorWallpapers = read.MonitorWallpapers ?? MonitorAssignments.None,
             Transitions   = (read.Transitions ?? new TransitionSettings()).Sanitised(),

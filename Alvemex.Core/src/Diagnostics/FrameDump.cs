@@ -43,7 +43,7 @@ public static class FrameDump
             // the PNG transparent.
             using (Bitmap bmp = new(width, height, PixelFormat.Format32bppRgb))
             {
-                System.Drawing.Imaging.BitmapData data = bmp.LockBits(
+                BitmapData data = bmp.LockBits(
                     new Rectangle(0, 0, width, height),
                     ImageLockMode.WriteOnly, bmp.PixelFormat);
                 try
