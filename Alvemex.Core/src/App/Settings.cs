@@ -30,8 +30,8 @@ public static class Settings
         if (!File.Exists(path))
         {
             var fresh  = new AlvemexSettings();
-            var commit = TrySave(fresh, path);
-            return (fresh, commit);
+            var problem = TrySave(fresh, path);
+            return (fresh, problem);
         }
 
         // Any parse error, including a type mismatch inside one section, falls back to full
