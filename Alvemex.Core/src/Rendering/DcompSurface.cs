@@ -5,7 +5,7 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.DirectComposition;
 using Vortice.Mathematics;
-using DWM = Vortice.DCommon;
+using DCommon = Vortice.DCommon;
 using D2dMatrix = System.Numerics.Matrix3x2;
 using Numerics = System.Numerics;
 using Alvemex.Core.Playback;
@@ -319,7 +319,7 @@ public sealed class DcompSurface : IDisposable
         {
             using var surface = Chain(toIncoming)!.GetBuffer<IDXGISurface>(0);
             var properties = new BitmapProperties1(
-                new DWM.PixelFormat(Format.B8G8R8A8_UNorm, DWM.AlphaMode.Premultiplied),
+                new DCommon.PixelFormat(Format.B8G8R8A8_UNorm, DCommon.AlphaMode.Premultiplied),
                 dpiX: 96f,
                 dpiY: 96f,
                 bitmapOptions: BitmapOptions.Target | BitmapOptions.CannotDraw);
