@@ -6,7 +6,6 @@ using Vortice.DXGI;
 using Vortice.DirectComposition;
 using Vortice.Mathematics;
 using DCommon = Vortice.DCommon;
-using D2dMatrix = System.Numerics.Matrix3x2;
 using Numerics = System.Numerics;
 using Alvemex.Core.Playback;
 using Alvemex.Core.Rendering.Transitions;
