@@ -25,8 +25,8 @@ public static class VideoFit
         var c = requested.Sanitised();
         // Rounded to whole pixels and at least 1, so a tiny crop still gives Compute a positive
         // size rather than its fallback.
-        int croppedWidth = Math.Max(1, (int)Math.Round((double)(videoWidth * c.Width)));
-        int croppedHeight = Math.Max(1, (int)Math.Round((double)(videoHeight * c.Height)));
+        int croppedWidth = Math.Max(1, (int)Math.Round(videoWidth * c.Width));
+        int croppedHeight = Math.Max(1, (int)Math.Round(videoHeight * c.Height));
 
         var placement = Compute(croppedWidth, croppedHeight, surfaceWidth, surfaceHeight, fit);
         var inner = placement.SourceCrop;
