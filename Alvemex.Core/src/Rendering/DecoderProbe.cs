@@ -62,7 +62,7 @@ public static class DecoderProbe
                 av1: HasDecoder(Av1FourCc),
                 nonsense: HasDecoder(NonsenseFourCc));
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Diagnostics.DiagnosticLog.Error("could not ask Windows which codecs it decodes", ex);
             // Any failure, including starting Media Foundation, yields the assumed support rather

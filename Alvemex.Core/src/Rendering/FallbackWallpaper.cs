@@ -34,8 +34,8 @@ public static class FallbackWallpaper
     public static DecodedImage Render(int width, int height, string message, string? hint = null)
     {
         // A bitmap needs a size of at least 1x1, so zero or negative sizes are raised to 1.
-        width = global::System.Math.Max(1, width);
-        height = global::System.Math.Max(1, height);
+        width = Math.Max(1, width);
+        height = Math.Max(1, height);
 
         using var canvas = new Bitmap(width, height, PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(canvas))
@@ -44,7 +44,7 @@ public static class FallbackWallpaper
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             g.Clear(Background);
 
-            var min = global::System.Math.Min(width, height);
+            var min = Math.Min(width, height);
             // Sizes follow the shorter side. For example, a 1920x1080 screen gives a crane about
             // 237.6 px tall, a headline of 34.56 px and detail text of 22.68 px.
             var craneSize = min * 0.22f;

@@ -94,7 +94,7 @@ public sealed class VideoWallpaper : IDisposable
     public event Action<string>? DecodeFailed;
 
     public static bool IsSupported(string path) =>
-        SupportedExtensions.Contains(System.IO.Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
+        SupportedExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase);
 
     public bool Initialize(ID3D11Device device, string path, bool loop = true, bool muted = true)
     {
