@@ -6,7 +6,7 @@ namespace Alvemex.Core.Rendering;
 
 /// <summary>
 /// The D3D texture a <see cref="VideoWallpaper"/> decodes into, handed to Direct2D as a
-/// bitmap. Keeping it here means WallpaperRenderer never has to know Vortice.MediaFoundation
+/// bitmap. Keeping it here means WallpaperSession never has to know Vortice.MediaFoundation
 /// exists — it only sees an ID2D1Bitmap.
 /// </summary>
 public sealed class VideoFrameSurface : IDisposable
