@@ -503,14 +503,14 @@ public partial class ClipEditor : Window
 
         // When a left or top edge is being dragged, the box is anchored to the right or bottom
         // edge, which stays fixed.
-        double largeW = movingX < 0 ? c.Right - w : c.X;
-        double largeH = movingY < 0 ? c.Bottom - h : c.Y;
+        double left = movingX < 0 ? c.Right - w : c.X;
+        double top = movingY < 0 ? c.Bottom - h : c.Y;
 
         // Corner drag: keep the opposite corner fixed. Edge drag: centre the box.
-        if (movingX == 0) largeW = c.X + (c.Width - w) / 2;
-        if (movingY == 0) largeH = c.Y + (c.Height - h) / 2;
+        if (movingX == 0) left = c.X + (c.Width - w) / 2;
+        if (movingY == 0) top = c.Y + (c.Height - h) / 2;
 
-        return new CropRect((float)largeW, (float)largeH, (float)w, (float)h);
+        return new CropRect((float)left, (float)top, (float)w, (float)h);
     }
 
     // Move the whole rectangle.
