@@ -81,15 +81,14 @@ public sealed class ThumbnailCache
         }
 
         if (toDecode.Count == 0) return;
-        var work = toDecode;
         _ = Task.Run(() =>
         {
-            var decoded = new (LibraryCard Card, string Path, Stamp Stamp, BitmapImage? Bitmap)[work.Count];
+            var decoded = new (LibraryCard Card, string Path, Stamp Stamp, BitmapImage? Bitmap)[toDecode.Count];
             // Each iteration writes only its own slot of the array, so the parallel decodes need
             // no lock.
-            Parallel.For(0, work.Count, i =>
+            Parallel.For(0, toDecode.Count, i =>
             {
-                (var card, var path, var stamp) = work[i];
+                (var card, var path, var stamp) = toDecode[i];
                 decoded[i] = (card, path, stamp, Decode(path));
             });
             // The cache's collections and the cards are touched only here, on the UI thread.
