@@ -497,7 +497,7 @@ public static class ContrastCheck
     {
         // Splitting on an empty separator array splits on all whitespace. This turns newlines and
         // runs of spaces into single spaces.
-        s = string.Join(' ', s.Split((char[])Array.Empty<char>(), StringSplitOptions.RemoveEmptyEntries));
+        s = string.Join(' ', s.Split(Array.Empty<char>(), StringSplitOptions.RemoveEmptyEntries));
         // The result is never longer than 58 characters: longer text is cut to 55 characters plus
         // "...".
         return s.Length <= 58 ? s : s[..55] + "...";
