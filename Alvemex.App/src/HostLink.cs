@@ -84,7 +84,7 @@ public static class HostLink
                 return "host started";
             }
 
-            System.Threading.Thread.Sleep(250);
+            Thread.Sleep(250);
         }
 
         // Host may still be loading and attaching; the pipe appears shortly after.

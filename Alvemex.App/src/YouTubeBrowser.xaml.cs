@@ -30,7 +30,7 @@ public partial class YouTubeBrowser : IDisposable
 
     /// <summary>Starts the browser if it is not running yet. Safe to call repeatedly; while
     /// the browser is starting or running, a call returns at once.</summary>
-    public async System.Threading.Tasks.Task EnsureReadyAsync()
+    public async Task EnsureReadyAsync()
     {
         // The _starting flag covers the awaits below, so a second click during startup does not
         // create a second engine.
