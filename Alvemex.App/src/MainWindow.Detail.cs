@@ -344,7 +344,7 @@ public partial class MainWindow
         int scale = ScaleFor(item, screens);
         DetailUpscaleNote.Text = item.UpscaleEnabled
             ? "Playing the larger copy."
-            : "Rebuilds this wallpaper once, at " + Upscale.Estimate(item.Width, item.Height, scale, 1_200_000);
+            : "Rebuilds this wallpaper once, at " + Upscale.Estimate(item.Width, item.Height, scale, Upscale.MeasuredOutputPixelsPerSecond);
     }
 
     /// <summary>
@@ -416,7 +416,7 @@ public partial class MainWindow
 
         // Already built: switching to it is instant and uses no time at all
         bool cached = Upscale.ScalesLargestFirst
-            .Any(s => Upscaler.FindUsable(UpscaleCacheRoot, source, item.Sha256, "realesrgan-x4plus", s) is not null);
+            .Any(s => Upscaler.FindUsable(UpscaleCacheRoot, source, item.Sha256, Upscale.DefaultModel, s) is not null);
         if (cached)
         {
             var done = item with { UpscaleEnabled = true };
@@ -443,7 +443,7 @@ public partial class MainWindow
         DetailUpscaleProgress.Value = 0;
         // The switch is locked during the build. The finally block of the newest build unlocks it.
         DetailUpscale.IsEnabled = false;
-        DetailUpscaleNote.Text = "Building a larger copy: " + Upscale.Estimate(item.Width, item.Height, scale, 1_200_000);
+        DetailUpscaleNote.Text = "Building a larger copy: " + Upscale.Estimate(item.Width, item.Height, scale, Upscale.MeasuredOutputPixelsPerSecond);
 
         // Progress is created on the UI thread, so updates come back on it. A fraction from 0 to 1
         // is shown as 0 to 100.
@@ -455,7 +455,7 @@ public partial class MainWindow
             // write plus an IPC round trip, and that is exactly what did the
             // damage when it was allowed to share this call with the render
             var result = await Upscaler.BuildAsync(
-                UpscaleCacheRoot, source, item.Sha256, scale, "realesrgan-x4plus", null, progress, _upscaleCancel.Token);
+                UpscaleCacheRoot, source, item.Sha256, scale, Upscale.DefaultModel, null, progress, _upscaleCancel.Token);
 
             if (!result.Ok)
             {
