@@ -429,7 +429,7 @@ public partial class MainWindow
         // both trim points are clamped into [0, duration] first, so an open end of +∞ becomes the
         // duration. Example: start 5, end +∞, duration 42 gives a span of 37 s.
         double clipSpan = PingPong.ForwardIsWholeSource(start, end, duration) ? duration : Math.Clamp(end, 0, duration) - Math.Clamp(start, 0, duration);
-        var fit = PingPong.Assess(clipSpan, item.Width, item.Height, 30, 1073741824L, long.MaxValue, new FileInfo(source).Length, 0);
+        var fit = PingPong.Assess(clipSpan, item.Width, item.Height, 30, PingPongBuilder.DefaultMemoryBudgetBytes, long.MaxValue, new FileInfo(source).Length, 0);
         if (!fit.Allowed)
         {
             DetailPingPongNote.Text = fit.Reason;
@@ -454,7 +454,7 @@ public partial class MainWindow
         var progress = new Progress<double>(p => DetailPingPongProgress.Value = p * 100);
         try
         {
-            var result = await PingPongBuilder.BuildAsync(source, item.Sha256, start, end, duration, item.Width, item.Height, 30, PingPongCacheRoot, progress, _pingPongCancel.Token, 1073741824L, null);
+            var result = await PingPongBuilder.BuildAsync(source, item.Sha256, start, end, duration, item.Width, item.Height, 30, PingPongCacheRoot, progress, _pingPongCancel.Token, PingPongBuilder.DefaultMemoryBudgetBytes, null);
             if (!result.Ok)
             {
                 DetailPingPongNote.Text = result.Problem ?? "It could not be built.";
