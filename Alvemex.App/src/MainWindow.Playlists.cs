@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Windows.Interop;
 using System.IO;
@@ -22,7 +21,7 @@ public partial class MainWindow : Window
         if (screen is null) return;
         // The button label decides the command, so it must read exactly "Pause this screen"
         // whenever the screen is playing; any other text sends "resume".
-        var response = await HostLink.SendAsync(((ContentControl)ScreenPause).Content as string == "Pause this screen" ? "pause" : "resume",
+        var response = await HostLink.SendAsync(ScreenPause.Content as string == "Pause this screen" ? "pause" : "resume",
             HostLink.Args(new[] { ("screen", screen) }));
         if (!response.Ok) Status(response.Message);
         // Screens are refreshed even after a failure so the button and state match what the host
@@ -47,8 +46,8 @@ public partial class MainWindow : Window
         var response = await HostLink.SendAsync("mirror", HostLink.Args(new[]
         {
             ("screen", screen),
-            ("h", ((ToggleButton)ScreenMirrorH).IsChecked == true ? "true" : "false"),
-            ("v", ((ToggleButton)ScreenMirrorV).IsChecked == true ? "true" : "false")
+            ("h", ScreenMirrorH.IsChecked == true ? "true" : "false"),
+            ("v", ScreenMirrorV.IsChecked == true ? "true" : "false")
         }));
         if (!response.Ok) Status(response.Message);
     }
@@ -63,14 +62,14 @@ public partial class MainWindow : Window
         {
             Accessibility = (_settings.Accessibility with
             {
-                MotionScale = ((RangeBase)DetailMotion).Value,
-                Dim = ((RangeBase)DetailDim).Value,
-                Saturation = ((RangeBase)DetailSaturation).Value
+                MotionScale = DetailMotion.Value,
+                Dim = DetailDim.Value,
+                Saturation = DetailSaturation.Value
             }).Sanitised()
         };
-        ((RangeBase)Motion).Value = ((RangeBase)DetailMotion).Value;
-        ((RangeBase)Dim).Value = ((RangeBase)DetailDim).Value;
-        ((RangeBase)Saturation).Value = ((RangeBase)DetailSaturation).Value;
+        Motion.Value = DetailMotion.Value;
+        Dim.Value = DetailDim.Value;
+        Saturation.Value = DetailSaturation.Value;
         SaveSettingsAsync("global appearance applied");
     }
 
