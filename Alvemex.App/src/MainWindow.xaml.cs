@@ -76,8 +76,7 @@ public partial class MainWindow : Window
 
     private void ScreensaverPage_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
-        object newValue = e.NewValue;
-        if (newValue is bool && (bool)newValue)
+        if (e.NewValue is true)
         {
             ShowScreensaverSettings();
         }
@@ -304,7 +303,7 @@ public partial class MainWindow : Window
         }
         string? chosen = ScreensaverWhat.SelectedValue as string;
         // The empty "same as my desktop" Id is stored as null.
-        string? itemId = chosen is { Length: > 0 } ? chosen : (string?)null;
+        string? itemId = chosen is { Length: > 0 } ? chosen : null;
         AlvemexSettings settings = Settings.Load().Settings;
         var updated = settings with
         {
