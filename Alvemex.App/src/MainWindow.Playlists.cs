@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         // The button label decides the command, so it must read exactly "Pause this screen"
         // whenever the screen is playing; any other text sends "resume".
         var response = await HostLink.SendAsync(ScreenPause.Content as string == "Pause this screen" ? "pause" : "resume",
-            HostLink.Args(new[] { ("screen", screen) }));
+            HostLink.Args(("screen", screen)));
         if (!response.Ok) Status(response.Message);
         // Screens are refreshed even after a failure so the button and state match what the host
         // reports.
@@ -43,12 +43,10 @@ public partial class MainWindow : Window
         // Skipped while the UI is echoing host state or the screen list is being filled, so
         // programmatic toggles do not send commands back to the host.
         if (_echoingUi || _fillingScreens || SelectedScreenId is not { } screen) return;
-        var response = await HostLink.SendAsync("mirror", HostLink.Args(new[]
-        {
+        var response = await HostLink.SendAsync("mirror", HostLink.Args(
             ("screen", screen),
             ("h", ScreenMirrorH.IsChecked == true ? "true" : "false"),
-            ("v", ScreenMirrorV.IsChecked == true ? "true" : "false")
-        }));
+            ("v", ScreenMirrorV.IsChecked == true ? "true" : "false")));
         if (!response.Ok) Status(response.Message);
     }
 
@@ -255,7 +253,7 @@ public partial class MainWindow : Window
         var playlist = BuildPlaylistFromEditor();
         if (playlist is null) return;
         await SaveSettingsAsync("playlist saved");
-        var response = await HostLink.SendAsync("playlist", HostLink.Args(new[] { ("name", playlist.Name) }));
+        var response = await HostLink.SendAsync("playlist", HostLink.Args(("name", playlist.Name)));
         Status(response.Message);
         RefreshStatus();
     }
