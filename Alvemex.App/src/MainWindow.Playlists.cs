@@ -309,8 +309,8 @@ public partial class MainWindow : Window
     /// rows are identical except for the state each names.</summary>
     private void BuildRuleGrids()
     {
-        BuildIntakeList(RulesGrid, PowerLabels, _ruleCombos);
-        BuildIntakeList(AccessGrid, AccessLabels, _accessCombos);
+        BuildRuleGrid(RulesGrid, PowerLabels, _ruleCombos);
+        BuildRuleGrid(AccessGrid, AccessLabels, _accessCombos);
     }
 
     private static string Word(PauseAction action) => action switch

@@ -64,7 +64,7 @@ namespace Alvemex.App
             (2160, "Up to 2160p (4K)"),
         };
 
-        internal static void BuildIntakeList(Grid grid, string[] labels, List<ComboBox> combos)
+        internal static void BuildRuleGrid(Grid grid, string[] labels, List<ComboBox> combos)
         {
             // A fixed-width label column keeps the combo boxes aligned across rows.
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(330) });
