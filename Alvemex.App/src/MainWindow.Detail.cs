@@ -401,10 +401,10 @@ public partial class MainWindow
         {
             // Putting it back is the part that has to be obvious, so it never
             // does anything but flip the switch
-            var unchecked_ = item with { UpscaleEnabled = false };
+            var off = item with { UpscaleEnabled = false };
             // If the save fails, the old card stays and the panel is redrawn from it. The host is
             // still told to play the card.
-            if (_library.Update(unchecked_)) _detailLibraryItem = unchecked_;
+            if (_library.Update(off)) _detailLibraryItem = off;
             SyncUpscale(_detailLibraryItem!);
             await ApplyItemAsync(item.Id);
             return;
