@@ -153,13 +153,13 @@ public partial class MainWindow
         {
             // The range 1–144 matches the check in TryReadFpsSelector. Returning here saves
             // nothing.
-            Status($"Custom FPS must be between {1} and {144}.");
+            Status("Custom FPS must be between 1 and 144.");
             FpsCustom.Focus();
             return;
         }
         if (!TryReadFpsSelector(FpsBatteryPreset, FpsBatteryCustom, battery: true, out var batteryCap))
         {
-            Status($"Custom battery FPS must be between {1} and {144}.");
+            Status("Custom battery FPS must be between 1 and 144.");
             FpsBatteryCustom.Focus();
             return;
         }
