@@ -123,7 +123,7 @@ namespace Alvemex.App
             tally.Screens++;
         }
 
-        private void ShowLinkProgress(Alvemex.Core.Library.DownloadProgress p)
+        private void ShowLinkProgress(DownloadProgress p)
         {
             // 1048576 bytes make one MB here, so 5242880 bytes shows as "5.0". With no known total
             // the bar is indeterminate. The value is set only for a positive total, which avoids
@@ -186,7 +186,7 @@ namespace Alvemex.App
 
                 // Progress<T> runs this callback where it was created, so these control updates
                 // happen on the window's thread.
-                var progress = new Progress<Alvemex.Core.Library.DownloadProgress>(p =>
+                var progress = new Progress<DownloadProgress>(p =>
                 {
                     LinkBytesText.Text = p.TotalBytes is { } total
                         ? $"{p.DownloadedBytes / 1048576d:F1} / {total / 1048576d:F1} MB"

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
     {
         get
         {
-            return System.IO.Path.Combine(AppContext.BaseDirectory, "Alvemex.scr");
+            return Path.Combine(AppContext.BaseDirectory, "Alvemex.scr");
         }
     }
 
@@ -394,7 +394,7 @@ public partial class MainWindow : Window
         // If the flag is missing, or is the last argument with no value after it, the default root
         // is used. A relative root is made full, as the host started from the app's folder and
         // the thumbnails' file URIs need it so.
-        return index >= 0 && index + 1 < args.Length ? System.IO.Path.GetFullPath(args[index + 1]) : WallpaperLibrary.DefaultRoot;
+        return index >= 0 && index + 1 < args.Length ? Path.GetFullPath(args[index + 1]) : WallpaperLibrary.DefaultRoot;
     }
 
     private readonly IScreensaverRegistry _screensaverRegistry = new WindowsScreensaverRegistry();
