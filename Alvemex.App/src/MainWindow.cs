@@ -205,7 +205,7 @@ namespace Alvemex.App
                 var options = VideoFormats.Options(description.Formats, codecs.Playable);
                 var screens = Screens();
                 // With no screens reported, a 1080-pixel-tall screen is assumed.
-                int tallest = screens.Count > 0 ? screens.Max(s => s.Item2) : 1080;
+                int tallest = screens.Count > 0 ? screens.Max(s => s.Height) : 1080;
                 var decision = ResolutionChoice.Resolve(options, _settings.Import.PreferredHeight,
                     _settings.Import.AskWhenUnavailable, tallest);
                 DiagnosticLog.Write(
