@@ -64,7 +64,7 @@ namespace Alvemex.App
             (2160, "Up to 2160p (4K)"),
         };
 
-        internal static void BuildIntakeList(Grid grid, string[] labels, List<ComboBox> combos)
+        internal static void BuildRuleGrid(Grid grid, string[] labels, List<ComboBox> combos)
         {
             // A fixed-width label column keeps the combo boxes aligned across rows.
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(330) });
@@ -123,7 +123,7 @@ namespace Alvemex.App
             tally.Screens++;
         }
 
-        private void ShowLinkProgress(Alvemex.Core.Library.DownloadProgress p)
+        private void ShowLinkProgress(DownloadProgress p)
         {
             // 1048576 bytes make one MB here, so 5242880 bytes shows as "5.0". With no known total
             // the bar is indeterminate. The value is set only for a positive total, which avoids
@@ -186,7 +186,7 @@ namespace Alvemex.App
 
                 // Progress<T> runs this callback where it was created, so these control updates
                 // happen on the window's thread.
-                var progress = new Progress<Alvemex.Core.Library.DownloadProgress>(p =>
+                var progress = new Progress<DownloadProgress>(p =>
                 {
                     LinkBytesText.Text = p.TotalBytes is { } total
                         ? $"{p.DownloadedBytes / 1048576d:F1} / {total / 1048576d:F1} MB"
@@ -205,7 +205,7 @@ namespace Alvemex.App
                 var options = VideoFormats.Options(description.Formats, codecs.Playable);
                 var screens = Screens();
                 // With no screens reported, a 1080-pixel-tall screen is assumed.
-                int tallest = screens.Count > 0 ? screens.Max(s => s.Item2) : 1080;
+                int tallest = screens.Count > 0 ? screens.Max(s => s.Height) : 1080;
                 var decision = ResolutionChoice.Resolve(options, _settings.Import.PreferredHeight,
                     _settings.Import.AskWhenUnavailable, tallest);
                 DiagnosticLog.Write(

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Windows.Interop;
 using System.IO;
@@ -22,8 +21,8 @@ public partial class MainWindow : Window
         if (screen is null) return;
         // The button label decides the command, so it must read exactly "Pause this screen"
         // whenever the screen is playing; any other text sends "resume".
-        var response = await HostLink.SendAsync(((ContentControl)ScreenPause).Content as string == "Pause this screen" ? "pause" : "resume",
-            HostLink.Args(new[] { ("screen", screen) }));
+        var response = await HostLink.SendAsync(ScreenPause.Content as string == "Pause this screen" ? "pause" : "resume",
+            HostLink.Args(("screen", screen)));
         if (!response.Ok) Status(response.Message);
         // Screens are refreshed even after a failure so the button and state match what the host
         // reports.
@@ -44,12 +43,10 @@ public partial class MainWindow : Window
         // Skipped while the UI is echoing host state or the screen list is being filled, so
         // programmatic toggles do not send commands back to the host.
         if (_echoingUi || _fillingScreens || SelectedScreenId is not { } screen) return;
-        var response = await HostLink.SendAsync("mirror", HostLink.Args(new[]
-        {
+        var response = await HostLink.SendAsync("mirror", HostLink.Args(
             ("screen", screen),
-            ("h", ((ToggleButton)ScreenMirrorH).IsChecked == true ? "true" : "false"),
-            ("v", ((ToggleButton)ScreenMirrorV).IsChecked == true ? "true" : "false")
-        }));
+            ("h", ScreenMirrorH.IsChecked == true ? "true" : "false"),
+            ("v", ScreenMirrorV.IsChecked == true ? "true" : "false")));
         if (!response.Ok) Status(response.Message);
     }
 
@@ -63,14 +60,14 @@ public partial class MainWindow : Window
         {
             Accessibility = (_settings.Accessibility with
             {
-                MotionScale = ((RangeBase)DetailMotion).Value,
-                Dim = ((RangeBase)DetailDim).Value,
-                Saturation = ((RangeBase)DetailSaturation).Value
+                MotionScale = DetailMotion.Value,
+                Dim = DetailDim.Value,
+                Saturation = DetailSaturation.Value
             }).Sanitised()
         };
-        ((RangeBase)Motion).Value = ((RangeBase)DetailMotion).Value;
-        ((RangeBase)Dim).Value = ((RangeBase)DetailDim).Value;
-        ((RangeBase)Saturation).Value = ((RangeBase)DetailSaturation).Value;
+        Motion.Value = DetailMotion.Value;
+        Dim.Value = DetailDim.Value;
+        Saturation.Value = DetailSaturation.Value;
         SaveSettingsAsync("global appearance applied");
     }
 
@@ -256,7 +253,7 @@ public partial class MainWindow : Window
         var playlist = BuildPlaylistFromEditor();
         if (playlist is null) return;
         await SaveSettingsAsync("playlist saved");
-        var response = await HostLink.SendAsync("playlist", HostLink.Args(new[] { ("name", playlist.Name) }));
+        var response = await HostLink.SendAsync("playlist", HostLink.Args(("name", playlist.Name)));
         Status(response.Message);
         RefreshStatus();
     }
@@ -312,8 +309,8 @@ public partial class MainWindow : Window
     /// rows are identical except for the state each names.</summary>
     private void BuildRuleGrids()
     {
-        BuildIntakeList(RulesGrid, PowerLabels, _ruleCombos);
-        BuildIntakeList(AccessGrid, AccessLabels, _accessCombos);
+        BuildRuleGrid(RulesGrid, PowerLabels, _ruleCombos);
+        BuildRuleGrid(AccessGrid, AccessLabels, _accessCombos);
     }
 
     private static string Word(PauseAction action) => action switch
