@@ -113,7 +113,7 @@ public static class PingPongBuilder
             File.Move(joined, output, overwrite: true);
             // The manifest is what a later run is checked against: matching digests or the copy is not ours.
             await File.WriteAllTextAsync(ManifestPathFor(output),
-                JsonSerializer.Serialize(new PingPongManifest(3, sourceSha256, source.Length, encoder ?? "unknown",
+                JsonSerializer.Serialize(new PingPongManifest(PingPong.SchemaVersion, sourceSha256, source.Length, encoder ?? "unknown",
                     DateTime.UtcNow, new FileInfo(output).Length), Json), ct);
             progress?.Report(1);
             return new PingPongResult(true, output, null, encoder);
@@ -238,7 +238,7 @@ public static class PingPongBuilder
             var manifest = ReadManifest(entry.Path);
             // A copy with no readable manifest is kept here and left to the budget pass; only a
             // manifest naming another schema is removed outright.
-            if (manifest is not null && manifest.SchemaVersion != 3)
+            if (manifest is not null && manifest.SchemaVersion != PingPong.SchemaVersion)
             {
                 try { File.Delete(entry.Path); } catch { }
                 try { File.Delete(ManifestPathFor(entry.Path)); } catch { }
