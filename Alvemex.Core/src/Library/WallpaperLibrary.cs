@@ -615,7 +615,7 @@ public sealed partial class WallpaperLibrary
         {
             // The thumbnail is 320×180 using Fill, so a 1920×1080 source scales exactly and other
             // aspect ratios are fitted by Fill.
-            var decoded = ImageDecoder.Decode(PathOf(item), 320, 180, FitMode.Fill);
+            var decoded = ImageDecoder.Decode(PathOf(item), ThumbnailWriter.ThumbWidth, ThumbnailWriter.ThumbHeight, FitMode.Fill);
             ThumbnailWriter.SaveBgra(decoded.Bgra, decoded.Width, decoded.Height, decoded.Stride, ThumbnailPathOf(item));
         }
         catch
