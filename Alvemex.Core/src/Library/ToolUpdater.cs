@@ -87,7 +87,7 @@ public static class ToolUpdater
     {
         try
         {
-            var path = Path.Combine(updateDirectory, "yt-dlp.checked");
+            var path = Path.Combine(updateDirectory, ToolUpdate.StampFileName);
             // A file that exists but cannot be parsed is left to ReadStamp; any exception from
             // reading it ends as null below.
             return File.Exists(path) ? ToolUpdate.ReadStamp(File.ReadAllText(path)) : null;
@@ -139,7 +139,7 @@ public static class ToolUpdater
         CancellationToken ct = default,
         RSAParameters? signingKey = null)
     {
-        var inPlace = Path.Combine(updateDirectory, "yt-dlp.exe");
+        var inPlace = Path.Combine(updateDirectory, YtDlpBinary.ExecutableName);
         var incoming = Path.Combine(updateDirectory, IncomingFileName);
         var sums = Path.Combine(updateDirectory, SumsFileName);
         var signature = Path.Combine(updateDirectory, SignatureFileName);
@@ -256,7 +256,7 @@ public static class ToolUpdater
             }
 
             // Checked whatever the outcome, so the next check waits its turn.
-            try { File.WriteAllText(Path.Combine(updateDirectory, "yt-dlp.checked"), ToolUpdate.FormatStamp(DateTime.UtcNow)); }
+            try { File.WriteAllText(Path.Combine(updateDirectory, ToolUpdate.StampFileName), ToolUpdate.FormatStamp(DateTime.UtcNow)); }
             catch { /* an unreadable stamp is an overdue one, which is the safe answer */ }
         }
     }
@@ -286,7 +286,7 @@ public static class ToolUpdater
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         using var request = new HttpRequestMessage(HttpMethod.Head,
-            "https://github.com/yt-dlp/yt-dlp/releases/latest");
+            ToolUpdate.LatestUrl);
         // A HEAD request with only headers read is enough, since the version is taken from the
         // address the redirects end on, not from any body.
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct)
