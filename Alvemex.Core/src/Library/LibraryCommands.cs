@@ -7,7 +7,7 @@ namespace Alvemex.Core.Library;
 public static class LibraryCommands
 {
     /// <summary>The model the app builds upscaled copies with.</summary>
-    private const string UpscaleModel = "realesrgan-x4plus";
+    private const string UpscaleModel = Upscale.DefaultModel;
 
     /// <summary><c>%LocalAppData%\Alvemex</c>, under which the ping-pong and upscale caches live.</summary>
     private static string CacheRoot => Path.Combine(
