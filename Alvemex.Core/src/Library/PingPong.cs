@@ -275,7 +275,7 @@ public static class PingPong
     {
         // -ss comes before -i, so ffmpeg seeks the input before decoding. The invariant format
         // keeps "1.5" from becoming "1,5" in locales with decimal commas.
-        var t = new System.Collections.Generic.List<string>
+        var args = new System.Collections.Generic.List<string>
         {
             // `-progress pipe:1`: machine-readable progress on stdout, lines like
             // `out_time_ms=1234567`, which drive the pill's percentage.
@@ -289,11 +289,11 @@ public static class PingPong
                 : "reverse,setpts=PTS-STARTPTS",
             "-c:v", encoder
         };
-        t.AddRange(RateControlArguments(encoder, bitrate));
+        args.AddRange(RateControlArguments(encoder, bitrate));
         // yuv420p and +faststart are added after the rate flags so the destination is always the
         // last argument.
-        t.AddRange(["-pix_fmt", "yuv420p", "-movflags", "+faststart", destination]);
-        return t.ToArray();
+        args.AddRange(["-pix_fmt", "yuv420p", "-movflags", "+faststart", destination]);
+        return args.ToArray();
     }
 
     /// <summary>
@@ -308,7 +308,7 @@ public static class PingPong
         int bitrate,
         string destination)
     {
-        var t = new System.Collections.Generic.List<string>
+        var args = new System.Collections.Generic.List<string>
         {
             "-y", "-loglevel", "error", "-progress", "pipe:1",
             "-ss", seekSeconds.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture),
@@ -317,9 +317,9 @@ public static class PingPong
             "-vf", "setpts=PTS-STARTPTS",
             "-c:v", encoder
         };
-        t.AddRange(RateControlArguments(encoder, bitrate));
-        t.AddRange(["-pix_fmt", "yuv420p", "-movflags", "+faststart", destination]);
-        return t.ToArray();
+        args.AddRange(RateControlArguments(encoder, bitrate));
+        args.AddRange(["-pix_fmt", "yuv420p", "-movflags", "+faststart", destination]);
+        return args.ToArray();
     }
 
     /// <summary>

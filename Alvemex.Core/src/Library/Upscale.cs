@@ -133,13 +133,13 @@ public static class Upscale
             throw new ArgumentOutOfRangeException(nameof(scale), "the model offers 2, 3 and 4");
         }
         // The scale passed with -s is the tool's scale, not necessarily the one asked for.
-        var a = new List<string> { "-i", input, "-o", output, "-n", model, "-s", ToolScale(model, scale).ToString(CultureInfo.InvariantCulture) };
+        var args = new List<string> { "-i", input, "-o", output, "-n", model, "-s", ToolScale(model, scale).ToString(CultureInfo.InvariantCulture) };
         if (!string.IsNullOrWhiteSpace(modelDirectory))
         {
-            a.Add("-m");
-            a.Add(modelDirectory);
+            args.Add("-m");
+            args.Add(modelDirectory);
         }
-        return a.ToArray();
+        return args.ToArray();
     }
 
     /// <summary>
@@ -186,12 +186,12 @@ public static class Upscale
     /// </summary>
     public static double? ReadProgress(string line)
     {
-        string t = (line ?? "").Trim();
+        string trimmed = (line ?? "").Trim();
         // Lines without a trailing percent sign, including node offsets, are not progress.
-        if (!t.EndsWith('%')) return null;
+        if (!trimmed.EndsWith('%')) return null;
         // Only a sign and a decimal point are allowed, in invariant culture, so "34,08%" or "1e2%"
         // is rejected; NaN and infinity are rejected too.
-        if (!double.TryParse(t[..^1].Trim(), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out double number)
+        if (!double.TryParse(trimmed[..^1].Trim(), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out double number)
             || !double.IsFinite(number))
         {
             return null;
