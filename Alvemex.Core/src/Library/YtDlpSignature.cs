@@ -133,16 +133,16 @@ public static class YtDlpSignature
         }
 
         // hashed subpackets: the hashed part ends after them
-        var encLength = (sig[p] << 8) | sig[p + 1];
+        var hashedLength = (sig[p] << 8) | sig[p + 1];
         // The hashed subpackets are skipped without parsing, but they stay inside the hashed
         // range.
-        p += 2 + encLength;
+        p += 2 + hashedLength;
         var signedAttributesStart = p;
 
         // unhashed subpackets
-        var sidLength = (sig[p] << 8) | sig[p + 1];
+        var unhashedLength = (sig[p] << 8) | sig[p + 1];
         // Unhashed subpackets fall outside the signed range and are never hashed.
-        p += 2 + sidLength;
+        p += 2 + unhashedLength;
 
         // left 16 bits of the hash
         p += 2;
