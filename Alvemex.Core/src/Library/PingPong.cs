@@ -275,7 +275,7 @@ public static class PingPong
     {
         // -ss comes before -i, so ffmpeg seeks the input before decoding. The invariant format
         // keeps "1.5" from becoming "1,5" in locales with decimal commas.
-        var args = new System.Collections.Generic.List<string>
+        var args = new List<string>
         {
             // `-progress pipe:1`: machine-readable progress on stdout, lines like
             // `out_time_ms=1234567`, which drive the pill's percentage.
@@ -308,7 +308,7 @@ public static class PingPong
         int bitrate,
         string destination)
     {
-        var args = new System.Collections.Generic.List<string>
+        var args = new List<string>
         {
             "-y", "-loglevel", "error", "-progress", "pipe:1",
             "-ss", seekSeconds.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture),
@@ -347,15 +347,15 @@ public static class PingPong
     /// parts from last to first, so playback runs forward and then backward
     /// to where it began.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<string> ConcatListLines(
-        System.Collections.Generic.IReadOnlyList<string> forwardParts,
-        System.Collections.Generic.IReadOnlyList<string> reversedParts)
+    public static IReadOnlyList<string> ConcatListLines(
+        IReadOnlyList<string> forwardParts,
+        IReadOnlyList<string> reversedParts)
     {
         // Inside single quotes the concat list cannot escape a quote, so each ' closes the quote,
         // adds an escaped quote and reopens it. Example: it's becomes 'it'\''s'.
         static string Quote(string path) => "file '" + path.Replace("'", "'\\''") + "'";
 
-        var lines = new System.Collections.Generic.List<string>(forwardParts.Count + reversedParts.Count);
+        var lines = new List<string>(forwardParts.Count + reversedParts.Count);
         foreach (var f in forwardParts)
             lines.Add(Quote(f));
 
@@ -448,8 +448,8 @@ public static class PingPong
     /// (spec, sections 3.2 and 7.1). Pure so the test can prove which copy
     /// goes without touching a disk.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<string> Evict(
-        System.Collections.Generic.IReadOnlyList<PingPongCacheEntry> entries,
+    public static IReadOnlyList<string> Evict(
+        IReadOnlyList<PingPongCacheEntry> entries,
         long budgetBytes)
     {
         // Sum can overflow with extreme sizes. Entries are taken oldest first until the total
@@ -458,7 +458,7 @@ public static class PingPong
         if (held <= budgetBytes)
             return [];
 
-        var victims = new System.Collections.Generic.List<string>();
+        var victims = new List<string>();
         foreach (var entry in entries.OrderBy(e => e.LastUsedUtc))
         {
             if (held <= budgetBytes) break;

@@ -140,7 +140,7 @@ public sealed partial class WallpaperLibrary
     /// These options are used both to read and to write the index, so any change to them also
     /// changes what older index files can still be read from.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new()
+    private static readonly JsonSerializerOptions Json = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
