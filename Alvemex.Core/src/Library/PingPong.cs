@@ -49,7 +49,7 @@ public readonly record struct PingPongCost(
 
 /// <summary>
 /// Forward-then-backward copy of a looping clip, so its loop point no longer
-/// decodes from a keyframe (looping-wallpapers spec, workstream D).
+/// decodes from a keyframe.
 ///
 /// The copy is REAL work and not instant: building it takes roughly 0.25
 /// seconds per clip second with a hardware encoder and about 2 with the
@@ -156,23 +156,23 @@ public static class PingPong
 
     /// <summary>
     /// Whether the wallpaper plays the whole source, so the reversed tail can be
-    /// appended and the copy can replace the original outright (spec, section
-    /// 7.2). With a trim it cannot: the clip ends at Out, not at clip end.
+    /// appended and the copy can replace the original outright. With a trim
+    /// it cannot: the clip ends at Out, not at clip end.
     /// </summary>
     public static bool ForwardIsWholeSource(double trimStart, double trimEnd, double durationSeconds)
         => trimStart <= 0.001
            && (double.IsInfinity(trimEnd) || durationSeconds <= 0 || trimEnd >= durationSeconds - 0.05);
 
     /// <summary>
-    /// The length the preview's target is derived from (spec, section 7.3):
+    /// The length the preview's target is derived from:
     /// two forward passes minus the frame they share.
     /// </summary>
     public static double ExpectedSeconds(double sourceSeconds, double fps)
         => Math.Max(0, (sourceSeconds * 2) - (fps > 0 ? 1 / fps : 0));
 
     /// <summary>
-    /// What happens once a trimmed edit has settled and Ping-Pong is on
-    /// (spec, section 5.4). The decision tree is SPECIFIED BEHAVIOUR, not
+    /// What happens once a trimmed edit has settled and Ping-Pong is on.
+    /// The decision tree is SPECIFIED BEHAVIOUR, not
     /// presentation: it is what keeps "never spend 30 seconds to save 10" true.
     /// The caller supplies <paramref name="rebuildWithoutAskingSeconds"/> from
     /// Settings, so this stays a pure model with no I/O of its own.
@@ -202,8 +202,8 @@ public static class PingPong
     }
 
     /// <summary>
-    /// How the player's reported length is to be read (looping-wallpapers
-    /// spec, section 7.5), phrased as a pure decision.
+    /// How the player's reported length is to be read, phrased as a pure
+    /// decision.
     /// </summary>
     public enum HostReading { Ready, Wait, PlayIt }
 
@@ -337,7 +337,7 @@ public static class PingPong
 
     /// <summary>
     /// Hardware first, everywhere, then the software encoder that always
-    /// works. libx264 is deliberately absent: it is GPL (spec, section 2.1).
+    /// works. libx264 is deliberately absent: it is GPL.
     /// </summary>
     public static string[] EncoderChain() =>
         ["h264_nvenc", "h264_qsv", "h264_amf", "h264_mf", "libopenh264"];
@@ -373,7 +373,7 @@ public static class PingPong
 
     /// <summary>
     /// Under LocalApplicationData's Alvemex cache. The trim is part of the
-    /// name (spec, section 7.1): one source trimmed four ways is four copies,
+    /// name: one source trimmed four ways is four copies,
     /// and LRU eviction is per copy. Decimal commas become dots, so the name
     /// does not depend on the culture.
     /// </summary>
@@ -391,7 +391,7 @@ public static class PingPong
 
     /// <summary>
     /// Deletes every cached file of a hash so an edited source cannot keep
-    /// matching its old copy by luck (spec, section 7.1). Returns how many
+    /// matching its old copy by luck. Returns how many
     /// copies were removed.
     /// </summary>
     public static int ForgetSource(string localAppDataAlvemex, string sourceSha256)
@@ -444,8 +444,8 @@ public static class PingPong
            && m.SourceLengthBytes == sourceLengthBytes;
 
     /// <summary>
-    /// Least-recently-used copies that free <paramref name="budgetBytes"/>
-    /// (spec, sections 3.2 and 7.1). Pure so the test can prove which copy
+    /// Least-recently-used copies that free <paramref name="budgetBytes"/>.
+    /// Pure so the test can prove which copy
     /// goes without touching a disk.
     /// </summary>
     public static IReadOnlyList<string> Evict(
@@ -470,8 +470,8 @@ public static class PingPong
 
     /// <summary>
     /// Parses `Duration: 01:03:14.2` and the `NNxNN` stream geometry that
-    /// ffmpeg prints on stderr when given one input and no output (spec,
-    /// section 13.4). Null where a field is absent, so callers keep the
+    /// ffmpeg prints on stderr when given one input and no output. Null
+    /// where a field is absent, so callers keep the
     /// probe they have.
     /// Also scrapes `tbr`/`fps` so ping-pong planning has a real frame rate.
     /// A clip reporting tbr=0 (an unprobeable frame rate) still returns null.

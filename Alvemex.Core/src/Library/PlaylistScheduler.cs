@@ -17,7 +17,7 @@ namespace Alvemex.Core.Library;
 ///   ("09:00 light, 21:00 dark" holds dark from 21:00 until 09:00). No repeat logic needed:
 ///   the clock does the cycling, and a repeat is what the user scheduled.
 ///
-/// PURE: "now" and the shuffle seed are passed in. (CLAUDE.md — decide what to change as a
+/// PURE: "now" and the shuffle seed are passed in. (Decide what to change as a
 /// pure function, perform it elsewhere: the host does the enqueueing.)
 /// </summary>
 public static class PlaylistScheduler

@@ -15,7 +15,7 @@ public sealed record ResolutionDecision(
 /// How the resolution dialog picks what to show. PURE: the choice list and the defaults are
 /// arguments, so rebuilding the dialog for another transform re-resolves with the SAME
 /// defaults — otherwise a second appearance would start from a different fallback and could
-/// show a different resolution (CLAUDE.md, decisions 21-23).
+/// show a different resolution.
 /// </summary>
 public static class ResolutionChoice
 {
@@ -50,8 +50,8 @@ public static class ResolutionChoice
         if (preferredHeight <= 0) return new ResolutionDecision(bestPlayable, true);
 
         // Exact height: the remembered answer, used silently. But "its frame rate differs" is
-        // NOT a reason (CLAUDE.md, 1.15.2): it is the downloader's tiebreak, and a reason is
-        // a warning — warning because of what the downloader did is the 1.15.1 bug in a new
+        // NOT a reason: it is the downloader's tiebreak, and a reason is
+        // a warning — warning because of what the downloader did is an old bug in a new
         // place. Only the codec stays one.
         var exact = options.FirstOrDefault(o => o.Height == preferredHeight);
         if (exact is not null && exact.Playable)

@@ -3,7 +3,7 @@ namespace Alvemex.Core.Library;
 /// <summary>
 /// The schedule grid's contract: parse what the user typed into a time, and turn a whole
 /// grid into either a schedule the manager can trust or ONE sentence naming what's wrong
-/// with it. PURE — nothing here knows what a control is (CLAUDE.md: every piece of behaviour
+/// with it. PURE — nothing here knows what a control is (every piece of behaviour
 /// worth defining gets a pure function with tests, i.e. one that works without a running app).
 /// </summary>
 public static class ScheduleEditing

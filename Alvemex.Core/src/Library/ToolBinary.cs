@@ -2,7 +2,7 @@ namespace Alvemex.Core.Library;
 
 /// <summary>
 /// Where a helper program (yt-dlp, ffmpeg) is resolved from — the one rule both of them
-/// follow (CLAUDE.md: import what is already installed, updates go into LocalApplicationData).
+/// follow (import what is already installed, updates go into LocalApplicationData).
 ///
 /// Order is part of the contract: the updated copy outranks the install's own binary, so an
 /// update reaches users without a new release being pushed. PATH last.
