@@ -119,16 +119,16 @@ public static class ScreensaverPlanner
         }
 
         // ---- the desktop wallpaper --------------------------------------
-        WallpaperContent? shared2 = null;
+        WallpaperContent? sharedContent = null;
         // A known current item wins over the last wallpaper, even if it then fails to resolve.
         if (shared is not null)
-            shared2 = Resolve(shared, "desktop wallpaper");
+            sharedContent = Resolve(shared, "desktop wallpaper");
         else if (settings.LastWallpaper is { } last)
         {
             if (last.ItemId is { Length: > 0 } lastId)
-                shared2 = Resolve(lastId, "last wallpaper");
+                sharedContent = Resolve(lastId, "last wallpaper");
             else if (last.Path is { Length: > 0 })
-                shared2 = Mute(FromBarePath(last));
+                sharedContent = Mute(FromBarePath(last));
         }
 
         // ---- per-screen wallpapers --------------------------------------
@@ -153,7 +153,7 @@ public static class ScreensaverPlanner
 
         // When a chosen item, playlist and last wallpaper all fail, Shared is null and Notes says
         // why.
-        return new(shared2, perScreen, playlist, playlistState, notes);
+        return new(sharedContent, perScreen, playlist, playlistState, notes);
     }
 
     /// <summary>
