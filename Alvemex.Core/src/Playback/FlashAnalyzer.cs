@@ -39,7 +39,7 @@ public sealed class FlashAnalyzer
 		double delta = luminance - _extreme;
 		int step = ((delta > 0.0) ? 1 : ((delta < 0.0) ? (-1) : 0));
 		// A swing counts only if it is at least 0.1 and its darker end is below 0.8.
-		bool matters = Math.Abs(delta) >= 0.1 && Math.Min(luminance, _extreme) < 0.8;
+		bool matters = Math.Abs(delta) >= MinimumSwing && Math.Min(luminance, _extreme) < DarkerBelow;
 		if (step != 0 && matters && step != _direction)
 		{
 			// The first significant swing only sets the direction; reversals after it are
@@ -68,12 +68,12 @@ public sealed class FlashAnalyzer
 		{
 			PeakFlashesPerSecond = FlashesInLastSecond;
 		}
-		if (FlashesInLastSecond > 3)
+		if (FlashesInLastSecond > FlashesPerSecondLimit)
 		{
 			// Violated latches until Reset even after the rate drops.
 			Violated = true;
 		}
-		return FlashesInLastSecond > 3;
+		return FlashesInLastSecond > FlashesPerSecondLimit;
 	}
 
 	public void Reset()
