@@ -76,7 +76,7 @@ public static class ActivityClassifier
 	public static double CoveredFraction(MonitorInfo m, IEnumerable<WindowSnapshot> windows)
 	{
 		// Widened to long before multiplying so large resolutions cannot overflow int.
-		long monitorArea = (long)m.Width * (long)m.Height;
+		long monitorArea = (long)m.Width * m.Height;
 		if (monitorArea <= 0L)
 		{
 			return 0.0;
@@ -95,7 +95,7 @@ public static class ActivityClassifier
 			}
 		}
 		// Overlapping windows are counted once by UnionArea; the clamp only guards rounding.
-		return Math.Min(1.0, (double)UnionArea(clipped) / (double)monitorArea);
+		return Math.Min(1.0, (double)UnionArea(clipped) / monitorArea);
 	}
 
 	/// <summary>
@@ -129,7 +129,7 @@ public static class ActivityClassifier
 				}
 				if (covered)
 				{
-					area += (long)(xs[xi + 1] - x) * (long)(ys[yi + 1] - y);
+					area += (long)(xs[xi + 1] - x) * (ys[yi + 1] - y);
 				}
 			}
 		}

@@ -94,7 +94,7 @@ public sealed class FlashAnalyzer
 		double[] table = new double[256];
 		for (int i = 0; i < 256; i++)
 		{
-			double channel = (double)i / 255.0;
+			double channel = i / 255.0;
 			// sRGB to linear conversion table, indexed by byte channel value.
 			table[i] = ((channel <= 0.04045) ? (channel / 12.92) : Math.Pow((channel + 0.055) / 1.055, 2.4));
 		}
@@ -129,7 +129,7 @@ public sealed class FlashAnalyzer
 		}
 		if (count != 0L)
 		{
-			return sum / (double)count;
+			return sum / count;
 		}
 		return 0.0;
 	}
