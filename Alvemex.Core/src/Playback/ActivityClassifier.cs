@@ -119,9 +119,9 @@ public static class ActivityClassifier
 				int x = xs[xi];
 				int y = ys[yi];
 				bool covered = false;
-				foreach (var (left, rTop, right, rBottom) in rects)
+				foreach (var (left, top, right, bottom) in rects)
 				{
-					if (left <= x && right >= xs[xi + 1] && rTop <= y && rBottom >= ys[yi + 1])
+					if (left <= x && right >= xs[xi + 1] && top <= y && bottom >= ys[yi + 1])
 					{
 						covered = true;
 						break;
