@@ -1385,7 +1385,6 @@ public sealed class WallpaperSession : IDisposable
         foreach (var idx in job.Surfaces)
         {
             var s = _surfaces[idx];
-            var sample = sampleThisFrame;
             var content = pick(s).Content;
             // Each monitor gets its own crop from the same native frame through CropFor, so one
             // decode can frame three screens differently.
@@ -1401,14 +1400,14 @@ public sealed class WallpaperSession : IDisposable
             // The && binds tighter than ||. A distorting placement always takes the Direct2D path;
             // an enhance takes it only when Direct2D exists.
             bool presented = placement.Distorts || !enhance.IsIdentity && Graphics?.D2D is not null
-                ? PresentVideoFrameViaD2D(s, source, placement, sample, toIncoming, enhance)
-                : s.Surface.PresentWith(back => video.TransferFrame(back, placement), sample, !covers, toIncoming);
+                ? PresentVideoFrameViaD2D(s, source, placement, sampleThisFrame, toIncoming, enhance)
+                : s.Surface.PresentWith(back => video.TransferFrame(back, placement), sampleThisFrame, !covers, toIncoming);
             // Counted per monitor, so PresentCount rises by the number of screens sharing the
             // frame.
             Present(s, presented);
 
             // The surface only has a value when this frame was sampled.
-            if (sample && s.Surface.LastLuminance is { } luminance)
+            if (sampleThisFrame && s.Surface.LastLuminance is { } luminance)
                 ObserveLuminance(s, content, luminance);
         }
     }
