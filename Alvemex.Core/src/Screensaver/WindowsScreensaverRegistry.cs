@@ -67,7 +67,7 @@ public sealed class WindowsScreensaverRegistry : IScreensaverRegistry
 
         // Broadcast without waiting, so a hung window cannot block the write; wParam names the
         // timeout action.
-        SendNotifyMessageW(HWND_BROADCAST, WM_SETTINGCHANGE, 0x000F, 0);
+        SendNotifyMessageW(HWND_BROADCAST, WM_SETTINGCHANGE, (nint)SPI_SETSCREENSAVETIMEOUT, 0);
     }
 
     private static void Set(uint action, uint value, string what)
