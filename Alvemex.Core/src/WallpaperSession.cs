@@ -718,7 +718,7 @@ public sealed class WallpaperSession : IDisposable
         if (!keepCurrentUntilReady) ReleaseDecoders();
 
         if (_webParent is null)
-            _webParent = Alvemex.Core.Desktop.WallpaperWindow.CreateHidden("web-parent");
+            _webParent = WallpaperWindow.CreateHidden("web-parent");
         if (_webParent is null)
         {
             log?.Invoke("could not create the hidden browser parent window");
@@ -1109,7 +1109,7 @@ public sealed class WallpaperSession : IDisposable
         var requested = TransitionBudget.Requested(incoming.TransitionId, surface.Player.Content.TransitionId, TransitionId);
         // The requested effect is narrowed when Windows animations are turned off. The note below
         // tells the user why the effect changed.
-        var effective = TransitionBudget.ForReducedMotion(requested, !Alvemex.Core.Interop.Win32.AnimationsEnabled());
+        var effective = TransitionBudget.ForReducedMotion(requested, !Interop.Win32.AnimationsEnabled());
         if (effective != requested) TransitionNote?.Invoke($"{surface.Monitor.DeviceName}: animation effects are off, so a blend instead of {requested}");
         var plan = TransitionBudget.Choose(
             effective,
@@ -1257,7 +1257,7 @@ public sealed class WallpaperSession : IDisposable
 
         // Group by source rather than looping surfaces, so a file shown on several monitors is
         // decoded once per frame.
-        foreach (var job in Alvemex.Core.Rendering.FramePlan.Compute(
+        foreach (var job in FramePlan.Compute(
             _surfaces.Select(s => s.Player.AnimatedSourceKey).ToList(),
             _surfaces.Select(s => s.IsRunning).ToList()))
         {
@@ -1275,7 +1275,7 @@ public sealed class WallpaperSession : IDisposable
 
         // Mid-transition this plans the outgoing player's video; the incoming side is planned
         // separately below.
-        foreach (var job in Alvemex.Core.Rendering.FramePlan.Compute(
+        foreach (var job in FramePlan.Compute(
             _surfaces.Select(s => OnScreenPlayer(s).VideoSourceKey).ToList(),
             _surfaces.Select(s => s.IsRunning).ToList()))
             RenderVideo(job, sampleThisFrame, OnScreenPlayer, toIncoming: false);
@@ -1284,7 +1284,7 @@ public sealed class WallpaperSession : IDisposable
         // rather than OnScreenPlayer, which is still the outgoing one until the blend ends.
         if (TransitionsRunning > 0)
         {
-            foreach (var job in Alvemex.Core.Rendering.FramePlan.Compute(
+            foreach (var job in FramePlan.Compute(
                 _surfaces.Select(s => s.Transition is null ? "" : s.Player.VideoSourceKey).ToList(),
                 _surfaces.Select(s => s.IsRunning).ToList()))
                 RenderVideo(job, sampleThisFrame: false, pick: s => s.Player, toIncoming: true);
@@ -1312,7 +1312,7 @@ public sealed class WallpaperSession : IDisposable
         if (content.Kind == WallpaperKind.Video)
         {
             bool drawn = false;
-            foreach (var job in Alvemex.Core.Rendering.FramePlan.Compute(
+            foreach (var job in FramePlan.Compute(
                 _surfaces.Select(s => OnScreenPlayer(s).VideoSourceKey).ToList(),
                 _surfaces.Select(s => s.IsRunning).ToList()))
             { RenderVideo(job, sampleThisFrame: false, pick: OnScreenPlayer, toIncoming: false, force: true); drawn = true; }
@@ -1358,7 +1358,7 @@ public sealed class WallpaperSession : IDisposable
         }
     }
 
-    private void RenderVideo(Alvemex.Core.Rendering.DecoderWork job, bool sampleThisFrame,
+    private void RenderVideo(DecoderWork job, bool sampleThisFrame,
         Func<MonitorSurface, MonitorPlayer> pick, bool toIncoming, bool force = false)
     {
         // The first surface of the job stands for the shared decoder. Every surface in a job names
@@ -1830,11 +1830,11 @@ public sealed class WallpaperSession : IDisposable
         var end = DateTime.UtcNow + duration;
         while (DateTime.UtcNow < end)
         {
-            while (Alvemex.Core.Interop.Win32.PeekMessageW(out var msg, IntPtr.Zero, 0, 0,
+            while (Interop.Win32.PeekMessageW(out var msg, IntPtr.Zero, 0, 0,
                 Interop.Win32.PM_REMOVE))
             {
-                Alvemex.Core.Interop.Win32.TranslateMessage(ref msg);
-                Alvemex.Core.Interop.Win32.DispatchMessageW(ref msg);
+                Interop.Win32.TranslateMessage(ref msg);
+                Interop.Win32.DispatchMessageW(ref msg);
             }
             // Sleeps 10 ms after each drained queue, so a 20 ms pump spins at most about twice.
             Thread.Sleep(10);

@@ -123,8 +123,8 @@ public static class TransitionBudget
   /// The transitions that move the image. An OS asked to be still is asking moving pictures
   /// not to happen, so <see cref="ForReducedMotion"/> swaps them for the default.
   /// </summary>
-  public static readonly System.Collections.Generic.IReadOnlySet<string> Moving =
-    new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal)
+  public static readonly IReadOnlySet<string> Moving =
+    new HashSet<string>(StringComparer.Ordinal)
     {
       "slideLeft", "slideRight", "slideUp",
       "slideDown", "zoomIn", "zoomOut",
@@ -155,15 +155,15 @@ public static class TransitionBudget
   /// decode, not three.
   /// </para>
   /// </summary>
-  public static bool HasRoomForHandover(System.Collections.Generic.IEnumerable<string> runningIncoming, string incomingSourceKey, int maxConcurrent)
+  public static bool HasRoomForHandover(IEnumerable<string> runningIncoming, string incomingSourceKey, int maxConcurrent)
   {
     // Materialised once because the sequence is walked twice below.
     var already = runningIncoming.ToList();
     // A source already decoding adds no new decode, so it always fits even at the limit.
-    if (already.Contains(incomingSourceKey, System.StringComparer.Ordinal)) return true;
+    if (already.Contains(incomingSourceKey, StringComparer.Ordinal)) return true;
     // The limit is floored at 1, so a zero or negative setting still lets one source run. Example:
     // keys a, a, b with max 2 gives 2 distinct and no room for c.
-    return already.Distinct(System.StringComparer.Ordinal).Count() < Math.Max(1, maxConcurrent);
+    return already.Distinct(StringComparer.Ordinal).Count() < Math.Max(1, maxConcurrent);
   }
 
   /// <summary>
