@@ -1224,7 +1224,7 @@ public sealed class WallpaperSession : IDisposable
     {
         // Keys are copied to a list because removing from the dictionary while enumerating it
         // would throw.
-        foreach (var key in _flash.Keys.Where(k => !IsShowing(k.Item1, k.Item2)).ToList())
+        foreach (var key in _flash.Keys.Where(k => !IsShowing(k.Screen, k.Key)).ToList())
             _flash.Remove(key);
     }
 
