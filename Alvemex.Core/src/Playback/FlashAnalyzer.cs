@@ -39,7 +39,7 @@ public sealed class FlashAnalyzer
 		double delta = luminance - _extreme;
 		int step = ((delta > 0.0) ? 1 : ((delta < 0.0) ? (-1) : 0));
 		// A swing counts only if it is at least 0.1 and its darker end is below 0.8.
-		bool matters = Math.Abs(delta) >= 0.1 && Math.Min(luminance, _extreme) < 0.8;
+		bool matters = Math.Abs(delta) >= MinimumSwing && Math.Min(luminance, _extreme) < DarkerBelow;
 		if (step != 0 && matters && step != _direction)
 		{
 			// The first significant swing only sets the direction; reversals after it are
@@ -68,12 +68,12 @@ public sealed class FlashAnalyzer
 		{
 			PeakFlashesPerSecond = FlashesInLastSecond;
 		}
-		if (FlashesInLastSecond > 3)
+		if (FlashesInLastSecond > FlashesPerSecondLimit)
 		{
 			// Violated latches until Reset even after the rate drops.
 			Violated = true;
 		}
-		return FlashesInLastSecond > 3;
+		return FlashesInLastSecond > FlashesPerSecondLimit;
 	}
 
 	public void Reset()
@@ -94,7 +94,7 @@ public sealed class FlashAnalyzer
 		double[] table = new double[256];
 		for (int i = 0; i < 256; i++)
 		{
-			double channel = (double)i / 255.0;
+			double channel = i / 255.0;
 			// sRGB to linear conversion table, indexed by byte channel value.
 			table[i] = ((channel <= 0.04045) ? (channel / 12.92) : Math.Pow((channel + 0.055) / 1.055, 2.4));
 		}
@@ -129,7 +129,7 @@ public sealed class FlashAnalyzer
 		}
 		if (count != 0L)
 		{
-			return sum / (double)count;
+			return sum / count;
 		}
 		return 0.0;
 	}
