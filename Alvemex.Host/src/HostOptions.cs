@@ -235,7 +235,7 @@ public sealed record HostOptions
             updateDownloader = false,
             probeCodecs = false,
             webTest = false,
-            instance = false;
+            allowNetwork = false;
         string? probeDecode = null;
         var cycle = 0;
         var animBench = 0;
@@ -272,10 +272,8 @@ public sealed record HostOptions
                 case "--web" when i + 1 < args.Length:
                     web = args[++i];
                     break;
-                // The local named instance holds the --allow-network flag and is passed on as
-                // AllowNetwork.
                 case "--allow-network":
-                    instance = true;
+                    allowNetwork = true;
                     break;
                 case "--update-feed" when i + 1 < args.Length:
                     updateFeed = args[++i];
@@ -479,7 +477,7 @@ public sealed record HostOptions
             ImagePath = image,
             VideoPath = video,
             WebSource = web,
-            AllowNetwork = instance,
+            AllowNetwork = allowNetwork,
             UpdateFeed = updateFeed,
             WebMonitors = webMonitors,
             WebTest = webTest,
