@@ -240,7 +240,7 @@ public sealed record HostOptions
         var cycle = 0;
         var animBench = 0;
         bool cpuImages = false,
-            cycleWeb = false,
+            webSwitchTest = false,
             syncSwitch = false;
         string? resampler = null;
         var sharpen = 0.0;
@@ -395,7 +395,7 @@ public sealed record HostOptions
                     clipKind = TestClip.ClipKind.Counted;
                     break;
                 case "--web-switch-test":
-                    cycleWeb = true;
+                    webSwitchTest = true;
                     break;
                 case "--sync-switch":
                     syncSwitch = true;
@@ -501,7 +501,7 @@ public sealed record HostOptions
             Meter = meter,
             Cycle = Math.Max(0, cycle),
             AnimBench = Math.Max(0, animBench),
-            WebSwitchTest = cycleWeb,
+            WebSwitchTest = webSwitchTest,
             SyncSwitch = syncSwitch,
             CpuImages = cpuImages,
             Resampler = resampler,
