@@ -143,12 +143,12 @@ internal static class ScreensaverRunner
         {
             Log("nothing to play; the screens stay black");
         }
-        foreach (var (screen2, content) in plan.PerScreen)
+        foreach (var (screen, content) in plan.PerScreen)
         {
-            Log($"{screen2}: {Path.GetFileName(content.Path)}");
-            if (!session.SwitchTo(content, Log, screen2))
+            Log($"{screen}: {Path.GetFileName(content.Path)}");
+            if (!session.SwitchTo(content, Log, screen))
             {
-                Log($"{screen2}: could not play it: {session.LastRenderError}");
+                Log($"{screen}: could not play it: {session.LastRenderError}");
             }
         }
         // Sound is set only after every switch has been issued, so a switch cannot reset the
