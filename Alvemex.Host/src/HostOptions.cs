@@ -566,10 +566,10 @@ public sealed record HostOptions
             {
                 FpsCap = cap,
             };
-        if (FpsCapOnBattery is { } cap2)
+        if (FpsCapOnBattery is { } batteryCap)
             settings = settings with
             {
-                FpsCapOnBattery = cap2,
+                FpsCapOnBattery = batteryCap,
             };
         if (Gpu is { } adapter)
             settings = settings with
