@@ -472,7 +472,7 @@ public sealed record HostOptions
         // The clamps are applied here, once, whatever order the options came in. For example,
         // --fps 500 gives 144, --fps 0 gives 1, --attach-timeout 900 gives 300, and --hold -5
         // gives 0. EnhanceBench is not clamped.
-        var options = new HostOptions
+        return new HostOptions
         {
             ImagePath = image,
             VideoPath = video,
@@ -521,8 +521,6 @@ public sealed record HostOptions
             Rules = rules,
             Errors = errors,
         };
-
-        return options;
     }
 
     /// <summary>
