@@ -418,11 +418,9 @@ partial class Program {
             Log(message);
             if (outcome != FlashOutcome.SkipToNext) return;
 
-            var s = playlistState;
             // MinValue makes the playlist look overdue, so the main loop advances on its next
             // check.
-            s = s with { ChangedAt = DateTime.MinValue };
-            playlistState = s;
+            playlistState = playlistState with { ChangedAt = DateTime.MinValue };
         }
 
         public bool IsPaused() => watcher.ManuallyPaused;
@@ -481,7 +479,7 @@ partial class Program {
                 case SystemSignal.ChangeWallpaper:
                     // Only matters with a playlist running; otherwise there is nothing to change
                     // to.
-                    if (playlist != null) { var s = playlistState; s = s with { ChangedAt = DateTime.MinValue }; playlistState = s; }
+                    if (playlist != null) { playlistState = playlistState with { ChangedAt = DateTime.MinValue }; }
                     break;
 
                 case SystemSignal.OpenSettings:
@@ -792,9 +790,7 @@ partial class Program {
                     if (playlist == null) return IpcResponse.Failure("no playlist running");
                     if (playlist.IsScheduled)
                         return IpcResponse.Failure("this playlist follows a time-of-day schedule; it changes at its set times");
-                    var s = playlistState;
-                    s = s with { ChangedAt = DateTime.MinValue };
-                    playlistState = s;
+                    playlistState = playlistState with { ChangedAt = DateTime.MinValue };
                     return IpcResponse.Success("advancing", null);
                 }
 
