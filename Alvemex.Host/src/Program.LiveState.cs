@@ -799,7 +799,7 @@ partial class Program {
                     if (SwitchInFlight()) return IpcResponse.Failure("busy switching wallpaper; try again in a moment");
                     // Settings are reloaded from disk because the app may have just saved this
                     // playlist.
-                    AlvemexSettings loaded = Settings.Load(settingsPath).Item1;
+                    AlvemexSettings loaded = Settings.Load(settingsPath).Settings;
                     settings = loaded;
                     library.Reload();
                     library.Verify();
