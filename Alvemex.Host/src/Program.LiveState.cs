@@ -265,7 +265,7 @@ partial class Program {
                     // resolution is assessed.
                     WallpaperSession.Pump(TimeSpan.FromMilliseconds(1200));
                     Log($"engine ready={session.VideoReadyState} " +
-                        $"native={session.VideoNativeSize.Item1}x{session.VideoNativeSize.Item2}");
+                        $"native={session.VideoNativeSize.W}x{session.VideoNativeSize.H}");
                     session.AssessVideoResolution();
                     foreach (string warning in session.ResolutionWarnings) Log("QUALITY: " + warning);
                     WallpaperContent now = session.CurrentContent;
@@ -555,7 +555,7 @@ partial class Program {
                         trim = content.Trim.IsUsable ? $"{content.TrimStart:0.##}-{content.TrimEnd:0.##}" : null,
                         mirrorH = content.MirrorHorizontal,
                         mirrorV = content.MirrorVertical,
-                        nativeSize = native.Item1 > 0 ? $"{native.Item1}x{native.Item2}" : null,
+                        nativeSize = native.W > 0 ? $"{native.W}x{native.H}" : null,
                         position = session.VideoPosition >= 0 ? Math.Round(session.VideoPosition, 2) : (double?)null,
                         duration = session.VideoDuration >= 0 ? Math.Round(session.VideoDuration, 2) : (double?)null,
                         currentId = currentItem?.Id,
