@@ -90,8 +90,8 @@ partial class Program {
 
         public bool CanSwitchTo(string id)
         {
-            LibraryItem? current = library.Find(id);
-            return current != null && !current.Missing;
+            LibraryItem? item = library.Find(id);
+            return item != null && !item.Missing;
         }
 
         /// <summary>
@@ -100,8 +100,8 @@ partial class Program {
         /// </summary>
         public bool CanSafelySwitchTo(string id)
         {
-            LibraryItem? current = library.Find(id);
-            return current != null && !current.Missing && !current.KnownToFlash;
+            LibraryItem? item = library.Find(id);
+            return item != null && !item.Missing && !item.KnownToFlash;
         }
 
         /// <summary>
