@@ -185,7 +185,7 @@ internal static class ScreensaverRunner
         // The playback policy is sampled coarsely rather than on every frame.
         var probeEvery = TimeSpan.FromMilliseconds(400);
         DateTime probedAt = DateTime.MinValue;
-        PlaybackDecision? playbackAt = null;
+        PlaybackDecision? applied = null;
         int fpsCap = power.FpsCap;
 
         // The reason the loop left, for the log line after it.
@@ -237,11 +237,11 @@ internal static class ScreensaverRunner
                 var decision = PlaybackPolicy.Evaluate(power, accessibility, ScreensaverRules.View(watcher.Probe(session.Monitors)));
                 // The decision is applied only when it differs from the last one. Applying it
                 // again on every probe would reapply playback changes every 400 ms.
-                if (!decision.SameAs(playbackAt))
+                if (!decision.SameAs(applied))
                 {
                     Log("playback: " + decision.Describe());
                     session.ApplyPlayback(decision, Log);
-                    playbackAt = decision;
+                    applied = decision;
                     fpsCap = decision.FpsCap;
                 }
             }
