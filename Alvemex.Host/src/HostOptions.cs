@@ -235,12 +235,12 @@ public sealed record HostOptions
             updateDownloader = false,
             probeCodecs = false,
             webTest = false,
-            instance = false;
+            allowNetwork = false;
         string? probeDecode = null;
         var cycle = 0;
         var animBench = 0;
         bool cpuImages = false,
-            cycleWeb = false,
+            webSwitchTest = false,
             syncSwitch = false;
         string? resampler = null;
         var sharpen = 0.0;
@@ -272,10 +272,8 @@ public sealed record HostOptions
                 case "--web" when i + 1 < args.Length:
                     web = args[++i];
                     break;
-                // The local named instance holds the --allow-network flag and is passed on as
-                // AllowNetwork.
                 case "--allow-network":
-                    instance = true;
+                    allowNetwork = true;
                     break;
                 case "--update-feed" when i + 1 < args.Length:
                     updateFeed = args[++i];
@@ -397,7 +395,7 @@ public sealed record HostOptions
                     clipKind = TestClip.ClipKind.Counted;
                     break;
                 case "--web-switch-test":
-                    cycleWeb = true;
+                    webSwitchTest = true;
                     break;
                 case "--sync-switch":
                     syncSwitch = true;
@@ -474,12 +472,12 @@ public sealed record HostOptions
         // The clamps are applied here, once, whatever order the options came in. For example,
         // --fps 500 gives 144, --fps 0 gives 1, --attach-timeout 900 gives 300, and --hold -5
         // gives 0. EnhanceBench is not clamped.
-        var options = new HostOptions
+        return new HostOptions
         {
             ImagePath = image,
             VideoPath = video,
             WebSource = web,
-            AllowNetwork = instance,
+            AllowNetwork = allowNetwork,
             UpdateFeed = updateFeed,
             WebMonitors = webMonitors,
             WebTest = webTest,
@@ -489,8 +487,8 @@ public sealed record HostOptions
             PlayId = playId,
             PlaylistName = playlistName,
             Fit = fit,
-            FpsCap = fpsCap is { } f ? Math.Clamp(f, 1, 144) : null,
-            FpsCapOnBattery = fpsCapOnBattery is { } b ? Math.Clamp(b, 1, 144) : null,
+            FpsCap = fpsCap is { } f ? Math.Clamp(f, PowerSettings.MinimumFpsCap, PowerSettings.MaximumFpsCap) : null,
+            FpsCapOnBattery = fpsCapOnBattery is { } b ? Math.Clamp(b, PowerSettings.MinimumFpsCap, PowerSettings.MaximumFpsCap) : null,
             Muted = muted,
             Volume = volume,
             HoldSeconds = Math.Max(0, hold),
@@ -503,7 +501,7 @@ public sealed record HostOptions
             Meter = meter,
             Cycle = Math.Max(0, cycle),
             AnimBench = Math.Max(0, animBench),
-            WebSwitchTest = cycleWeb,
+            WebSwitchTest = webSwitchTest,
             SyncSwitch = syncSwitch,
             CpuImages = cpuImages,
             Resampler = resampler,
@@ -523,8 +521,6 @@ public sealed record HostOptions
             Rules = rules,
             Errors = errors,
         };
-
-        return options;
     }
 
     /// <summary>
@@ -568,10 +564,10 @@ public sealed record HostOptions
             {
                 FpsCap = cap,
             };
-        if (FpsCapOnBattery is { } cap2)
+        if (FpsCapOnBattery is { } batteryCap)
             settings = settings with
             {
-                FpsCapOnBattery = cap2,
+                FpsCapOnBattery = batteryCap,
             };
         if (Gpu is { } adapter)
             settings = settings with

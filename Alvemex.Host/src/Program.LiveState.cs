@@ -90,8 +90,8 @@ partial class Program {
 
         public bool CanSwitchTo(string id)
         {
-            LibraryItem? current = library.Find(id);
-            return current != null && !current.Missing;
+            LibraryItem? item = library.Find(id);
+            return item != null && !item.Missing;
         }
 
         /// <summary>
@@ -100,8 +100,8 @@ partial class Program {
         /// </summary>
         public bool CanSafelySwitchTo(string id)
         {
-            LibraryItem? current = library.Find(id);
-            return current != null && !current.Missing && !current.KnownToFlash;
+            LibraryItem? item = library.Find(id);
+            return item != null && !item.Missing && !item.KnownToFlash;
         }
 
         /// <summary>
@@ -265,7 +265,7 @@ partial class Program {
                     // resolution is assessed.
                     WallpaperSession.Pump(TimeSpan.FromMilliseconds(1200));
                     Log($"engine ready={session.VideoReadyState} " +
-                        $"native={session.VideoNativeSize.Item1}x{session.VideoNativeSize.Item2}");
+                        $"native={session.VideoNativeSize.W}x{session.VideoNativeSize.H}");
                     session.AssessVideoResolution();
                     foreach (string warning in session.ResolutionWarnings) Log("QUALITY: " + warning);
                     WallpaperContent now = session.CurrentContent;
@@ -418,11 +418,9 @@ partial class Program {
             Log(message);
             if (outcome != FlashOutcome.SkipToNext) return;
 
-            var s = playlistState;
             // MinValue makes the playlist look overdue, so the main loop advances on its next
             // check.
-            s = s with { ChangedAt = DateTime.MinValue };
-            playlistState = s;
+            playlistState = playlistState with { ChangedAt = DateTime.MinValue };
         }
 
         public bool IsPaused() => watcher.ManuallyPaused;
@@ -481,7 +479,7 @@ partial class Program {
                 case SystemSignal.ChangeWallpaper:
                     // Only matters with a playlist running; otherwise there is nothing to change
                     // to.
-                    if (playlist != null) { var s = playlistState; s = s with { ChangedAt = DateTime.MinValue }; playlistState = s; }
+                    if (playlist != null) { playlistState = playlistState with { ChangedAt = DateTime.MinValue }; }
                     break;
 
                 case SystemSignal.OpenSettings:
@@ -557,7 +555,7 @@ partial class Program {
                         trim = content.Trim.IsUsable ? $"{content.TrimStart:0.##}-{content.TrimEnd:0.##}" : null,
                         mirrorH = content.MirrorHorizontal,
                         mirrorV = content.MirrorVertical,
-                        nativeSize = native.Item1 > 0 ? $"{native.Item1}x{native.Item2}" : null,
+                        nativeSize = native.W > 0 ? $"{native.W}x{native.H}" : null,
                         position = session.VideoPosition >= 0 ? Math.Round(session.VideoPosition, 2) : (double?)null,
                         duration = session.VideoDuration >= 0 ? Math.Round(session.VideoDuration, 2) : (double?)null,
                         currentId = currentItem?.Id,
@@ -792,9 +790,7 @@ partial class Program {
                     if (playlist == null) return IpcResponse.Failure("no playlist running");
                     if (playlist.IsScheduled)
                         return IpcResponse.Failure("this playlist follows a time-of-day schedule; it changes at its set times");
-                    var s = playlistState;
-                    s = s with { ChangedAt = DateTime.MinValue };
-                    playlistState = s;
+                    playlistState = playlistState with { ChangedAt = DateTime.MinValue };
                     return IpcResponse.Success("advancing", null);
                 }
 
@@ -803,7 +799,7 @@ partial class Program {
                     if (SwitchInFlight()) return IpcResponse.Failure("busy switching wallpaper; try again in a moment");
                     // Settings are reloaded from disk because the app may have just saved this
                     // playlist.
-                    AlvemexSettings loaded = Settings.Load(settingsPath).Item1;
+                    AlvemexSettings loaded = Settings.Load(settingsPath).Settings;
                     settings = loaded;
                     library.Reload();
                     library.Verify();
