@@ -36,12 +36,12 @@ public readonly record struct CodecSupport(bool Vp9, bool Av1, bool Trustworthy 
     /// <summary>
     /// H.264 is always in the set, matching CanDecode; a new set is built on each read.
     /// </summary>
-    public System.Collections.Generic.IReadOnlySet<VideoCodecFamily> Playable
+    public IReadOnlySet<VideoCodecFamily> Playable
     {
         get
         {
             // Families other than these three are never included, since CanDecode rejects them.
-            var playable = new System.Collections.Generic.HashSet<VideoCodecFamily> { VideoCodecFamily.H264 };
+            var playable = new HashSet<VideoCodecFamily> { VideoCodecFamily.H264 };
             if (Vp9) playable.Add(VideoCodecFamily.Vp9);
             if (Av1) playable.Add(VideoCodecFamily.Av1);
             return playable;

@@ -9,7 +9,7 @@ namespace Alvemex.Core.Rendering;
 ///
 /// Most callers decode one source at a time, some want more at once: the ceiling is a parameter.
 /// </summary>
-public sealed class DecoderPool<T> : System.IDisposable where T : class
+public sealed class DecoderPool<T> : IDisposable where T : class
 {
     /// <summary>
     /// Counts open sources, not references: three monitors sharing one source count as 1.
@@ -22,17 +22,17 @@ public sealed class DecoderPool<T> : System.IDisposable where T : class
     public int Ceiling { get; }
 
     public const int DefaultCeiling = 4;
-    private readonly System.Func<string, T> _create;
-    private readonly System.Action<T> _dispose;
+    private readonly Func<string, T> _create;
+    private readonly Action<T> _dispose;
     // Ordinal: source keys are compared exactly as they are given.
-    private readonly System.Collections.Generic.Dictionary<string, Entry> _open
-        = new(System.StringComparer.Ordinal);
-    public DecoderPool(System.Func<string, T> create, System.Action<T> dispose, int ceiling = DefaultCeiling)
+    private readonly Dictionary<string, Entry> _open
+        = new(StringComparer.Ordinal);
+    public DecoderPool(Func<string, T> create, Action<T> dispose, int ceiling = DefaultCeiling)
     {
         _create = create;
         _dispose = dispose;
         // A ceiling below 1 becomes 1, so the pool can always hold at least one source.
-        Ceiling = System.Math.Max(1, ceiling);
+        Ceiling = Math.Max(1, ceiling);
     }
 
     /// How many references are out on that source: acquisitions less releases. 0 means
@@ -54,7 +54,7 @@ public sealed class DecoderPool<T> : System.IDisposable where T : class
     /// The caller decides how the decoder is made. A factory that makes nothing returns
     /// null and nothing is stored. A source already open is shared without consulting
     /// the ceiling.
-    public T? Acquire(string sourceKey, System.Func<T?> factory)
+    public T? Acquire(string sourceKey, Func<T?> factory)
     {
         if (_open.TryGetValue(sourceKey, out var existing))
         {

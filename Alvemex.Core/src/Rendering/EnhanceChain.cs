@@ -13,7 +13,7 @@ namespace Alvemex.Core.Rendering;
 /// Owns its effects: they are made on first use and released when a draw fails or the
 /// chain is disposed.
 /// </summary>
-public sealed class EnhanceChain : global::System.IDisposable
+public sealed class EnhanceChain : IDisposable
 {
     private readonly ID2D1DeviceContext _d2d;
     private readonly ID2D1Factory1? _factory;
@@ -49,7 +49,7 @@ public sealed class EnhanceChain : global::System.IDisposable
         try
         {
             if (_factory is null)
-                throw new global::System.InvalidOperationException("no Direct2D factory to register on");
+                throw new InvalidOperationException("no Direct2D factory to register on");
             // Registration happens only on the first attempt. Later calls only create the effect
             // on the device context.
             if (_lanczosUsable is null)
@@ -58,13 +58,13 @@ public sealed class EnhanceChain : global::System.IDisposable
                 _lanczosUsable = true;
             }
             var raw = _d2d.CreateEffect(LanczosEffect.EffectId);
-            if (raw == System.IntPtr.Zero)
-                throw new global::System.InvalidOperationException("Direct2D returned no effect");
+            if (raw == IntPtr.Zero)
+                throw new InvalidOperationException("Direct2D returned no effect");
             _lanczos = new ID2D1Effect(raw);
             LanczosProblem = null;
             return _lanczos;
         }
-        catch (global::System.Exception ex)
+        catch (Exception ex)
         {
             LanczosProblem = ex.GetType().Name + ": " + ex.Message;
             _lanczosUsable = false;
@@ -85,7 +85,7 @@ public sealed class EnhanceChain : global::System.IDisposable
     /// enhancement. Returns false when there is nothing to enhance or the chain could not
     /// draw, so the caller draws plainly.
     /// </summary>
-    public unsafe bool Draw(ID2D1Bitmap bitmap, global::System.Drawing.RectangleF? source, global::System.Drawing.Rectangle destination, Enhance enhance)
+    public unsafe bool Draw(ID2D1Bitmap bitmap, System.Drawing.RectangleF? source, System.Drawing.Rectangle destination, Enhance enhance)
     {
         // Once a draw has failed, IsAvailable stays false and every later draw returns false.
         if (!IsAvailable || enhance.IsIdentity)
@@ -97,7 +97,7 @@ public sealed class EnhanceChain : global::System.IDisposable
         {
             var pixels = bitmap.PixelSize;
             // No source rectangle means the whole bitmap.
-            var src = source ?? new global::System.Drawing.RectangleF(0, 0, pixels.Width, pixels.Height);
+            var src = source ?? new System.Drawing.RectangleF(0, 0, pixels.Width, pixels.Height);
             if (src.Width <= 0 || src.Height <= 0)
                 return false;
 
@@ -135,10 +135,10 @@ public sealed class EnhanceChain : global::System.IDisposable
                     lanczos.GetValue(0u, PropertyType.Vector2, &readScale, size);
                     lanczos.GetValue(1u, PropertyType.Vector2, &readCenter, size);
                     const float eps = 0.001f;
-                    if (global::System.Math.Abs(readScale.X - factor.X) > eps
-                        || global::System.Math.Abs(readScale.Y - factor.Y) > eps
-                        || global::System.Math.Abs(readCenter.X - center.X) > eps
-                        || global::System.Math.Abs(readCenter.Y - center.Y) > eps)
+                    if (Math.Abs(readScale.X - factor.X) > eps
+                        || Math.Abs(readScale.Y - factor.Y) > eps
+                        || Math.Abs(readCenter.X - center.X) > eps
+                        || Math.Abs(readCenter.Y - center.Y) > eps)
                     {
                         LanczosProblem =
                             $"the settings did not reach the effect: set scale {factor.X:F3}x{factor.Y:F3} about {center.X:F1},{center.Y:F1}; it has {readScale.X:F3}x{readScale.Y:F3} about {readCenter.X:F1},{readCenter.Y:F1}";
@@ -187,7 +187,7 @@ public sealed class EnhanceChain : global::System.IDisposable
             LastError = null;
             return true;
         }
-        catch (global::System.Exception ex)
+        catch (Exception ex)
         {
             LastError = $"{ex.GetType().Name}: {ex.Message}";
             // A single failure turns the chain off for good and frees its effects, so the caller
