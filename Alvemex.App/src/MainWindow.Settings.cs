@@ -22,11 +22,11 @@ public partial class MainWindow
         // controls here does not trigger saves or auto-start changes. The flag is cleared again at
         // the end of this method.
         _loadingSettingsUi = true;
-        var (settings, note) = Alvemex.Core.App.Settings.Load();
+        var (settings, note) = Settings.Load();
         _settings = settings;
 
         // Show the note from loading if there is one, otherwise where the settings file lives.
-        SettingsNote.Text = note ?? $"Settings file: {Alvemex.Core.App.Settings.DefaultPath}";
+        SettingsNote.Text = note ?? $"Settings file: {Settings.DefaultPath}";
 
         var power = settings.Power;
         // The order here must match the _ruleCombos indices used in SaveSettings_Click (0 =
@@ -40,7 +40,7 @@ public partial class MainWindow
         for (var i = 0; i < actions.Length; i++) _ruleCombos[i].SelectedItem = Word(actions[i]);
 
         PerMonitor.IsChecked = power.PerMonitor;
-        var transitionChoices = Alvemex.Core.Rendering.Transitions.TransitionRegistry.All
+        var transitionChoices = TransitionRegistry.All
             .Select(item => new ItemChoice { Id = item.Id, Label = item.DisplayName }).ToList();
         TransitionEffect.ItemsSource = transitionChoices;
         // The sanitised copy is shown, so out-of-range values saved on disk appear corrected in
@@ -71,8 +71,8 @@ public partial class MainWindow
         SetFpsSelector(FpsBatteryPreset, FpsBatteryCustom, power.FpsCapOnBattery, battery: true);
         // Index mapping: 0 = Integrated, 1 = Discrete, anything else = Auto. SaveSettings_Click
         // uses the same mapping in reverse, so the combo order is fixed by both.
-        Gpu.SelectedIndex = power.Gpu == Alvemex.Core.Playback.GpuPreference.Integrated ? 0
-            : power.Gpu == Alvemex.Core.Playback.GpuPreference.Discrete ? 1 : 2;
+        Gpu.SelectedIndex = power.Gpu == GpuPreference.Integrated ? 0
+            : power.Gpu == GpuPreference.Discrete ? 1 : 2;
 
         var access = settings.Accessibility;
         var accessActions = new[] { access.OnReducedMotion, access.OnScreenShare };
@@ -82,7 +82,7 @@ public partial class MainWindow
         Saturation.Value = access.Saturation;
         // The enum value returned by FlashGuardChoices.Read is used directly as the combo index.
         // The combo items must follow the enum order.
-        FlashChoice.SelectedIndex = (int)Alvemex.Core.Playback.FlashGuardChoices.Read(access);
+        FlashChoice.SelectedIndex = (int)FlashGuardChoices.Read(access);
         UpdateFlashChoiceNote();
         ShowSetAsideFiles();
         FlashChoice.SelectionChanged += (_, _) => UpdateFlashChoiceNote();
@@ -96,7 +96,7 @@ public partial class MainWindow
         EnhanceSharpness.Value = settings.Enhance.Sharpness;
         // IndexOf returns -1 when the parsed resampler is not in SettingsOrder. Max(0, …) then
         // selects the first entry instead of leaving nothing selected.
-        EnhanceResampler.SelectedIndex = System.Math.Max(0,
+        EnhanceResampler.SelectedIndex = Math.Max(0,
             Enhance.SettingsOrder.ToList().IndexOf(Enhance.ParseResampler(settings.Enhance.Resampler)));
         EnhanceSharpness.ValueChanged += (_, _) =>
             EnhanceSharpnessText.Text = EnhanceSharpness.Value <= 0 ? "off" : $"{EnhanceSharpness.Value:P0}";
@@ -179,15 +179,15 @@ public partial class MainWindow
             PerMonitor = PerMonitor.IsChecked == true,
             FpsCap = fpsCap,
             FpsCapOnBattery = batteryCap,
-            Gpu = Gpu.SelectedIndex switch { 0 => Alvemex.Core.Playback.GpuPreference.Integrated,
-                1 => Alvemex.Core.Playback.GpuPreference.Discrete, _ => Alvemex.Core.Playback.GpuPreference.Auto },
+            Gpu = Gpu.SelectedIndex switch { 0 => GpuPreference.Integrated,
+                1 => GpuPreference.Discrete, _ => GpuPreference.Auto },
                     // The guard's limit is not a setting that could reach this page — it would
                     // silently turn someone's calmer preference back into the default on every save.
                     OccludedCoverage = _settings.Power.OccludedCoverage,
         }.Sanitised();
         // Starting from the existing accessibility record with `with` keeps fields this page does
         // not show, such as FlashGuard unless Write changes it.
-        var access = Alvemex.Core.Playback.FlashGuardChoices.Write(
+        var access = FlashGuardChoices.Write(
             _settings.Accessibility with
             {
                 OnReducedMotion = Action(_accessCombos[0]),
@@ -226,7 +226,7 @@ public partial class MainWindow
             }.Sanitised(),
             Accessibility = access,
             Import = _settings.Import with { PreferredHeight = ChosenImportHeight, IncludeAudio = ImportAudio.IsChecked == true },
-            Web = new Alvemex.Core.Playback.WebSettings
+            Web = new WebSettings
             {
                 Monitors = WebMonitors.SelectedIndex == 1 ? Alvemex.Core.Playback.WebMonitors.Primary
                     : Alvemex.Core.Playback.WebMonitors.All,
@@ -284,12 +284,12 @@ public partial class MainWindow
     private async Task SaveSettingsAsync(string message)
     {
         // The last wallpaper may have changed on disk since this page loaded; keep the file's value.
-        var latest = Alvemex.Core.App.Settings.Load().Settings;
+        var latest = Settings.Load().Settings;
         // LastWallpaper is taken from the file, and so are the screensaver and tool choices, which
         // their own switches save to disk the moment they change. Every other field comes from
         // this page's copy and overwrites what is on disk.
         _settings = _settings with { LastWallpaper = latest.LastWallpaper, Screensaver = latest.Screensaver, Tools = latest.Tools };
-        var error = Alvemex.Core.App.Settings.TrySave(_settings);
+        var error = Settings.TrySave(_settings);
         // If the write fails, the host is not asked to reload, so it never runs settings that were
         // not persisted.
         if (error is not null) { Status(error); return; }
@@ -390,8 +390,8 @@ public partial class MainWindow
         // A different flavour of "play anyway": this one turns the protection off entirely, for
         // someone who has decided they want it gone rather than for this wallpaper. It is a
         // setting, and it is reversible with two clicks.
-        var current = Alvemex.Core.App.Settings.Load().Settings;
-        var error = Alvemex.Core.App.Settings.TrySave(
+        var current = Settings.Load().Settings;
+        var error = Settings.TrySave(
             current with { Accessibility = current.Accessibility with { FlashGuard = false } });
         if (error is not null) { Status(error); return; }
         ShowFlashGuardOff();
@@ -407,7 +407,7 @@ public partial class MainWindow
     internal void ShowFlashGuardOff()
     {
         _settings = _settings with { Accessibility = _settings.Accessibility with { FlashGuard = false } };
-        FlashChoice.SelectedIndex = (int)Alvemex.Core.Playback.FlashGuardChoice.Off;
+        FlashChoice.SelectedIndex = (int)FlashGuardChoice.Off;
     }
 
     // ---- app tools --------------------------------------------------------------------------
@@ -427,8 +427,8 @@ public partial class MainWindow
         var on = AutoUpdateDownloader.IsChecked == true;
         // Only this flag is changed, on the settings as they are on disk. Other pending edits on
         // the page stay unsaved.
-        var current = Alvemex.Core.App.Settings.Load().Settings;
-        var error = Alvemex.Core.App.Settings.TrySave(
+        var current = Settings.Load().Settings;
+        var error = Settings.TrySave(
             current with { Tools = current.Tools with { AutoUpdateDownloader = on } });
         if (error is not null)
         {
@@ -473,8 +473,8 @@ public partial class MainWindow
     {
         if (_echoingUi || _loadingSettingsUi) return;
         var on = AutoUpdateApp.IsChecked == true;
-        var current = Alvemex.Core.App.Settings.Load().Settings;
-        var error = Alvemex.Core.App.Settings.TrySave(
+        var current = Settings.Load().Settings;
+        var error = Settings.TrySave(
             current with { Tools = current.Tools with { AutoUpdateApp = on } });
         if (error is not null)
         {

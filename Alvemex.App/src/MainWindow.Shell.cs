@@ -256,8 +256,8 @@ public partial class MainWindow
     /// <summary>The answer to "look for new versions?": stored, and the host told to read it.</summary>
     private void AnswerUpdates(bool yes)
     {
-        var current = Alvemex.Core.App.Settings.Load().Settings;
-        var error = Alvemex.Core.App.Settings.TrySave(current with { Tools = current.Tools with { AutoUpdateApp = yes } });
+        var current = Settings.Load().Settings;
+        var error = Settings.TrySave(current with { Tools = current.Tools with { AutoUpdateApp = yes } });
         if (error is not null) { Status(error); return; }
         _settings = _settings with { Tools = _settings.Tools with { AutoUpdateApp = yes } };
         ShowChecked(AutoUpdateApp, yes);
