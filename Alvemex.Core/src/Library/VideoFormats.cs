@@ -45,7 +45,7 @@ public static class VideoFormats
     private static VideoFormatChoice? ReadFormat(JsonElement f)
     {
         if (f.ValueKind != JsonValueKind.Object) return null;
-        string? vcodec = Text(f, "vcodec"), acodec = Text(f, "acodec");
+        string? vcodec = Text(f, "vcodec");
         string? ext = Text(f, "ext");
         // Audio-only entries report vcodec "none" and storyboards "images"; neither can be played
         // as video.
