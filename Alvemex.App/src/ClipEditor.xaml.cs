@@ -444,7 +444,7 @@ public partial class ClipEditor : Window
 
     private void Handle_DragDelta(object sender, DragDeltaEventArgs e)
     {
-        if (sender is not Thumb { Tag: (int dx, int dy, _) } handle) return;
+        if (sender is not Thumb { Tag: (int dx, int dy, _) }) return;
 
         var video = VideoRect();
         if (video.Width <= 0 || video.Height <= 0) return;
