@@ -1,8 +1,7 @@
 namespace Alvemex.Core.Diagnostics;
 
 /// <summary>
-/// Decides which session logs have aged out. Settings now promise N days, and
-/// this finally keeps that promise: without it the promise is empty.
+/// Decides which session logs have aged out.
 /// </summary>
 public static class LogRetention
 {
