@@ -981,12 +981,12 @@ partial class Program {
         {
             // Keys are GUIDs in the hyphenated "D" form; a desktop with no entry returns null.
             if (!settings.VirtualDesktopWallpapers.TryGetValue(desktop.ToString("D"),
-                    out string? path))
+                    out string? itemId))
             {
                 return null;
             }
 
-            return path;
+            return itemId;
         }
     }
 }
