@@ -268,11 +268,11 @@ partial class Program {
                         $"native={session.VideoNativeSize.W}x{session.VideoNativeSize.H}");
                     session.AssessVideoResolution();
                     foreach (string warning in session.ResolutionWarnings) Log("QUALITY: " + warning);
-                    WallpaperContent now = session.CurrentContent;
+                    WallpaperContent shown = session.CurrentContent;
                     // Mirror, transition and volume are read back from the session so the
                     // remembered values are those the engine actually applied.
-                    RememberLast(new LastWallpaper(WallpaperKind.Video, videoPath, videoFit, muted, now.MirrorHorizontal,
-                        now.MirrorVertical, now.TransitionId, now.Volume, startupItem?.Id));
+                    RememberLast(new LastWallpaper(WallpaperKind.Video, videoPath, videoFit, muted, shown.MirrorHorizontal,
+                        shown.MirrorVertical, shown.TransitionId, shown.Volume, startupItem?.Id));
                 }
                 else if (imagePath != null)
                 {
