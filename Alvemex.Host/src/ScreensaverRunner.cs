@@ -157,9 +157,9 @@ internal static class ScreensaverRunner
         {
             session.SetSound(sh.Muted, sh.Volume);
         }
-        foreach (var (s, content) in plan.PerScreen)
+        foreach (var (screen, content) in plan.PerScreen)
         {
-            session.SetSound(content.Muted, content.Volume, s);
+            session.SetSound(content.Muted, content.Volume, screen);
         }
 
         // Watch other apps the same way the desktop wallpaper does.
