@@ -1231,7 +1231,7 @@ public sealed class WallpaperSession : IDisposable
     private void ObserveLuminance(MonitorSurface surface, WallpaperContent content, double luminance)
     {
         // (screen, source), so each is judged against the photosensitivity window on its own.
-        var key = (surface.Monitor.StableId, FlashKey(content));
+        var key = (Screen: surface.Monitor.StableId, Key: FlashKey(content));
         // The first sample for a (screen, source) pair creates its analyser.
         if (!_flash.TryGetValue(key, out var analyzer))
             _flash[key] = analyzer = new FlashAnalyzer();
@@ -1241,7 +1241,7 @@ public sealed class WallpaperSession : IDisposable
         // per frame.
         if (!analyzer.Violated || wasViolated) return;
         // The same source already violating on another monitor has been reported there.
-        if (_flash.Any(e => e.Key.Item2 == key.Item2 && e.Key.Item1 != key.Item1 && e.Value.Violated)) return;
+        if (_flash.Any(e => e.Key.Key == key.Key && e.Key.Screen != key.Screen && e.Value.Violated)) return;
         FlashDetected?.Invoke(new FlashTrip(
             surface.Monitor.StableId, surface.Monitor.DeviceName, content, analyzer.PeakFlashesPerSecond));
     }
