@@ -727,14 +727,14 @@ public sealed class WallpaperSession : IDisposable
         }
 
         var created = new List<WebWallpaper>();
-        var compositable = new List<MonitorSurface>();
+        var backdropOnly = new List<MonitorSurface>();
         bool allOk = true;
         foreach (var s in _surfaces)
         {
             if (WebMonitors == Alvemex.Core.Playback.WebMonitors.Primary && !ReferenceEquals(s, parent))
             {
                 // These monitors get the solid backdrop below instead of a browser.
-                compositable.Add(s);
+                backdropOnly.Add(s);
                 continue;
             }
             var visual = s.Surface.AcquireOverlayVisual();
@@ -779,7 +779,7 @@ public sealed class WallpaperSession : IDisposable
 
         if (keepCurrentUntilReady) ReleaseDecoders();
 
-        foreach (var s in compositable)
+        foreach (var s in backdropOnly)
             Present(s, s.Surface.PresentSolid(16 / 255f, 20 / 255f, 24 / 255f, 1f, s.IsHandingOver));
 
         foreach (var web in created)
