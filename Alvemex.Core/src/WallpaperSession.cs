@@ -642,11 +642,11 @@ public sealed class WallpaperSession : IDisposable
         Adopt(content, monitorStableId);
         ReleaseDecoders(monitorStableId);
 
-        VideoSource? primary = null;
+        VideoSource? source = null;
         foreach (var s in targets)
         {
             // One decoder per file, shared by every monitor that shows it; the pool owns it.
-            primary = _videoPool?.Acquire(content.SourceKey, () =>
+            source = _videoPool?.Acquire(content.SourceKey, () =>
             {
                 var video = new VideoWallpaper();
                 // Failure is forwarded through the session event, so hosts never subscribe to
@@ -665,19 +665,19 @@ public sealed class WallpaperSession : IDisposable
             });
             // The loop stops at the first failed acquire; that one failure makes the whole call
             // return false.
-            if (primary is null) return false;
+            if (source is null) return false;
             s.Player.VideoKey = content.SourceKey;
-            s.Player.Video = primary;
+            s.Player.Video = source;
         }
-        if (primary is null) return false;
+        if (source is null) return false;
         // A trimmed clip turns off the decoder's own looping, and the trim seek in RenderVideo
         // decides where playback goes.
-        if (!content.Trim.IsWholeClip(primary.Video.Duration))
-            primary.Video.SetLoop(false);
-        primary.Video.SetRate(_playbackRate);
+        if (!content.Trim.IsWholeClip(source.Video.Duration))
+            source.Video.SetLoop(false);
+        source.Video.SetRate(_playbackRate);
         // A video started while policy pauses or stops playback is created paused.
-        primary.Playing = _decoderMode == PlaybackMode.Running;
-        if (primary.Playing) primary.Video.Play(); else primary.Video.Pause();
+        source.Playing = _decoderMode == PlaybackMode.Running;
+        if (source.Playing) source.Video.Play(); else source.Video.Pause();
         // Reconciles shared decoders, since a monitor the user paused must not play this one.
         SyncDecoders();
         return true;
