@@ -642,11 +642,11 @@ public sealed class WallpaperSession : IDisposable
         Adopt(content, monitorStableId);
         ReleaseDecoders(monitorStableId);
 
-        VideoSource? primary = null;
+        VideoSource? source = null;
         foreach (var s in targets)
         {
             // One decoder per file, shared by every monitor that shows it; the pool owns it.
-            primary = _videoPool?.Acquire(content.SourceKey, () =>
+            source = _videoPool?.Acquire(content.SourceKey, () =>
             {
                 var video = new VideoWallpaper();
                 // Failure is forwarded through the session event, so hosts never subscribe to
@@ -665,19 +665,19 @@ public sealed class WallpaperSession : IDisposable
             });
             // The loop stops at the first failed acquire; that one failure makes the whole call
             // return false.
-            if (primary is null) return false;
+            if (source is null) return false;
             s.Player.VideoKey = content.SourceKey;
-            s.Player.Video = primary;
+            s.Player.Video = source;
         }
-        if (primary is null) return false;
+        if (source is null) return false;
         // A trimmed clip turns off the decoder's own looping, and the trim seek in RenderVideo
         // decides where playback goes.
-        if (!content.Trim.IsWholeClip(primary.Video.Duration))
-            primary.Video.SetLoop(false);
-        primary.Video.SetRate(_playbackRate);
+        if (!content.Trim.IsWholeClip(source.Video.Duration))
+            source.Video.SetLoop(false);
+        source.Video.SetRate(_playbackRate);
         // A video started while policy pauses or stops playback is created paused.
-        primary.Playing = _decoderMode == PlaybackMode.Running;
-        if (primary.Playing) primary.Video.Play(); else primary.Video.Pause();
+        source.Playing = _decoderMode == PlaybackMode.Running;
+        if (source.Playing) source.Video.Play(); else source.Video.Pause();
         // Reconciles shared decoders, since a monitor the user paused must not play this one.
         SyncDecoders();
         return true;
@@ -727,14 +727,14 @@ public sealed class WallpaperSession : IDisposable
         }
 
         var created = new List<WebWallpaper>();
-        var compositable = new List<MonitorSurface>();
+        var backdropOnly = new List<MonitorSurface>();
         bool allOk = true;
         foreach (var s in _surfaces)
         {
             if (WebMonitors == Alvemex.Core.Playback.WebMonitors.Primary && !ReferenceEquals(s, parent))
             {
                 // These monitors get the solid backdrop below instead of a browser.
-                compositable.Add(s);
+                backdropOnly.Add(s);
                 continue;
             }
             var visual = s.Surface.AcquireOverlayVisual();
@@ -779,7 +779,7 @@ public sealed class WallpaperSession : IDisposable
 
         if (keepCurrentUntilReady) ReleaseDecoders();
 
-        foreach (var s in compositable)
+        foreach (var s in backdropOnly)
             Present(s, s.Surface.PresentSolid(16 / 255f, 20 / 255f, 24 / 255f, 1f, s.IsHandingOver));
 
         foreach (var web in created)
@@ -1231,7 +1231,7 @@ public sealed class WallpaperSession : IDisposable
     private void ObserveLuminance(MonitorSurface surface, WallpaperContent content, double luminance)
     {
         // (screen, source), so each is judged against the photosensitivity window on its own.
-        var key = (surface.Monitor.StableId, FlashKey(content));
+        var key = (Screen: surface.Monitor.StableId, Key: FlashKey(content));
         // The first sample for a (screen, source) pair creates its analyser.
         if (!_flash.TryGetValue(key, out var analyzer))
             _flash[key] = analyzer = new FlashAnalyzer();
@@ -1241,7 +1241,7 @@ public sealed class WallpaperSession : IDisposable
         // per frame.
         if (!analyzer.Violated || wasViolated) return;
         // The same source already violating on another monitor has been reported there.
-        if (_flash.Any(e => e.Key.Item2 == key.Item2 && e.Key.Item1 != key.Item1 && e.Value.Violated)) return;
+        if (_flash.Any(e => e.Key.Key == key.Key && e.Key.Screen != key.Screen && e.Value.Violated)) return;
         FlashDetected?.Invoke(new FlashTrip(
             surface.Monitor.StableId, surface.Monitor.DeviceName, content, analyzer.PeakFlashesPerSecond));
     }
