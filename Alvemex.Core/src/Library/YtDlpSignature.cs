@@ -137,7 +137,7 @@ public static class YtDlpSignature
         // The hashed subpackets are skipped without parsing, but they stay inside the hashed
         // range.
         p += 2 + hashedLength;
-        var signedAttributesStart = p;
+        var hashedEnd = p;
 
         // unhashed subpackets
         var unhashedLength = (sig[p] << 8) | sig[p + 1];
@@ -157,7 +157,7 @@ public static class YtDlpSignature
             return false;
         }
         // This covers the packet from the version octet through the hashed subpackets.
-        var signedAttributesLength = signedAttributesStart - signedDataStart;
+        var signedAttributesLength = hashedEnd - signedDataStart;
 
         var streamed = IncrementalHash.CreateHash(digest);
         try
