@@ -10,7 +10,7 @@ public sealed class MainThreadContext : SynchronizationContext
 {
     public static readonly MainThreadContext Instance = new();
 
-    private readonly ConcurrentQueue<(SendOrPostCallback D, object? State)> _queue = new();
+    private readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _queue = new();
     // Captured when the context is created, so Send can tell "this is the loop"
     // from "this is a stranger who needs to wait for the loop".
     private readonly int _threadId = Environment.CurrentManagedThreadId;
@@ -33,7 +33,7 @@ public sealed class MainThreadContext : SynchronizationContext
 
     public void Drain()
     {
-        while (_queue.TryDequeue(out var item)) item.D(item.State);
+        while (_queue.TryDequeue(out var item)) item.Callback(item.State);
     }
 
     /// <summary>
