@@ -55,9 +55,9 @@ public sealed record PlaybackDecision(
         }
         // Only reached when some screen is paused, stopped or muted, so each monitor's own state
         // is spelled out.
-        var per = string.Join("; ", Monitors.Select(m => m.ToString()));
+        var perMonitor = string.Join("; ", Monitors.Select(m => m.ToString()));
         var muted = Muted ? " muted" : "";
-        return per + $"; decoder {DecoderMode.ToString().ToLowerInvariant()}{muted}; fps cap {FpsCap}{motion}";
+        return perMonitor + $"; decoder {DecoderMode.ToString().ToLowerInvariant()}{muted}; fps cap {FpsCap}{motion}";
     }
 
     /// <summary>
