@@ -146,8 +146,8 @@ public static class PlaylistScheduler
         // id so the result is never null.
         if (items.Count == 0) return available[0];
 
-        var tod = TimeOnly.FromDateTime(now);
-        var running = items.Where(e => e.From <= tod).ToList();
+        var timeOfDay = TimeOnly.FromDateTime(now);
+        var running = items.Where(e => e.From <= timeOfDay).ToList();
         // If no entry has started yet today, the latest entry is still running from last night.
         // For example, with 09:00 and 21:00 at 03:00, the 21:00 entry applies.
         return (running.Count > 0 ? running[^1] : items[^1]).ItemId;
