@@ -159,7 +159,7 @@ public partial class MainWindow
     {
         if (message != WM_GETMINMAXINFO) return 0;
         nint monitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
-        var info = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
+        var info = new NativeMonitorInfo { Size = Marshal.SizeOf<NativeMonitorInfo>() };
         if (monitor == 0 || !GetMonitorInfoW(monitor, ref info)) return 0;
 
         var limits = Marshal.PtrToStructure<MinMaxInfo>(lParam);

@@ -335,7 +335,7 @@ namespace Alvemex.App
             public NativePoint MaxTrackSize;
         }
 
-        private struct MonitorInfo
+        private struct NativeMonitorInfo
         {
             public int Size;
             public NativeRect Monitor;

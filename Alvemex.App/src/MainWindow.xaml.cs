@@ -58,7 +58,7 @@ public partial class MainWindow : Window
     private static extern nint MonitorFromWindow(nint window, uint flags);
 
     [DllImport("user32.dll")]
-    private static extern bool GetMonitorInfoW(nint monitor, ref MonitorInfo info);
+    private static extern bool GetMonitorInfoW(nint monitor, ref NativeMonitorInfo info);
 
     [DllImport("shell32.dll")]
     private static extern nint SHAppBarMessage(uint message, ref AppBarData data);
