@@ -636,8 +636,8 @@ public partial class MainWindow
         _screenAssignments[screen] = wallpaper;
         SaveScreenAssignments();
 
-        var r = await HostLink.SendAsync("play", HostLink.Args(("id", wallpaper), ("screen", screen)));
-        Status(r.Ok ? r.Message : $"That screen could not be set: {r.Message}");
+        var response = await HostLink.SendAsync("play", HostLink.Args(("id", wallpaper), ("screen", screen)));
+        Status(response.Ok ? response.Message : $"That screen could not be set: {response.Message}");
         await RefreshScreensAsync();
     }
 
