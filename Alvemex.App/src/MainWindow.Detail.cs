@@ -684,16 +684,16 @@ public partial class MainWindow
 
     private void SaveScreenAssignments()
     {
-        var by = _settings.MonitorWallpapers;
+        var wallpapers = _settings.MonitorWallpapers;
         // Keys from both sides are walked, so screens that were removed from the assignments are
         // also dropped from the settings.
-        foreach (string screen in _screenAssignments.Keys.Concat(by.Keys).Distinct().ToList())
+        foreach (string screen in _screenAssignments.Keys.Concat(wallpapers.Keys).Distinct().ToList())
         {
-            by = _screenAssignments.TryGetValue(screen, out string? id)
-                ? MonitorAssignments.With(by, screen, new MonitorAssignment(id))
-                : MonitorAssignments.Without(by, screen);
+            wallpapers = _screenAssignments.TryGetValue(screen, out string? id)
+                ? MonitorAssignments.With(wallpapers, screen, new MonitorAssignment(id))
+                : MonitorAssignments.Without(wallpapers, screen);
         }
-        _settings = _settings with { MonitorWallpapers = by };
+        _settings = _settings with { MonitorWallpapers = wallpapers };
         // Assigning one screen's wallpaper is an edit like any other, so it has
         // to survive the next launch rather than only the host's current life
         SaveSettingsAsync("screen wallpapers saved");
