@@ -231,7 +231,7 @@ public partial class MainWindow
                 Monitors = WebMonitors.SelectedIndex == 1 ? Alvemex.Core.Playback.WebMonitors.Primary
                     : Alvemex.Core.Playback.WebMonitors.All,
             },
-            VirtualDesktopWallpapers = (VdList.ItemsSource as IEnumerable<VdRowVm>) is var rows && rows is not null
+            VirtualDesktopWallpapers = VdList.ItemsSource is IEnumerable<VdRowVm> rows
                 ? rows.Where(r => !string.IsNullOrEmpty(r.ItemId)).ToDictionary(r => r.DesktopId, r => r.ItemId)
                 : _settings.VirtualDesktopWallpapers,
         };
