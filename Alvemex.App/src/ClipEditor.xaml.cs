@@ -597,13 +597,13 @@ public partial class ClipEditor : Window
 
     private Thumb TimelineHandle(bool start)
     {
-        var t = new Thumb
+        var handle = new Thumb
         {
             Width = 12, Height = 30,
             Cursor = Cursors.SizeWE,
             Template = HandleTemplate(),
         };
-        t.DragDelta += (_, e) =>
+        handle.DragDelta += (_, e) =>
         {
             if (_duration <= 0 || Timeline.ActualWidth <= 0) return;
             // Pixel deltas scale to seconds across the full clip. For example, 50 px on a 500 px
@@ -619,7 +619,7 @@ public partial class ClipEditor : Window
             SyncTrimBoxes();
             QueuePush();
         };
-        return t;
+        return handle;
     }
 
     private void DrawTimeline()
