@@ -905,10 +905,10 @@ public partial class ClipEditor : Window
         // Text that does not parse is ignored for that field, and SyncTrimBoxes then shows the
         // last valid value again.
         // The start stays 0.2 s before the end of the clip, so the end's range below is never empty.
-        if (double.TryParse(TrimStartBox.Text, out var s))
-            _trimStart = Math.Clamp(s, 0, Math.Max(0, _duration - 0.2));
-        if (double.TryParse(TrimEndBox.Text, out var t))
-            _trimEnd = Math.Clamp(t, _trimStart + 0.2, Math.Max(0.2, _duration));
+        if (double.TryParse(TrimStartBox.Text, out var start))
+            _trimStart = Math.Clamp(start, 0, Math.Max(0, _duration - 0.2));
+        if (double.TryParse(TrimEndBox.Text, out var end))
+            _trimEnd = Math.Clamp(end, _trimStart + 0.2, Math.Max(0.2, _duration));
         SyncTrimBoxes();
         DrawTimeline();
         QueuePush();
