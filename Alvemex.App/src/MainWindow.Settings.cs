@@ -277,7 +277,7 @@ public partial class MainWindow
         }
         // The Custom entry is last — parse the field; anything unparseable or out of range
         // is reported rather than silently replaced with the default.
-        return int.TryParse(custom.Text, out value) && value is >= 1 and <= 144;
+        return int.TryParse(custom.Text, out value) && value is >= PowerSettings.MinimumFpsCap and <= PowerSettings.MaximumFpsCap;
     }
 
     /// <summary>Write the settings to disk, then ask the host to reload them.</summary>
