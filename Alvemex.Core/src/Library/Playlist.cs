@@ -7,7 +7,7 @@ namespace Alvemex.Core.Library;
 /// A playlist with a non-empty <see cref="Schedule"/> is a CUT instead: a timeline the user draws over the day,
 /// where the wall clock decides which item plays.
 /// </summary>
-/// <param name="ItemIds">Exact library item ids (sha256). Order defines the cycle.</param>
+/// <param name="ItemIds">Exact library item ids. Order defines the cycle.</param>
 public sealed record Playlist(
     string Name,
     IReadOnlyList<string> ItemIds)

@@ -29,7 +29,7 @@ public sealed record UpscaleManifest(
 /// <summary>
 /// One cache entry as the cache's listing sees it.
 /// </summary>
-/// <param name="Path">The entry's own directory.</param>
-/// <param name="Bytes">What the entry's files add up to on disk.</param>
+/// <param name="Path">The cached copy's file.</param>
+/// <param name="Bytes">Its size on disk.</param>
 /// <param name="LastUsedUtc">When the entry was last used.</param>
 public sealed record UpscaleCacheEntry(string Path, long Bytes, DateTime LastUsedUtc);

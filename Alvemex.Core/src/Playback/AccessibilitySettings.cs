@@ -32,7 +32,7 @@ public sealed record AccessibilitySettings
 	public bool FlashGuard { get; init; } = true;
 
 	/// <summary>
-	/// Carries no summary of its own, but it takes part in equality just like the others.
+	///  Whether flashing footage is skipped for the next wallpaper in the playlist rather than paused.
 	/// </summary>
 	public bool SkipFlashingWallpaper { get; init; } = true;
 
